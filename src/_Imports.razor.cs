@@ -1,0 +1,5 @@
+namespace Pelbenor.Components.Core;
+
+public partial class _Imports
+{
+}
