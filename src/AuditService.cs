@@ -17,7 +17,7 @@ namespace Pelbenor.Components.Core;
 /// Sends audit messages to the admin service and reads them back a page at a time; failures are
 /// logged and never thrown to the caller.
 /// </summary>
-public class AuditService : IAudit
+public class AuditService : IAuditService
 {
     private IConfiguration Configuration { get; }
 

@@ -14,7 +14,7 @@ namespace Pelbenor.Components.Core {
     {
         /// <param name="path">如果为空则返回所有文件夹，也可以指定目录作为根节点路径(相对)，或者全绝对路径。</param>
         /// <param name="fullPath">如果fullPath为true，则返回的节点的value为绝对路径，否则为相对路径,如/data/vials</param>
-        public static IEnumerable<TreeViewItem<string>> GetDataTreeViewItems(string path, bool fullPath, bool showData, string rootPath = "Data")
+        public static IEnumerable<TreeViewItem<string>> GetDataTreeViewItems(this string path, bool fullPath, bool showData, string rootPath = "Data")
         {
             // With no path, the tree starts at the configured root folder, for example "Data".
             // When fullPath is false, the relative root is then prefixed below.
@@ -266,7 +266,7 @@ namespace Pelbenor.Components.Core {
         /// 将绝对路径转换为相对路径
         /// "E:/work/PelbenorChrom/bin/Data/vials/用户重量-401_custom_id.data" =>"Data/vials/用户重量-401_custom_id.data"
         /// </summary>
-        public static string ToAbsolutePath(string path, string rootPath = "Data")
+        public static string ToAbsolutePath(this string path, string rootPath = "Data")
         {
             // Despite its name, this trims an absolute path down to the part starting at rootPath.
             // "/x/Data/v/a.data" becomes "Data/v/a.data". The match needs slashes on both sides,

@@ -7,7 +7,6 @@ using System.Globalization;
 using PelteTor.Common;
 using PelteTor.DataDef;
 using PelteTor.Modules;
-using PelteTor.Service.Client;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace Pelbenor.Components.Core

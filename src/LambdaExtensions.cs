@@ -2,7 +2,6 @@ using BootstrapBlazor.Components;
 using Pelbenor.Components.Core;
 using PelteTor.DataDef;
 using System.Linq.Expressions;
-using BootstrapBlazor.AzureTranslator;
 using System.Xml.XPath;
 
 namespace Pelbenor.Components.Core

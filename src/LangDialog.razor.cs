@@ -10,7 +10,7 @@ using PelteTor.DataDef;
 namespace Pelbenor.Components.Core;
 
 /// <summary>
-/// Dialog that offers switching between Chs and Eng and reloads the app under the chosen culture.
+/// Dialog that offers switching between zh_CN and en_US and reloads the app under the chosen culture.
 /// </summary>
 public class LangDialog : ComponentBase
 {
@@ -35,14 +35,14 @@ public class LangDialog : ComponentBase
         base.OnInitialized();
 
         // Culture names use hyphens and enum names use underscores, e.g. "en-US" is tried as
-        // "en_US". A name matching no member counts as Chs.
+        // "en_US". A name matching no member counts as zh_CN.
         if (!Enum.TryParse(CultureInfo.CurrentUICulture.Name.Replace("-", "_"), out LanguageDef language))
         {
-            language = LanguageDef.Chs;
+            language = LanguageDef.zh_CN;
         }
 
-        // Preselects the other language, so a Chs UI proposes Eng and any other UI proposes Chs.
-        Lang = language == LanguageDef.Chs ? LanguageDef.Eng : LanguageDef.Chs;
+        // Preselects the other language, so a zh_CN UI proposes en_US and any other UI proposes zh_CN.
+        Lang = language == LanguageDef.zh_CN ? LanguageDef.en_US : LanguageDef.zh_CN;
     }
 
     private async Task OnCloseAsync()

@@ -1,7 +1,6 @@
 using System.Globalization;
 using PelteTor.Common;
 using PelteTor.DataDef;
-using PelteTor.Service.Descriptor;
 
 namespace Pelbenor.Components.Core {
     public static class LanguageDefExtensions

@@ -146,7 +146,7 @@ namespace Pelbenor.Components.Core
                     {
                         File.Delete(zipFile);
                     }
-                    await zipArchiveService.ArchiveDirectory(zipFile, tempPath, CompressionLevel.Optimal, false, null);
+                    await zipArchiveService.ArchiveDirectoryAsync(zipFile, tempPath, CompressionLevel.Optimal, false, null);
                     // The temp copy is removed only after a successful archive. Otherwise it stays
                     // until the next SearchResource call.
                     DeleteBackupFolder();

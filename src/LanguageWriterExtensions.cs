@@ -1,6 +1,5 @@
 using BootstrapBlazor.Components;
 using PelteTor.DataDef;
-using PelteTor.Service.Descriptor;
 
 namespace Pelbenor.Components.Core
 {

@@ -1,5 +1,4 @@
 using BootstrapBlazor.Components;
-using BootstrapBlazor.Extensions;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.Localization;

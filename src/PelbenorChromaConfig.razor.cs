@@ -52,7 +52,7 @@ namespace Pelbenor.Components.Core
         protected override void OnInitialized()
         {
             base.OnInitialized();
-            var lan = CultureInfo.CurrentCulture.ToLanDef();
+            var lan = CultureInfo.CurrentCulture.ToLanguageDef();
             XAxisTypes = Enum.GetValues<XAxisType>().Select(a => new SelectedItem(a.ToString(), a.GetDescription(lan, true))).ToList();
             // Edits go to a clone, so closing the dialog without saving leaves the shared UsrCfg
             // untouched.

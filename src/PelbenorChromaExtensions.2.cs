@@ -490,7 +490,7 @@ namespace Pelbenor.Components.Core
             }
             return resp;
         }
-        public static RespMsg UnknownPeak2CalibTable(List<PeakStruct> peaks, IntegCalibs calib)
+        public static RespMsg UnknownPeak2CalibTable(this List<PeakStruct> peaks, IntegCalibs calib)
         {
             RespMsg resp = new RespMsg();
             try

@@ -70,7 +70,7 @@ namespace Pelbenor.Components.Core
                 {
                     // Rows are matched by the peak name under the column key localized for the
                     // current culture. A name that no row shows matches nothing.
-                    return i.GetValue(CalibColumnID.PeakName.GetDescription(CultureInfo.CurrentCulture.ToLanDef()))?.ToString() == peakName;
+                    return i.GetValue(CalibColumnID.PeakName.GetDescription(CultureInfo.CurrentCulture.ToLanguageDef()))?.ToString() == peakName;
                 });
 
                 // Selection is cleared even when no row matches, so an unknown peak name leaves
@@ -99,7 +99,7 @@ namespace Pelbenor.Components.Core
             // _context before the assignment completes, so the open detail pane keeps the same
             // peak after the rows are rebuilt, even though the row objects are new.
             if (_detail != null && _detail.IsOpen)
-                _context = CorrectionDynamicContext?.GetItems().FirstOrDefault(i => i.GetValue(CalibColumnID.PeakName.GetDescription(CultureInfo.CurrentCulture.ToLanDef()))?.ToString() == _context?.GetValue(CalibColumnID.PeakName.GetDescription(CultureInfo.CurrentCulture.ToLanDef()))?.ToString());
+                _context = CorrectionDynamicContext?.GetItems().FirstOrDefault(i => i.GetValue(CalibColumnID.PeakName.GetDescription(CultureInfo.CurrentCulture.ToLanguageDef()))?.ToString() == _context?.GetValue(CalibColumnID.PeakName.GetDescription(CultureInfo.CurrentCulture.ToLanguageDef()))?.ToString());
 
             // Falls back to the first row so the detail pane has a context whenever rows exist. It
             // stays null only when the table is empty.
@@ -196,7 +196,7 @@ namespace Pelbenor.Components.Core
             {
                 if (val is DynamicObject dy)
                 {
-                    var name = dy.GetValue(CalibColumnID.PeakName.GetDescription(CultureInfo.CurrentCulture.ToLanDef()));
+                    var name = dy.GetValue(CalibColumnID.PeakName.GetDescription(CultureInfo.CurrentCulture.ToLanguageDef()));
                     // Find takes the first calibration entry with this name. Later entries sharing
                     // the name are never updated from here.
                     var peak = DataSource.Calibs.List.Find(a => a.name == name?.ToString());
@@ -226,7 +226,7 @@ namespace Pelbenor.Components.Core
         {
             if (val is DynamicObject dy)
             {
-                var name = dy.GetValue(CalibColumnID.PeakName.GetDescription(CultureInfo.CurrentCulture.ToLanDef()));
+                var name = dy.GetValue(CalibColumnID.PeakName.GetDescription(CultureInfo.CurrentCulture.ToLanguageDef()));
                 var peak = DataSource.Calibs.List.Find(a => a.name == name?.ToString());
                 if (peak != null)
                     PelbenorChromaExtensions.ReplaceSingleArea(DataSource.Results.List, peak);
@@ -294,7 +294,7 @@ namespace Pelbenor.Components.Core
 
                 foreach (var item in items)
                 {
-                    var name = item.GetValue(CalibColumnID.PeakName.GetDescription(CultureInfo.CurrentCulture.ToLanDef()))?.ToString();
+                    var name = item.GetValue(CalibColumnID.PeakName.GetDescription(CultureInfo.CurrentCulture.ToLanguageDef()))?.ToString();
                     if (!string.IsNullOrEmpty(name))
                     {
                         // Among entries with the same name, this keeps only one whose level is not

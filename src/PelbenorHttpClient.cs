@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using Microsoft.AspNetCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
+using PelbenorAdmin.Authentication;
 using PelteTor.DataDef;
 
 namespace Pelbenor.Components.Core;

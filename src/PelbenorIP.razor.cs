@@ -208,7 +208,7 @@ namespace Pelbenor.Components.Core
                         var ipnetwork = GetIPNetwork(output, name);
                         if (!string.IsNullOrWhiteSpace(ipnetwork))
                         {
-                            var net = System.Net.IPNetwork.Parse(ipnetwork);
+                            var net = System.Net.IPNetwork2.Parse(ipnetwork);
                             nc.NetworkMask = net.Netmask.ToString();
 
                         }
@@ -235,7 +235,7 @@ namespace Pelbenor.Components.Core
                                     IP = item[0],
                                     NCName = name,
                                 };
-                                var net = System.Net.IPNetwork.Parse(item[0] + "/" + item[1]);
+                                var net = System.Net.IPNetwork2.Parse(item[0] + "/" + item[1]);
                                 config.NetworkMask = net.Netmask.ToString();
                                 nc.IPCfgList.Add(config);
                             }

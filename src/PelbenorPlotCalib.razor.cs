@@ -7,7 +7,6 @@ using OxyPlot.Axes;
 using OxyPlot.Blazor;
 using OxyPlot.Series;
 using System.Diagnostics.CodeAnalysis;
-using Pelbenor.Components.Base;
 using PelteTor.DataDef;
 using PelteTor.Logger;
 

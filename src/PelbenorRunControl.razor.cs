@@ -206,7 +206,7 @@ public class PelbenorRunControl : PelbenorComponentBase
         }
         catch (Exception ex)
         {
-            Console.WriteLine(ex.Message);
+            System.Console.WriteLine(ex.Message);
         }
     }
 

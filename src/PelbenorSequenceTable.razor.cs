@@ -8,7 +8,6 @@ using System.Diagnostics.CodeAnalysis;
 using PelteTor.Common;
 using PelteTor.DataDef;
 using PelteTor.Logger;
-using PelteTor.Statics;
 
 namespace Pelbenor.Components.Core
 {

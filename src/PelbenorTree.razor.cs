@@ -1,4 +1,3 @@
-using BootstrapBlazor.AzureTranslator;
 using BootstrapBlazor.Components;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
@@ -8,7 +7,6 @@ using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq.Expressions;
-using Pelbenor.Components.Core.Models;
 using PelteTor.DataDef;
 
 namespace Pelbenor.Components.Core

@@ -2,7 +2,6 @@ using BootstrapBlazor.Components;
 using System.Data;
 using Microsoft.AspNetCore.Components;
 using PelteTor.DataDef;
-using PelteTor.DataDef.DataDefEnumsExtensions;
 using static BootstrapBlazor.Components.Utility;
 using System.Globalization;
 

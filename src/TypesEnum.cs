@@ -58,5 +58,10 @@ namespace Pelbenor.Components.Core
         /// </summary> 
         [System.ComponentModel.Description("Enable")]
         Enable,
+        /// <summary>
+        /// 绑定 布尔数值
+        /// </summary>
+        [System.ComponentModel.Description("Value")]
+        Bool,
     }
 }

@@ -15,6 +15,13 @@ public interface IAudit
     Task<QueryData<AuditMesg>> Retrieve(QueryPageOptions option, string url);
 }
 
+/// <summary>
+/// The audit service that components inject.
+/// </summary>
+public interface IAuditService : IAudit
+{
+}
+
 public interface IBlockAuthorize
 {
     /// <summary>

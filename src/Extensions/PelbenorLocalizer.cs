@@ -3,7 +3,6 @@ using System.Linq;
 using Microsoft.Extensions.Localization;
 using PelbenorAdmin.Authentication;
 using PelteTor.DataDef;
-using PelteTor.PelbenorService;
 
 namespace Pelbenor.Components.Core.Extensions
 {

@@ -2,7 +2,6 @@ using Microsoft.Extensions.Localization;
 using System.Text.Json.Serialization;
 using PelbenorAdmin.Authentication;
 using PelteTor.DataDef;
-using PelteTor.PelbenorService;
 
 namespace Pelbenor.Components.Core.Extensions
 {

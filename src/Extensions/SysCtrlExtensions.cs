@@ -5,7 +5,6 @@ using PelteTor;
 using PelteTor.Common;
 using PelteTor.DataDef;
 using PelteTor.DataDef.DevConfig;
-using PelteTor.DataDef.EquationMember;
 using PelteTor.Logger;
 
 namespace Pelbenor.Components.Core.Extensions

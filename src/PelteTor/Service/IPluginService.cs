@@ -1,0 +1,9 @@
+namespace PelteTor.Service
+{
+    /// <summary>
+    /// The host's service handed to every add-on component as its "PluginService" parameter.
+    /// </summary>
+    public interface IPluginService
+    {
+    }
+}

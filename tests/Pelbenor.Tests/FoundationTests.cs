@@ -1,0 +1,52 @@
+using BootstrapBlazor.Components;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Hosting;
+using Pelbenor.Components.Core;
+using Pelbenor.Components.Core.Service;
+using PelteTor.Common;
+using PelteTor.DataDef;
+using PelteTor.Logger;
+
+namespace Pelbenor.Tests;
+
+public class FoundationTests
+{
+    [Fact]
+    public void EnumDescriptions_RoundTripInEveryLanguage()
+    {
+        foreach (var lang in new LanguageDef?[] { null, LanguageDef.zh_CN, LanguageDef.en_US })
+        {
+            foreach (var value in Enum.GetValues<AuditModule>())
+            {
+                Assert.Equal(value, value.GetDescription(lang).ParseFromDesc<AuditModule>(lang));
+            }
+        }
+        // Without a language the text is the plain Description, as BootstrapBlazor reads it.
+        Assert.Equal(BindingType.Double.ToDescriptionString(), BindingType.Double.GetDescription());
+        Assert.Equal("English", LanguageDef.en_US.GetDescription(LanguageDef.zh_CN));
+    }
+
+    [Fact]
+    public void AppContext_KeepsEachLoginAddressOnce()
+    {
+        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["IsDevelopment"] = "false" }).Build();
+        var context = new PelbenorCoreAppContext(config, new Microsoft.Extensions.Hosting.Internal.HostingEnvironment { EnvironmentName = "Development" });
+        context.AddClientLoginIpAddress("10.0.0.2");
+        context.AddClientLoginIpAddress("");
+        context.AddClientLoginIpAddress("10.0.0.2");
+        Assert.Equal(["10.0.0.2"], context.GetClientLoginIpAddress());
+        Assert.False(context.IsDevelopment);
+        Assert.Equal("PelbenorLite", context.AppId);
+    }
+
+    [Fact]
+    public void Log_WritesLevelMarkedEntriesUnderTheRoot()
+    {
+        Log.Error(new InvalidOperationException("boom"));
+        var file = Path.Combine(TestRoot.Path, "Logs", DateTime.Now.ToString("yyyy-MM-dd"), "ERROR.log");
+        var lines = File.ReadAllLines(file);
+        Assert.Equal("LVL_ERROR", lines[0]);
+        Assert.Contains("Message: boom", lines);
+        Assert.Contains("Exception Type: System.InvalidOperationException", lines);
+    }
+}
