@@ -22,7 +22,7 @@ app.MapGet("/Culture/SetCulture", (HttpContext context, string culture, string? 
 {
     context.Response.Cookies.Append(CookieRequestCultureProvider.DefaultCookieName,
         CookieRequestCultureProvider.MakeCookieValue(new RequestCulture(culture, culture)));
-    return Results.LocalRedirect(string.IsNullOrEmpty(redirectUri) ? "/" : "/" + redirectUri.TrimStart('/', '.'));
+    return Results.LocalRedirect(string.IsNullOrEmpty(redirectUri) ? "/" : "/" + redirectUri.TrimStart('~', '/', '.'));
 });
 
 app.UsePelbenor();

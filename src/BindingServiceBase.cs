@@ -78,7 +78,7 @@ public abstract class BindingServiceBase : IBindingService
         {
             // For bool targets, "true" in any case becomes true and every other text becomes false
             // before conversion.
-            ret = BindConverter.TryConvertTo(isBoolean ? (TValue)(object)(source.ToString()?.Equals("true",StringComparison.CurrentCultureIgnoreCase)==true)  : source, CultureInfo.InvariantCulture, out val);
+            ret = BindConverter.TryConvertTo(isBoolean ? (TValue)(object)(source.ToString()?.Equals("true",StringComparison.CurrentCultureIgnoreCase)==true)  : Convert.ToString(source, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture, out val);
         }
         catch 
         {

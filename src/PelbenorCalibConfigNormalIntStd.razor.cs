@@ -138,6 +138,7 @@ namespace Pelbenor.Components.Core {
                     case DataProcessType.batch:
                     case DataProcessType.queue:
                         break;
+                    case DataProcessType.Update:
                     case DataProcessType.sampling:
                         // Row index maps straight onto _intStds because rows were built in the
                         // same order; an unmatched guid leaves _row at -1 and nothing is written.

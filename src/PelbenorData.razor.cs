@@ -64,13 +64,14 @@ public partial class PelbenorData : BootstrapModuleComponentBase
         // A row is opened only if a data package can still be found for its injection time.
         // Otherwise a warning toast is shown with that time, using an empty string when the cell
         // is null.
-        if (Chroma.GetDataPackageFromDate(row.GetValue("进样时间")?.ToString()) != null)
+        var key = HistoryDataColumn.InjectTime.GetDescription(System.Globalization.CultureInfo.CurrentUICulture.ToLanguageDef(), true);
+        if (Chroma.GetDataPackageFromDate(row.GetValue(key)?.ToString()) != null)
         {
-            await InvokeVoidAsync("nav", row.GetValue("进样时间")?.ToString());
+            await InvokeVoidAsync("nav", row.GetValue(key)?.ToString());
         }
         else
         {
-            await ToastService.Warning(Localizer["ToastTitle"], Localizer["ToastContent", row.GetValue("进样时间")?.ToString() ?? ""]);
+            await ToastService.Warning(Localizer["ToastTitle"], Localizer["ToastContent", row.GetValue(key)?.ToString() ?? ""]);
         }
     }
 
@@ -85,6 +86,7 @@ public partial class PelbenorData : BootstrapModuleComponentBase
         {
             // 修改状态防止重载
             Reloading = true;
+            Value.PageIndex++;
             
             // 刷新页面历史数据
             InitTable();

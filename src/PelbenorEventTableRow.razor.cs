@@ -39,15 +39,15 @@ namespace Pelbenor.Components.Core
             var items = TableData.ColParams.FirstOrDefault(i => i.Name == colName && i.Items.Any())?.Items;
             if (items != null)
                 col.Items = items.Select(i => new SelectedItem(i, i)).ToList();
-            // Event parameter columns are named "<event name header>(n)" with n counting from 1.
-            // With a header "Event", column "Event(2)" gives paramIdx 1.
-            if (colName.Contains(EventTableColID.EventName.GetDescription(ld) + "("))
+            // Event parameter columns are named "<param header>(n)" with n counting from 1.
+            // With a header "Param", column "Param(2)" gives paramIdx 1.
+            if (colName.Contains(EventTableColID.Params.GetDescription(ld) + "("))
             {
-                var mtdGuid = row.GetValue(EventTableColID.Guid.GetDescription(ld));
+                var mtdGuid = row.GetValue(EventTableColID.Step.GetDescription(ld));
                 if (mtdGuid != null)
                 {
                     var mtd = MtdService.GetMtdItem(PelbenorLocalizer.GetParamName(mtdGuid.ToString(), ld));
-                    int paramIdx = colName.Replace(EventTableColID.EventName.GetDescription(ld), "").TrimStart('(').TrimEnd(')').ToInt32() - 1;
+                    int paramIdx = colName.Replace(EventTableColID.Params.GetDescription(ld), "").TrimStart('(').TrimEnd(')').ToInt32() - 1;
                     if (mtd != null && mtd.Params.Count > paramIdx)
                     {
                         if (mtd.Params[paramIdx].Selections.Count > 0)
@@ -74,14 +74,14 @@ namespace Pelbenor.Components.Core
 
             // The service works on de-localized names. The table is localized again afterwards so
             // the grid keeps matching localized column headers.
-            TableData = PelbenorLocalizer.DeLocalizedTableByCulture(TableType.EventTable, TableData, CultureInfo.CurrentUICulture.ToLanguageDef());
-            MtdService.UpdateMtdTable(MtdService.EditingMtd, TableData, model.GetValue("Guid")?.ToString(), CtrlName, DataProcessType.Update);
-            MtdService.ApplyMtdTable(MtdService.EditingMtd, TableData, CtrlName);
-            TableData = PelbenorLocalizer.GetLocalizedTableByCulture(TableType.EventTable, TableData, CultureInfo.CurrentUICulture.ToLanguageDef());
+            var table = PelbenorLocalizer.DeLocalizedTableByCulture(TableType.EventTable, TableData, CultureInfo.CurrentUICulture.ToLanguageDef());
+            MtdService.UpdateMtdTable(MtdService.EditingMtd, table, model.GetValue("Guid")?.ToString(), CtrlName, DataProcessType.Update);
+            MtdService.ApplyMtdTable(MtdService.EditingMtd, table, CtrlName);
+            table = PelbenorLocalizer.GetLocalizedTableByCulture(TableType.EventTable, table, CultureInfo.CurrentUICulture.ToLanguageDef());
 
             // Copies every shown field of the stored row back into the displayed row, not just the
             // edited cell. DBNull becomes null for the row object.
-            foreach (DataRow td in TableData.Items.Rows)
+            foreach (DataRow td in table.Items.Rows)
             {
                 if (td["Guid"]?.ToString() == model.GetValue("Guid")?.ToString())
                 {

@@ -14,6 +14,11 @@ namespace Pelbenor.Components.Core
     public static class IPSetter
     {
         /// <summary>
+        /// The dhcpcd configuration file, /etc/dhcpcd.conf on the instrument.
+        /// </summary>
+        public static string DhcpcdConf { get; set; } = "/etc/dhcpcd.conf";
+
+        /// <summary>
         /// Returns null when PiIP.json is missing or cannot be read or parsed; callers treat null
         /// as no entries.
         /// </summary>
@@ -126,7 +131,7 @@ namespace Pelbenor.Components.Core
             {
                 return false;
             }
-            var Lines = File.ReadAllLines("/etc/dhcpcd.conf");
+            var Lines = File.ReadAllLines(DhcpcdConf);
             var result = Lines.Any(x => x.StartsWith("static ip_address=") && x.Contains(ip));
             return !result;
         }
@@ -363,7 +368,7 @@ namespace Pelbenor.Components.Core
             }
 
             //清除静态IP配置
-            var path2 = "/etc/dhcpcd.conf";
+            var path2 = DhcpcdConf;
             if (File.Exists(path2))
             {
                 var lines = File.ReadAllLines(path2);

@@ -292,6 +292,15 @@ public class PelbenorMethodPreview : BootstrapModuleComponentBase, IDisposable
     }
 
     /// <summary>
+    /// Blazor disposes the component through IAsyncDisposable only.
+    /// </summary>
+    protected override ValueTask DisposeAsync(bool disposing)
+    {
+        Dispose(disposing);
+        return base.DisposeAsync(disposing);
+    }
+
+    /// <summary>
     /// Added to every element and hard-coded in the icon markup so the component's scoped CSS rules
     /// still match; the two must stay equal.
     /// </summary>

@@ -41,7 +41,7 @@ public class PelbenorRadio : PelbenorBindingComponentBase
                 // selected.
                 foreach (SelectedItem radio in RadioValueList)
                 {
-                    bool bvalue = BindingService.GetValue<bool>(radio.Value, BindingType.Checked);
+                    bool bvalue = BindingService.GetValue<bool>(radio.Value, BindingType.Checked, true);
                     if (bvalue == true)
                     {
                         Value = radio;
@@ -51,7 +51,7 @@ public class PelbenorRadio : PelbenorBindingComponentBase
             }
             else
             {
-                var intValue = BindingService.GetValue<int>(CtrlName!, BindingType.Text);
+                var intValue = BindingService.GetValue<int>(CtrlName!, BindingType.Text, true);
                 // An index outside the list gives null, which clears the selection. For example, a
                 // value of 3 with three items selects nothing.
                 var value = RadioValueList.ElementAtOrDefault(intValue);
@@ -98,8 +98,8 @@ public class PelbenorRadio : PelbenorBindingComponentBase
             builder.OpenComponent<RadioList<SelectedItem>>(0);
             builder.AddAttribute(1, "Items", RadioValueList);
             builder.AddAttribute(2, "Value", Value);
-            builder.AddAttribute(3, "OnSelectedItemChanged", new Func<SelectedItem, Task>(OnChanged));
-            builder.AddAttribute(4, "Class", ClassString);
+            builder.AddAttribute(3, "OnValueChanged", new Func<SelectedItem, Task>(OnChanged));
+            builder.AddAttribute(4, "class", ClassString);
             builder.CloseComponent();
         }
     }

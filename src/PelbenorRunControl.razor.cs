@@ -246,7 +246,7 @@ public class PelbenorRunControl : PelbenorComponentBase
         builder.OpenComponent<BootstrapInputNumber<int>>(23);
         builder.AddAttribute(24, "Max", "999");
         builder.AddAttribute(25, "Min", "1");
-        builder.AddAttribute(26, "Disabled", Number != 2);
+        builder.AddAttribute(26, "IsDisabled", Number != 2);
         builder.AddAttribute(27, "Value", radioNumber);
         builder.AddAttribute(28, "ValueChanged", EventCallback.Factory.Create<int>(this, value => radioNumber = value));
         builder.AddAttribute(29, "ValueExpression", (Expression<Func<int>>)(() => radioNumber));

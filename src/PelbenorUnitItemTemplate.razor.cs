@@ -58,6 +58,7 @@ namespace Pelbenor.Components.Core
             builder.OpenElement(6, "i");
             builder.AddAttribute(7, "class", "fas fa-x");
             builder.AddAttribute(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OnDeleteUnit));
+            builder.AddEventStopPropagationAttribute(9, "onclick", true);
             builder.CloseElement();
             builder.CloseElement();
         }

@@ -249,6 +249,20 @@ namespace PelteTor.Modules
             }
         }
 
+        public List<OxyPlot.DataPoint> GetRunSignal(string detector, double fromMinute)
+        {
+            lock (_lock)
+            {
+                var r = _runners.FirstOrDefault(r => r.Status.RunState == RUNState.Running && r.Peaks.ContainsKey(detector));
+                if (r == null) return [];
+                var oven = Program(r.Mtd!, "Oven");
+                var first = fromMinute > r.Status.NowTime ? 0 : Math.Max(0, (int)Math.Floor(fromMinute * 60 / SampleSeconds + 1e-6) + 1);
+                var count = (int)(r.Status.NowTime * 60 / SampleSeconds + 1e-6) + 1 - first;
+                return Enumerable.Range(first, Math.Max(0, count)).Select(i => i * SampleSeconds / 60)
+                    .Select(t => new OxyPlot.DataPoint(t, Signal(r.Peaks[detector], t, oven(t)) + (Random.Shared.NextDouble() - 0.5) * 0.1)).ToList();
+            }
+        }
+
         private void Tick()
         {
             lock (_lock)
@@ -261,6 +275,8 @@ namespace PelteTor.Modules
                     _simTime += dt;
                     foreach (var r in _runners.Where(r => r.Status.RunState == RUNState.Running)) r.Status.NowTime = Math.Min(r.Status.NowTime + dt, r.Status.TotalTime);
                     UpdateChannels(dt);
+                    // Idle, the first sequence's status names the applied method.
+                    if (!_runners[0].Active) _runners[0].Status.MtdName = _mtdService?.CurMtd?.Name ?? "";
                     foreach (var r in _runners) Step(r);
                     // Synchronized sequences inject together, once every active one is ready.
                     var ready = _runners.Where(r => r.Status.RunState == RUNState.Ready).ToList();

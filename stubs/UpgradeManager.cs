@@ -1,6 +1,6 @@
 // Stand-in for the maker's upgrade service, which fetches module upgrades from a server and
 // installs them on the instrument. Here a package is a local file {root}/Upgrade/<module>_<version>.zip
-// (with an optional ReleaseNote.md inside); "installing" it extracts it to
+// (with an optional ReleaseNote.md inside; its name without .zip is the version the dialog shows); "installing" it extracts it to
 // {root}/Upgrade/Installed/<module>/, stretched to at least 5 seconds so the progress can be watched.
 // Nothing is downloaded and nothing is restarted.
 using System.Collections.Concurrent;
@@ -22,12 +22,12 @@ namespace PelteTor.Service.Models
         private static IEnumerable<string> Packages => Directory.Exists(Folder) ? Directory.GetFiles(Folder, "*_*.zip").Order() : [];
 
         public List<UpgradeInfo> GetUpgradeInfos() => Packages.Select(p => Path.GetFileNameWithoutExtension(p))
-            .Select(n => new UpgradeInfo { ModuleName = n[..n.LastIndexOf('_')], ServerVersion = n[(n.LastIndexOf('_') + 1)..] })
+            .Select(n => new UpgradeInfo { ModuleName = n[..n.LastIndexOf('_')], ServerVersion = n })
             .Select(i => { i.IsUpdating = GetProcess(i.ModuleName).IsUpdating; return i; }).ToList();
 
         public ReleaseNote? GetReleaseNote(string version)
         {
-            var package = Packages.FirstOrDefault(p => p.EndsWith($"_{version}.zip"));
+            var package = Packages.FirstOrDefault(p => Path.GetFileNameWithoutExtension(p) == version);
             if (package == null) return new ReleaseNote { Info = $"No upgrade package of version {version} in {Folder}" };
             try
             {
@@ -45,7 +45,7 @@ namespace PelteTor.Service.Models
 
         public bool BeginUpgrade(UpgradeInfo item)
         {
-            var package = $"{Folder}/{item.ModuleName}_{item.ServerVersion}.zip";
+            var package = $"{Folder}/{item.ServerVersion}.zip";
             if (!File.Exists(package) || GetProcess(item.ModuleName).IsUpdating) return false;
             var job = (Process: new UpgradeProcess("Upgrading", item.ModuleName, "") { IsUpdating = true }, Stop: new CancellationTokenSource());
             _jobs[item.ModuleName] = job;

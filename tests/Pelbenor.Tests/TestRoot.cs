@@ -1,4 +1,7 @@
+using System.Globalization;
 using System.Runtime.CompilerServices;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Pelbenor.Tests;
 
@@ -14,5 +17,24 @@ internal static class TestRoot
     {
         Path = Directory.CreateTempSubdirectory("pelbenor-").FullName;
         Environment.SetEnvironmentVariable("RootPath", Path);
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = new CultureInfo("en-US");
+    }
+
+    /// <summary>
+    /// Retries an assertion on a file or a background task, which no render announces, for ten seconds.
+    /// </summary>
+    public static void Eventually(Action assertion)
+    {
+        for (var end = DateTime.Now.AddSeconds(10); ; Thread.Sleep(50))
+        {
+            try
+            {
+                assertion();
+                return;
+            }
+            catch (Exception) when (DateTime.Now < end)
+            {
+            }
+        }
     }
 }

@@ -1,6 +1,7 @@
 using BootstrapBlazor.Components;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
+using Pelbenor.Components.Core;
 
 namespace PelbenorWeb.App.Components.Layout;
 
@@ -19,8 +20,8 @@ public static class RibbonMenus
             tab.Items.AddRange(items);
             return tab;
         }
-        RibbonTabItem Button(string group, string text, string icon, string command) => new() { GroupName = localizer[group], Text = localizer[text], Icon = icon, Command = command };
-        return
+        RibbonTabItem Button(string group, string text, string icon, string command, bool active = false) => new() { GroupName = localizer[group], Text = localizer[text], Icon = icon, Command = command, IsActive = active };
+        List<RibbonTabItem> items =
         [
             Tab("Status", "/"),
             Tab("Method", "/method",
@@ -40,10 +41,13 @@ public static class RibbonMenus
                 Button("SeqFile", "Download", "fa-solid fa-download", "SeqDownload"),
                 Button("SeqRun", "Run", "fa-solid fa-play", "SeqRun")),
             Tab("Data", "/data"),
+            Tab("Compare", "/data/compare"),
             Tab("History", "/history"),
             Tab("Report", "/report"),
             Tab("System", "/system",
-                Button("View", "StatusBar", "fa-solid fa-bars-progress", "ShowStatusBar")),
+                Button("View", "StatusBar", "fa-solid fa-bars-progress", "ShowStatusBar", true)),
         ];
+        PelbenorPluginManager.ProcessMenu(items, localizer);
+        return items;
     }
 }

@@ -38,7 +38,7 @@ public class SequenceEditor : ComponentBase
         builder.OpenComponent<ValidateForm>(0);
         builder.AddAttribute(1, "Model", Model);
         builder.AddAttribute(2, "OnValidSubmit", (Func<EditContext, Task>)OnValidSubmit);
-        builder.AddAttribute(3, "ChildContent", (RenderFragment<EditContext>)(_ => b =>
+        builder.AddAttribute(3, "ChildContent", (RenderFragment)(b =>
         {
             b.OpenComponent<BootstrapInput<string>>(0);
             b.AddAttribute(1, "Value", Model.Name);

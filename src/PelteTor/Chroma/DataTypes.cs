@@ -282,7 +282,7 @@ namespace PelteTor.DataDef
         public DateTime Time { get; set; }
         public string Operator { get; set; } = "";
         public string Method { get; set; } = "";
-        public List<ESignature>? ESignatures { get; set; }
+        public List<ESignature>? ESignatures { get; set; } = new();
     }
 
     /// <summary>

@@ -18,7 +18,8 @@ namespace PelteTor.Common
         public static async Task ExportPlot(this PlotModel? m, string prefix, PlotExportFormat format, BootstrapBlazor.Components.DownloadService d, Action<StreamWriter>? CSVWriter = null)
         {
             string dt = mConfig.GetRootPath();
-            string plotPath = dt + $"\\Report\\{prefix}.{format.ToString()}";
+            string plotPath = dt + $"/Report/{prefix}.{format.ToString()}";
+            Directory.CreateDirectory(dt + "/Report");
             if (m == null)
             {
                 return;

@@ -125,7 +125,7 @@ namespace PelteTor.DataDef
         /// <summary>
         /// Identifies the step in the tables while the method is in memory.
         /// </summary>
-        internal string Guid { get; } = System.Guid.NewGuid().ToString();
+        internal string Guid { get; set; } = System.Guid.NewGuid().ToString();
 
         /// <summary>
         /// One parameter: a bool, a double or the name of a selection.

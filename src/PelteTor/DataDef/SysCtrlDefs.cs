@@ -62,6 +62,12 @@ namespace PelteTor.DataDef
         /// Sets which values (by name) the readiness check of sequence index (0 or 1) ignores.
         /// </summary>
         void SetDatasIgnore(Dictionary<string, bool> datas, int index = 0);
+
+        /// <summary>
+        /// The detector's signal (minutes, signal unit) in its current run after fromMinute up to
+        /// now; from the run's start when fromMinute lies beyond it; empty outside a run.
+        /// </summary>
+        List<OxyPlot.DataPoint> GetRunSignal(string detector, double fromMinute);
     }
 
     /// <summary>

@@ -393,6 +393,7 @@ namespace PelteTor.Modules
                 var name = row[1]?.ToString() ?? "";
                 if (Catalogue.GetItem(name) == null) continue;
                 var value = mtd.List.Find(v => v.Guid == row["Guid"]?.ToString() && v.Name == name) ?? Catalogue.Create(name);
+                value.Guid = row["Guid"]?.ToString() ?? value.Guid;
                 value.Time = Number(row[0]);
                 value.Context = row[2] as string;
                 for (var i = 0; i < value.Params.Count && i + 3 < rows.Columns.Count - 1; i++)

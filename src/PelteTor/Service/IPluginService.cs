@@ -6,4 +6,11 @@ namespace PelteTor.Service
     public interface IPluginService
     {
     }
+
+    /// <summary>
+    /// The service the host hands to add-on components.
+    /// </summary>
+    public class PluginService : IPluginService
+    {
+    }
 }

@@ -8,8 +8,8 @@ namespace PelteTor.Chroma.Models
     /// </summary>
     public class ProChromCfg
     {
-        private static readonly ProChromCfg _instance = new();
         private static readonly JsonSerializerSettings _settings = new() { ObjectCreationHandling = ObjectCreationHandling.Replace, Formatting = Formatting.Indented };
+        private static readonly ProChromCfg _instance = new();
         private readonly object _lock = new();
 
         public static ProChromCfg GetInstance() => _instance;

@@ -1,0 +1,5 @@
+export function init(id) {
+}
+
+export function dispose(id) {
+}

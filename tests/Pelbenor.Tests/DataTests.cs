@@ -1,0 +1,235 @@
+using BootstrapBlazor.Components;
+using Bunit;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.FileProviders;
+using OxyPlot;
+using Pelbenor.Components.Core;
+using Pelbenor.Components.Core.Components.Data;
+using PelteTor.Chroma;
+using PelteTor.Chroma.Algorithm;
+using PelteTor.Chroma.Models;
+using PelteTor.Common;
+using PelteTor.DataDef;
+using DataPage = PelbenorWeb.App.Components.Pages.Data;
+
+namespace Pelbenor.Tests;
+
+public class DataTests
+{
+    /// <summary>
+    /// A package under {root}/Data/DataTests/{folder} with two channels of three peaks (0.5, 1.0, 1.6 min).
+    /// </summary>
+    private static ChromDataPackage Package(string folder, string sample)
+    {
+        var signal = Enumerable.Range(0, 1800).Select(i => i * 0.1 / 60).Select(t => 1 + 0.001 * Math.Sin(t * 500)
+            + new[] { (0.5, 50.0), (1.0, 80.0), (1.6, 30.0) }.Sum(p => p.Item2 * Math.Exp(-Math.Pow(t - p.Item1, 2) / (2 * 0.01 * 0.01))) * (sample == "low" ? 0.01 : 1)).ToArray();
+        return ChromDataPackage.Create($"{TestRoot.Path}/Data/DataTests/{folder}/{sample}.data", sample, "M1", "op", DateTime.Now, new(),
+            [("FID1", "pA", 0.1, signal), ("FID2", "pA", 0.1, signal)]);
+    }
+
+    [Fact]
+    public void Tree_ListsSearchesAndSortsDataFolders()
+    {
+        Package("sort", "b_first");
+        Thread.Sleep(20);
+        Package("sort", "a_second");
+        Package("search/deep", "needle");
+        var cfg = ProChromCfg.GetInstance().UsrCfg;
+        var (type, desc) = (cfg.SortType, cfg.SortDesc);
+        try
+        {
+            string[] Names(DataSortType sort, bool descending)
+            {
+                (cfg.SortType, cfg.SortDesc) = (sort, descending);
+                return $"{TestRoot.Path}/Data/DataTests/sort".GetDataTreeViewItems(true, true).Select(i => i.Text).ToArray();
+            }
+            Assert.Equal(["a_second", "b_first"], Names(DataSortType.FileExtension, false));
+            Assert.Equal(["b_first", "a_second"], Names(DataSortType.FileExtension, true));
+            Assert.Equal(["b_first", "a_second"], Names(DataSortType.CreationTime, false));
+            Assert.Equal(["a_second", "b_first"], Names(DataSortType.CreationTime, true));
+        }
+        finally
+        {
+            (cfg.SortType, cfg.SortDesc) = (type, desc);
+        }
+        // A match deep down comes with its folders, expanded.
+        var found = DataTreeExtensions.GetSearchedTreeViewItems($"{TestRoot.Path}/Data/DataTests", "needle");
+        var search = Assert.Single(found);
+        Assert.Equal("search", search.Text);
+        Assert.True(search.IsExpand);
+        Assert.Equal("needle", search.Items.Single().Items.Single().Text);
+    }
+
+    [Fact]
+    public void Page_OpensClickedPackageWithOnePlotPerChannel()
+    {
+        var data = Package("page", "opened");
+        using var ctx = new PelbenorTestContext();
+        var chroma = ctx.Services.GetRequiredService<IChromaService>();
+        var cut = ctx.Render<DataPage>();
+        cut.FindAll(".tree-node").First(n => n.TextContent.Contains("DataTests")).Click();
+        cut.WaitForAssertion(() => cut.FindAll(".tree-node").First(n => n.TextContent.Contains("page")).Click());
+        cut.WaitForAssertion(() => cut.FindAll(".tree-node").First(n => n.TextContent.Contains("opened")).Click());
+        cut.WaitForAssertion(() => Assert.Single(cut.FindAll(".pelbenor-plot-channel")));
+        Assert.Equal(data.ChromInfo.RawPath, Assert.Single(chroma.SelectedDatas).ChromInfo.RawPath);
+        Assert.Equal(2, chroma.PlotModels.Count);
+        Assert.Equal(3, chroma.PlotModels[0].Annotations.Count);
+        Assert.Contains("FID2", cut.Markup);
+    }
+
+    [Fact]
+    public async Task Page_RenamesTheFolderFromTheTree()
+    {
+        Directory.CreateDirectory($"{TestRoot.Path}/Data/RenameMe");
+        Directory.CreateDirectory($"{TestRoot.Path}/Data/Taken");
+        using var ctx = new PelbenorTestContext();
+        var cut = ctx.Render<BootstrapBlazorRoot>(p => p.AddChildContent<DataPage>());
+        var tree = cut.FindComponent<PelbenorTree>();
+        await cut.InvokeAsync(() => tree.Instance.TriggerRename(tree.Instance.Items.ToFlat().FindIndex(i => i.Text == "RenameMe")));
+        foreach (var name in new[] { "Taken", "Renamed" })
+        {
+            cut.WaitForElement(".modal-body input").Change(name);
+            cut.Find(".modal-footer .btn-primary").Click();
+        }
+        TestRoot.Eventually(() => Assert.True(Directory.Exists($"{TestRoot.Path}/Data/Renamed")));
+        Assert.True(Directory.Exists($"{TestRoot.Path}/Data/Taken"));
+        cut.WaitForAssertion(() => Assert.Contains(tree.Instance.Items, i => i.Text == "Renamed"));
+    }
+
+    [Fact]
+    public void Toolbar_IntegratesWithTheChangedEvents()
+    {
+        var data = Package("integ", "events");
+        using var ctx = new PelbenorTestContext();
+        var chroma = ctx.Services.GetRequiredService<IChromaService>();
+        var cut = ctx.Render<PelbenorChromaView>(p => p.Add(x => x.DataSource, data).Add(x => x.ChromaService, chroma));
+        Assert.Equal(3, data.Channels[0].Results.List.Count);
+        // Integration off from 0.8 min drops the two later peaks; a minimum height drops all.
+        data.Channels[0].Events.List.Add(new IntegEvent { Name = nameof(IntegEventID.IntegrationOff), Value = "True", Type = typeof(bool).ToString(), Time = 0.8 });
+        data.Channels[1].Events.List.Find(e => e.Name == nameof(IntegEventID.MinHeight))!.Value = "1000";
+        cut.FindAll(".pelbenor-chroma-toolbar button")[1].Click();
+        Assert.Equal(0.5, Assert.Single(data.Channels[0].Results.List).apexTime, 2);
+        Assert.Empty(data.Channels[1].Results.List);
+        Assert.Single(chroma.PlotModels[0].Annotations);
+    }
+
+    [Fact]
+    public void Load_KeepsChannelsWhoseFilesAreMissing()
+    {
+        var data = Package("missing", "part");
+        var path = data.ChromInfo.RawPath;
+        File.Delete($"{path}/channel1.json");
+        File.Delete($"{path}/channel1.signal.json");
+        var loaded = new PelbenorChroma().GetDataPackageFromPath(path + "/")!;
+        Assert.Equal(2, loaded.Channels.Count);
+        Assert.Equal(3, loaded.Channels[0].Results.List.Count);
+        Assert.Empty(loaded.Channels[1].Signal);
+        Assert.Empty(loaded.Channels[1].Results.List);
+        File.Delete($"{path}/info.json");
+        Assert.Null(ChromDataPackage.Load(path));
+    }
+
+    [Fact]
+    public void Signature_IsOfferedUntilTheCurrentUserSigned()
+    {
+        var data = Package("sign", "signed");
+        using var ctx = new PelbenorTestContext();
+        var user = ctx.Services.GetRequiredService<IAppContext>().UserName;
+        ESignature? signature = null;
+        var dialog = ctx.Render<PelbenorSignuatureDialog>(p => p.Add(x => x.SignCallback, s => { signature = s; return Task.CompletedTask; }));
+        dialog.Find("form").Submit();
+        Assert.Null(signature);
+        dialog.Find("input[type=password]").Change("secret");
+        dialog.Find("form").Submit();
+        dialog.WaitForAssertion(() => Assert.Equal(user, signature?.SignedBy));
+
+        var cut = ctx.Render<PelbenorSignuature>(p => p.Add(x => x.DataSource, data));
+        Assert.Single(cut.FindAll("button"));
+        data.ChromInfo.ESignatures!.Add(signature!);
+        data.Save();
+        cut = ctx.Render<PelbenorSignuature>(p => p.Add(x => x.DataSource, ChromDataPackage.Load(data.ChromInfo.RawPath)));
+        Assert.Empty(cut.FindAll("button"));
+        Assert.Contains(user, cut.Markup);
+    }
+
+    [Fact]
+    public void ChromaConfig_SavesTheSettings()
+    {
+        using var ctx = new PelbenorTestContext();
+        var saved = false;
+        var cfg = ProChromCfg.GetInstance().UsrCfg;
+        var maxCount = cfg.MultiMaxCount;
+        try
+        {
+            var cut = ctx.Render<PelbenorChromaConfig>(p => p.Add(x => x.OnSaveConfig, () => { saved = true; return Task.CompletedTask; }));
+            cut.Find(".data-max-count input").Change((maxCount + 1).ToString());
+            Assert.Equal(maxCount, cfg.MultiMaxCount);
+            cut.FindAll(".form-footer button")[1].Click();
+            Assert.True(saved);
+            Assert.Contains($"\"MultiMaxCount\": {maxCount + 1}", File.ReadAllText($"{TestRoot.Path}/UsrCfg/ProChromUsrCfg.json"));
+        }
+        finally
+        {
+            cfg.MultiMaxCount = maxCount;
+        }
+    }
+
+    [Fact]
+    public void SelectDialog_PreviewsTheClickedPackage()
+    {
+        var data = Package("select", "preview");
+        using var ctx = new PelbenorTestContext();
+        (string Path, int Channel) chosen = default;
+        var cut = ctx.Render<PelbenorChromaSelectDataDialog>(p => p.Add(x => x.Callback, (path, channel) => { chosen = (path, channel); return Task.CompletedTask; }));
+        Assert.Empty(cut.FindAll(".plot-view"));
+        cut.FindAll(".tree-node").First(n => n.TextContent.Contains("DataTests")).Click();
+        cut.WaitForAssertion(() => cut.FindAll(".tree-node").First(n => n.TextContent.Contains("select")).Click());
+        cut.WaitForAssertion(() => cut.FindAll(".tree-node").First(n => n.TextContent.Contains("preview")).Click());
+        cut.WaitForAssertion(() => Assert.Single(cut.FindAll(".plot-view .pelbenor-plot-channel")));
+        cut.Find(".form-footer button").Click();
+        Assert.Equal((data.ChromInfo.RawPath + "/", 0), chosen);
+    }
+
+    [Fact]
+    public void PrintPreview_ShowsTheReportPage()
+    {
+        var data = Package("print", "report");
+        using var ctx = new PelbenorTestContext();
+        var web = Directory.CreateTempSubdirectory("pelbenor-web-").FullName;
+        ctx.Services.AddSingleton<IWebHostEnvironment>(new WebEnvironment { WebRootPath = web });
+        var cut = ctx.Render<ChromaReportView>(p => p.Add(x => x.DataSource, data).Add(x => x.ChromaService, ctx.Services.GetRequiredService<IChromaService>()));
+        cut.WaitForAssertion(() => cut.Find("iframe[src='/report/report.html']"), TimeSpan.FromSeconds(10));
+        var html = File.ReadAllText($"{web}/report/report.html");
+        Assert.Contains("report", html);
+        Assert.Contains("<svg", html);
+    }
+
+    [Fact]
+    public async Task ExportPlot_DownloadsEachFormatFromTheReportFolder()
+    {
+        var data = Package("export", "plot");
+        using var ctx = new PelbenorTestContext();
+        var chroma = ctx.Services.GetRequiredService<IChromaService>();
+        chroma.UpdatePlotModels(data);
+        ctx.Render<BootstrapBlazorRoot>();
+        var download = ctx.Services.GetRequiredService<DownloadService>();
+        foreach (var format in Enum.GetValues<PlotExportFormat>())
+        {
+            await chroma.PlotModels[0].ExportPlot("dataexport", format, download);
+        }
+        Assert.Equal(["dataexport.svg", "dataexport.png", "dataexport.csv", "dataexport.txt"],
+            ctx.JSInterop.Invocations["downloadFileFromStream"].Select(i => i.Arguments[0]));
+        Assert.Empty(Directory.GetFiles($"{TestRoot.Path}/Report", "dataexport.*"));
+    }
+
+    private class WebEnvironment : IWebHostEnvironment
+    {
+        public string WebRootPath { get; set; } = "";
+        public IFileProvider WebRootFileProvider { get; set; } = new NullFileProvider();
+        public string ApplicationName { get; set; } = "";
+        public IFileProvider ContentRootFileProvider { get; set; } = new NullFileProvider();
+        public string ContentRootPath { get; set; } = "";
+        public string EnvironmentName { get; set; } = "Production";
+    }
+}

@@ -1,0 +1,235 @@
+using BootstrapBlazor.Components;
+using Bunit;
+using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.Extensions.DependencyInjection;
+using Pelbenor.Components.Core;
+using PelbenorWeb.App.Components.Layout;
+using PelteTor.Common;
+using PelteTor.DataDef;
+using SequencePage = PelbenorWeb.App.Components.Pages.Sequence;
+
+namespace Pelbenor.Tests;
+
+public class SequenceTests
+{
+    private static string SeqFile(string name) => $"{TestRoot.Path}/Sequences/{name}.sq";
+
+    /// <summary>
+    /// The sequence page inside the root that hosts its dialogs, toasts and swals.
+    /// </summary>
+    private static IRenderedComponent<BootstrapBlazorRoot> RenderPage(PelbenorTestContext ctx)
+    {
+        // The data folder, which the data path picker lists, is made by the program's start.
+        Directory.CreateDirectory(TestRoot.Path + "/Data");
+        return ctx.Render<BootstrapBlazorRoot>(p => p.AddChildContent<SequencePage>());
+    }
+
+    private static void Publish(IRenderedComponent<BootstrapBlazorRoot> cut, string command) =>
+        cut.InvokeAsync(() => cut.Services.GetRequiredService<IRibbonTabEventBus>().PublishAsync(new RibbonTabEventMessage { TabItem = new RibbonTabItem { Command = command } }));
+
+    private static void Select(IRenderedComponent<BootstrapBlazorRoot> cut, string value) =>
+        cut.InvokeAsync(() => cut.FindComponent<Select<string>>().Instance.OnSelectedItemChanged!(new SelectedItem(value, value[2..])));
+
+    /// <summary>
+    /// Answers the swal, then reports it hidden as the browser does.
+    /// </summary>
+    private static void Confirm(IRenderedComponent<BootstrapBlazorRoot> cut, bool yes)
+    {
+        cut.WaitForAssertion(() => (yes ? cut.FindAll(".swal button").Last() : cut.FindAll(".swal button").First()).Click());
+        cut.InvokeAsync(() => cut.FindComponents<Modal>().Last().Instance.CloseCallback());
+    }
+
+    [Fact]
+    public void Toolbar_ListsSelectsAppliesDownloadsAndDeletesSequences()
+    {
+        using var ctx = new PelbenorTestContext();
+        var seqs = ctx.Services.GetRequiredService<ISeqService>();
+        seqs.SaveAs(seqs.CreateSeq(), "TbList");
+        var cut = RenderPage(ctx);
+
+        Select(cut, "0-TbList");
+        Assert.Equal("TbList", seqs.EditingSeq.Name);
+        Publish(cut, "SeqApply");
+        Assert.Equal("TbList", seqs.CurSeq!.Name);
+        Assert.True(File.Exists($"{TestRoot.Path}/Sequences/Applied.cur"));
+        // The applied sequence is listed first as "1-", and again as a stored "0-" entry.
+        var items = cut.FindComponent<Select<string>>().Instance.Items.Select(i => i.Value).ToList();
+        Assert.Equal("1-TbList", items[0]);
+        Assert.Contains("0-TbList", items);
+
+        Publish(cut, "SeqDownload");
+        cut.WaitForAssertion(() => Assert.Contains("TbList downloaded", cut.Markup));
+
+        // The applied entry cannot be deleted; the stored one can, after confirming.
+        Publish(cut, "SeqDelete");
+        cut.WaitForAssertion(() => Assert.Contains("The applied sequence cannot be deleted", cut.Markup));
+        Select(cut, "0-TbList");
+        Publish(cut, "SeqDelete");
+        Confirm(cut, true);
+        cut.WaitForAssertion(() => Assert.False(File.Exists(SeqFile("TbList"))));
+    }
+
+    [Fact]
+    public void Toolbar_AddsASequenceThroughTheEditorOnlyWithAName()
+    {
+        using var ctx = new PelbenorTestContext();
+        var seqs = ctx.Services.GetRequiredService<ISeqService>();
+        var cut = RenderPage(ctx);
+
+        Publish(cut, "SeqAdd");
+        cut.WaitForElement(".modal-dialog form").Submit();
+        Assert.Contains("is-invalid", cut.Find(".modal-dialog input").ClassName);
+        cut.Find(".modal-dialog input").Change("TbAdded");
+        cut.FindAll(".modal-dialog .switch-core")[0].Click();
+        cut.Find(".modal-dialog form").Submit();
+        // The browser reports the dialog hidden.
+        cut.InvokeAsync(() => cut.FindComponent<Modal>().Instance.CloseCallback());
+
+        TestRoot.Eventually(() => Assert.True(File.Exists(SeqFile("TbAdded"))));
+        Assert.True(seqs.LoadFromName("TbAdded")!.OpenSeq2);
+        Assert.Equal("TbAdded", seqs.EditingSeq.Name);
+    }
+
+    [Fact]
+    public async Task SaveAs_OverAnExistingNameOnlyAfterConfirming()
+    {
+        await using var ctx = new PelbenorTestContext();
+        var seqs = ctx.Services.GetRequiredService<ISeqService>();
+        seqs.SaveAs(seqs.CreateSeq(), "TbTarget");
+        var cut = RenderPage(ctx);
+        seqs.EditingSeq = seqs.CreateSeq();
+        seqs.EditingSeq.Name = "TbSource";
+        seqs.EditingSeq.List[0].Sample = "Changed";
+
+        void SaveAs(bool confirm)
+        {
+            Publish(cut, "SeqSaveAs");
+            cut.WaitForElement(".modal-dialog .modal-body input");
+            cut.InvokeAsync(() => cut.FindComponent<AutoComplete>().Instance.ValueChanged.InvokeAsync("TbTarget"));
+            cut.FindAll(".modal-dialog .modal-footer button").Last().Click();
+            cut.InvokeAsync(() => cut.FindComponent<Modal>().Instance.CloseCallback());
+            Confirm(cut, confirm);
+        }
+        SaveAs(false);
+        Assert.Equal("Sample", seqs.LoadFromName("TbTarget")!.List[0].Sample);
+        SaveAs(true);
+        TestRoot.Eventually(() => Assert.Equal("Changed", seqs.LoadFromName("TbTarget")!.List[0].Sample));
+    }
+
+    /// <summary>
+    /// A file the browser hands over.
+    /// </summary>
+    private sealed class BrowserFile(string name, string content) : IBrowserFile
+    {
+        public string Name => name;
+        public DateTimeOffset LastModified => DateTimeOffset.Now;
+        public long Size => content.Length;
+        public string ContentType => "";
+        public Stream OpenReadStream(long maxAllowedSize, CancellationToken cancellationToken) => new MemoryStream(System.Text.Encoding.UTF8.GetBytes(content));
+    }
+
+    [Fact]
+    public void Upload_TakesOnlySqFiles()
+    {
+        using var ctx = new PelbenorTestContext();
+        var seqs = ctx.Services.GetRequiredService<ISeqService>();
+        var cut = RenderPage(ctx);
+        var content = File.ReadAllText(SeqFile(seqs.GetSeqNameList()[0]));
+        // The upload component names the file from the browser's file.
+        UploadFile Picked(string name)
+        {
+            var file = new UploadFile { File = new BrowserFile(name, content) };
+            typeof(UploadFile).GetProperty(nameof(UploadFile.OriginFileName))!.SetValue(file, name);
+            return file;
+        }
+        void Upload(string name) => cut.InvokeAsync(() => cut.FindComponent<InputUpload<string>>().Instance.OnChange!(Picked(name)));
+
+        Upload("TbBad.txt");
+        cut.WaitForAssertion(() => Assert.Contains("is not a sequence file", cut.Markup));
+        Assert.False(File.Exists(SeqFile("TbBad")));
+        Upload("TbUp.sq");
+        cut.WaitForAssertion(() => Assert.Equal("TbUp", seqs.EditingSeq.Name));
+        Assert.True(File.Exists(SeqFile("TbUp")));
+    }
+
+    [Fact]
+    public void Table_EditsRowsOfTheEditedSequenceThenShowsThemApplied()
+    {
+        using var ctx = new PelbenorTestContext();
+        var seqs = ctx.Services.GetRequiredService<ISeqService>();
+        seqs.SaveAs(seqs.CreateSeq(), "TbEdit");
+        var cut = RenderPage(ctx);
+        Select(cut, "0-TbEdit");
+
+        // Each edit reaches the sequence, the second one too.
+        cut.WaitForElement(".table-seq input[value='Sample']").Change("Vial7");
+        cut.Find(".table-seq input[value='1']").Change("3");
+        Assert.Equal(("Vial7", 3), (seqs.EditingSeq.List[0].Sample, seqs.EditingSeq.List[0].Count));
+        Publish(cut, "SeqApply");
+        Assert.Equal("Vial7", seqs.CurSeq!.List[0].Sample);
+        Assert.Equal(SeqState.Pending, seqs.CurSeq.List[0].State);
+        // The applied sequence is shown read-only with its states.
+        cut.WaitForAssertion(() => Assert.Contains("Pending", cut.Find(".table-seq").TextContent));
+        Assert.Empty(cut.FindAll(".table-seq input[value='Vial7']"));
+    }
+
+    [Fact]
+    public void Table_MovesRowsWithinTheEnds()
+    {
+        using var ctx = new PelbenorTestContext();
+        var seqs = ctx.Services.GetRequiredService<ISeqService>();
+        var localizer = ctx.Services.GetRequiredService<IPelbenorLocalizationResolve>();
+        var seq = seqs.CreateSeq();
+        seq.List = new[] { "A", "B", "C" }.Select(s => new SeqItem { Sample = s, Method = seq.List[0].Method }).ToList();
+        seqs.EditingSeq = seq;
+        string Move(string sample, DataProcessType type)
+        {
+            seqs.InitDataTableContext(new PelbenorSequenceTable(), "GridSeq1", 0, () => { }, localizer, seq.List.Find(i => i.Sample == sample)!.Guid, type);
+            return string.Concat(seq.List.Select(i => i.Sample));
+        }
+        Assert.Equal("ABC", Move("A", DataProcessType.MoveUp));
+        Assert.Equal("ABC", Move("C", DataProcessType.MoveDown));
+        Assert.Equal("CAB", Move("C", DataProcessType.MoveTop));
+        Assert.Equal("ABC", Move("C", DataProcessType.MoveBottom));
+        Assert.Equal("BAC", Move("A", DataProcessType.MoveDown));
+    }
+
+    [Fact]
+    public async Task RunDialog_StartsTheChosenSequenceWithTheCountOfItsModeAndStopsIt()
+    {
+        await using var ctx = new PelbenorTestContext();
+        var seqs = ctx.Services.GetRequiredService<ISeqService>();
+        var sysCtrl = ctx.Services.GetRequiredService<ISysCtrl>();
+        seqs.SaveAs(seqs.CreateSeq(), "TbRun");
+        var cut = ctx.Render<BootstrapBlazorRoot>(p => p.AddChildContent(b =>
+        {
+            b.OpenComponent<PelbenorRunControl>(0);
+            b.CloseComponent();
+            b.OpenComponent<PelbenorRunControlFooter>(1);
+            b.CloseComponent();
+        }));
+        cut.FindAll(".pelbenor-runcontrol .dropdown-item").First(i => i.TextContent == "TbRun").Click();
+
+        foreach (var (mode, count) in new[] { (0, -1), (1, 1), (2, 3) })
+        {
+            cut.FindAll(".pelbenor-runcontrol .form-check-input")[mode].Click();
+            if (mode == 2) cut.Find(".pelbenor-runcontrol input[type=number]").Change("3");
+            cut.FindAll(".pelbenor-runcontrol button")[0].Click();
+            cut.WaitForAssertion(() => Assert.NotEqual(RUNState.Idle, sysCtrl.GetState()));
+            Assert.Equal("TbRun", sysCtrl.Status!.SeqName);
+            Assert.Equal(count, sysCtrl.Status.SeqNum);
+            cut.FindAll("button").Last().Click();
+            cut.WaitForAssertion(() => Assert.Equal(RUNState.Idle, sysCtrl.GetState()));
+        }
+    }
+
+    [Fact]
+    public void Layout_ShowsMessagesOfTheMessageBox()
+    {
+        using var ctx = new PelbenorTestContext();
+        var cut = ctx.Render<MainLayout>();
+        mMessageBox.Handler = new CurveMessageHandler(ctx.Services.GetRequiredService<IDispatchService<CurveMessage>>());
+        mMessageBox.ShowWarning("Column over temperature");
+        cut.WaitForAssertion(() => Assert.Contains("Column over temperature", cut.Markup));
+    }
+}
