@@ -37,7 +37,7 @@ public class HistoryTests
     }
 
     [Fact]
-    public void Results_QueryShowsRunsWithUnitsPageByPage()
+    public async Task Results_QueryShowsRunsWithUnitsPageByPage()
     {
         var day = new DateTime(2001, 1, 1, 10, 0, 0);
         for (var i = 0; i < 3; i++) Run("HisTable", day.AddMinutes(i), 1 + i * 0.1);
@@ -49,8 +49,8 @@ public class HistoryTests
         Assert.Equal("12.000ppm", cut.Find(".pelbenor-unit").ParentElement!.TextContent);
 
         // The script asks for the next page at the end of the table; an empty page adds nothing.
-        cut.InvokeAsync(cut.Instance.ReloadData);
-        cut.InvokeAsync(cut.Instance.ReloadData);
+        await cut.InvokeAsync(cut.Instance.ReloadData);
+        await cut.InvokeAsync(cut.Instance.ReloadData);
         Assert.Equal(["2001-01-01 10:02:00", "2001-01-01 10:01:00", "2001-01-01 10:00:00"], cut.FindAll("a").Select(a => a.TextContent));
 
         cut.Render(p => p.Add(x => x.Value, new HistoryDataParam { Sample = "HisTable", BeginTime = day.AddYears(-1), EndTime = day.AddDays(-1) }));

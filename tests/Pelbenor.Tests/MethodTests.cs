@@ -34,7 +34,8 @@ public class MethodTests
     private static async Task Swal(IRenderedComponent<BootstrapBlazorRoot> cut, string title, bool yes)
     {
         cut.WaitForAssertion(() => Assert.Equal(title, cut.Find(".swal2-title").TextContent));
-        cut.WaitForAssertion(() => (yes ? cut.FindAll(".swal2-actions button").Last() : cut.FindAll(".swal2-actions button").First()).Click());
+        var buttons = cut.FindAll(".swal2-actions button");
+        await (yes ? buttons.Last() : buttons.First()).ClickAsync(new());
         // The browser reports the swal hidden.
         await cut.InvokeAsync(cut.FindComponent<SweetAlert>().FindComponent<Modal>().Instance.CloseCallback);
     }
@@ -43,7 +44,7 @@ public class MethodTests
     {
         var input = cut.WaitForComponent<AutoComplete>();
         await cut.InvokeAsync(() => input.Instance.TriggerChange(name));
-        cut.FindAll(".modal-footer button").Last().Click();
+        await cut.FindAll(".modal-footer button").Last().ClickAsync(new());
         // The browser reports the dialog hidden.
         await cut.InvokeAsync(() => cut.FindComponent<Dialog>().FindComponent<Modal>().Instance.CloseCallback());
     }

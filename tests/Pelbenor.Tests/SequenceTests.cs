@@ -24,32 +24,33 @@ public class SequenceTests
         return ctx.Render<BootstrapBlazorRoot>(p => p.AddChildContent<SequencePage>());
     }
 
-    private static void Publish(IRenderedComponent<BootstrapBlazorRoot> cut, string command) =>
+    private static Task Publish(IRenderedComponent<BootstrapBlazorRoot> cut, string command) =>
         cut.InvokeAsync(() => cut.Services.GetRequiredService<IRibbonTabEventBus>().PublishAsync(new RibbonTabEventMessage { TabItem = new RibbonTabItem { Command = command } }));
 
-    private static void Select(IRenderedComponent<BootstrapBlazorRoot> cut, string value) =>
+    private static Task Select(IRenderedComponent<BootstrapBlazorRoot> cut, string value) =>
         cut.InvokeAsync(() => cut.FindComponent<Select<string>>().Instance.OnSelectedItemChanged!(new SelectedItem(value, value[2..])));
 
     /// <summary>
     /// Answers the swal, then reports it hidden as the browser does.
     /// </summary>
-    private static void Confirm(IRenderedComponent<BootstrapBlazorRoot> cut, bool yes)
+    private static async Task Confirm(IRenderedComponent<BootstrapBlazorRoot> cut, bool yes)
     {
-        cut.WaitForAssertion(() => (yes ? cut.FindAll(".swal button").Last() : cut.FindAll(".swal button").First()).Click());
-        cut.InvokeAsync(() => cut.FindComponents<Modal>().Last().Instance.CloseCallback());
+        cut.WaitForElement(".swal button");
+        await (yes ? cut.FindAll(".swal button").Last() : cut.FindAll(".swal button").First()).ClickAsync(new());
+        await cut.InvokeAsync(() => cut.FindComponents<Modal>().Last().Instance.CloseCallback());
     }
 
     [Fact]
-    public void Toolbar_ListsSelectsAppliesDownloadsAndDeletesSequences()
+    public async Task Toolbar_ListsSelectsAppliesDownloadsAndDeletesSequences()
     {
-        using var ctx = new PelbenorTestContext();
+        await using var ctx = new PelbenorTestContext();
         var seqs = ctx.Services.GetRequiredService<ISeqService>();
         seqs.SaveAs(seqs.CreateSeq(), "TbList");
         var cut = RenderPage(ctx);
 
-        Select(cut, "0-TbList");
+        await Select(cut, "0-TbList");
         Assert.Equal("TbList", seqs.EditingSeq.Name);
-        Publish(cut, "SeqApply");
+        await Publish(cut, "SeqApply");
         Assert.Equal("TbList", seqs.CurSeq!.Name);
         Assert.True(File.Exists($"{TestRoot.Path}/Sequences/Applied.cur"));
         // The applied sequence is listed first as "1-", and again as a stored "0-" entry.
@@ -57,33 +58,33 @@ public class SequenceTests
         Assert.Equal("1-TbList", items[0]);
         Assert.Contains("0-TbList", items);
 
-        Publish(cut, "SeqDownload");
+        await Publish(cut, "SeqDownload");
         cut.WaitForAssertion(() => Assert.Contains("TbList downloaded", cut.Markup));
 
         // The applied entry cannot be deleted; the stored one can, after confirming.
-        Publish(cut, "SeqDelete");
+        await Publish(cut, "SeqDelete");
         cut.WaitForAssertion(() => Assert.Contains("The applied sequence cannot be deleted", cut.Markup));
-        Select(cut, "0-TbList");
-        Publish(cut, "SeqDelete");
-        Confirm(cut, true);
+        await Select(cut, "0-TbList");
+        _ = Publish(cut, "SeqDelete");
+        await Confirm(cut, true);
         cut.WaitForAssertion(() => Assert.False(File.Exists(SeqFile("TbList"))));
     }
 
     [Fact]
-    public void Toolbar_AddsASequenceThroughTheEditorOnlyWithAName()
+    public async Task Toolbar_AddsASequenceThroughTheEditorOnlyWithAName()
     {
-        using var ctx = new PelbenorTestContext();
+        await using var ctx = new PelbenorTestContext();
         var seqs = ctx.Services.GetRequiredService<ISeqService>();
         var cut = RenderPage(ctx);
 
-        Publish(cut, "SeqAdd");
-        cut.WaitForElement(".modal-dialog form").Submit();
+        _ = Publish(cut, "SeqAdd");
+        await cut.WaitForElement(".modal-dialog form").SubmitAsync(new());
         Assert.Contains("is-invalid", cut.Find(".modal-dialog input").ClassName);
         cut.Find(".modal-dialog input").Change("TbAdded");
         cut.FindAll(".modal-dialog .switch-core")[0].Click();
-        cut.Find(".modal-dialog form").Submit();
+        await cut.Find(".modal-dialog form").SubmitAsync(new());
         // The browser reports the dialog hidden.
-        cut.InvokeAsync(() => cut.FindComponent<Modal>().Instance.CloseCallback());
+        await cut.InvokeAsync(() => cut.FindComponent<Modal>().Instance.CloseCallback());
 
         TestRoot.Eventually(() => Assert.True(File.Exists(SeqFile("TbAdded"))));
         Assert.True(seqs.LoadFromName("TbAdded")!.OpenSeq2);
@@ -101,18 +102,18 @@ public class SequenceTests
         seqs.EditingSeq.Name = "TbSource";
         seqs.EditingSeq.List[0].Sample = "Changed";
 
-        void SaveAs(bool confirm)
+        async Task SaveAs(bool confirm)
         {
-            Publish(cut, "SeqSaveAs");
+            _ = Publish(cut, "SeqSaveAs");
             cut.WaitForElement(".modal-dialog .modal-body input");
-            cut.InvokeAsync(() => cut.FindComponent<AutoComplete>().Instance.ValueChanged.InvokeAsync("TbTarget"));
-            cut.FindAll(".modal-dialog .modal-footer button").Last().Click();
-            cut.InvokeAsync(() => cut.FindComponent<Modal>().Instance.CloseCallback());
-            Confirm(cut, confirm);
+            await cut.InvokeAsync(() => cut.FindComponent<AutoComplete>().Instance.ValueChanged.InvokeAsync("TbTarget"));
+            await cut.FindAll(".modal-dialog .modal-footer button").Last().ClickAsync(new());
+            await cut.InvokeAsync(() => cut.FindComponent<Modal>().Instance.CloseCallback());
+            await Confirm(cut, confirm);
         }
-        SaveAs(false);
+        await SaveAs(false);
         Assert.Equal("Sample", seqs.LoadFromName("TbTarget")!.List[0].Sample);
-        SaveAs(true);
+        await SaveAs(true);
         TestRoot.Eventually(() => Assert.Equal("Changed", seqs.LoadFromName("TbTarget")!.List[0].Sample));
     }
 
@@ -153,24 +154,38 @@ public class SequenceTests
     }
 
     [Fact]
-    public void Table_EditsRowsOfTheEditedSequenceThenShowsThemApplied()
+    public async Task Table_EditsRowsOfTheEditedSequenceThenShowsThemApplied()
     {
-        using var ctx = new PelbenorTestContext();
+        await using var ctx = new PelbenorTestContext();
         var seqs = ctx.Services.GetRequiredService<ISeqService>();
         seqs.SaveAs(seqs.CreateSeq(), "TbEdit");
         var cut = RenderPage(ctx);
-        Select(cut, "0-TbEdit");
+        await Select(cut, "0-TbEdit");
 
         // Each edit reaches the sequence, the second one too.
         cut.WaitForElement(".table-seq input[value='Sample']").Change("Vial7");
         cut.Find(".table-seq input[value='1']").Change("3");
         Assert.Equal(("Vial7", 3), (seqs.EditingSeq.List[0].Sample, seqs.EditingSeq.List[0].Count));
-        Publish(cut, "SeqApply");
+        await Publish(cut, "SeqApply");
         Assert.Equal("Vial7", seqs.CurSeq!.List[0].Sample);
         Assert.Equal(SeqState.Pending, seqs.CurSeq.List[0].State);
         // The applied sequence is shown read-only with its states.
         cut.WaitForAssertion(() => Assert.Contains("Pending", cut.Find(".table-seq").TextContent));
         Assert.Empty(cut.FindAll(".table-seq input[value='Vial7']"));
+    }
+
+    [Fact]
+    public void NewRows_RunTheAppliedMethodOnlyWhileItIsStored()
+    {
+        using var ctx = new PelbenorTestContext();
+        var methods = ctx.Services.GetRequiredService<IMethodService>();
+        var seqs = ctx.Services.GetRequiredService<ISeqService>();
+        var applied = methods.CreateMtdValues();
+        methods.SaveAs(applied, "SqApplied");
+        methods.Apply(methods.LoadFromName("SqApplied", false)!);
+        Assert.Equal("SqApplied", seqs.CreateSeq().List[0].Method);
+        methods.Delete(methods.CurMtd!);
+        Assert.Contains(seqs.CreateSeq().List[0].Method, methods.GetMtdNameList(""));
     }
 
     [Fact]

@@ -172,11 +172,14 @@ namespace PelteTor.Modules
 
         private static string FilePath(string name) => $"{Folder}/{name}.sq";
 
-        private SeqItem NewItem() => new()
+        /// <summary>
+        /// A new row runs the applied method while it is stored, else the first stored one.
+        /// </summary>
+        private SeqItem NewItem()
         {
-            Sample = "Sample",
-            Method = _methods.CurMtd?.Name ?? _methods.GetMtdNameList("")[0],
-        };
+            var names = _methods.GetMtdNameList("");
+            return new() { Sample = "Sample", Method = names.Contains(_methods.CurMtd?.Name ?? "") ? _methods.CurMtd!.Name : names[0] };
+        }
 
         private static Sequence? Read(string path)
         {
