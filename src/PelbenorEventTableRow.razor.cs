@@ -74,14 +74,14 @@ namespace Pelbenor.Components.Core
 
             // The service works on de-localized names. The table is localized again afterwards so
             // the grid keeps matching localized column headers.
-            var table = PelbenorLocalizer.DeLocalizedTableByCulture(TableType.EventTable, TableData, CultureInfo.CurrentUICulture.ToLanguageDef());
-            MtdService.UpdateMtdTable(MtdService.EditingMtd, table, model.GetValue("Guid")?.ToString(), CtrlName, DataProcessType.Update);
-            MtdService.ApplyMtdTable(MtdService.EditingMtd, table, CtrlName);
-            table = PelbenorLocalizer.GetLocalizedTableByCulture(TableType.EventTable, table, CultureInfo.CurrentUICulture.ToLanguageDef());
+            TableData = PelbenorLocalizer.DeLocalizedTableByCulture(TableType.EventTable, TableData, CultureInfo.CurrentUICulture.ToLanguageDef());
+            MtdService.UpdateMtdTable(MtdService.EditingMtd, TableData, model.GetValue("Guid")?.ToString(), CtrlName, DataProcessType.Update);
+            MtdService.ApplyMtdTable(MtdService.EditingMtd, TableData, CtrlName);
+            TableData = PelbenorLocalizer.GetLocalizedTableByCulture(TableType.EventTable, TableData, CultureInfo.CurrentUICulture.ToLanguageDef());
 
             // Copies every shown field of the stored row back into the displayed row, not just the
             // edited cell. DBNull becomes null for the row object.
-            foreach (DataRow td in table.Items.Rows)
+            foreach (DataRow td in TableData.Items.Rows)
             {
                 if (td["Guid"]?.ToString() == model.GetValue("Guid")?.ToString())
                 {

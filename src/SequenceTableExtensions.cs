@@ -202,13 +202,14 @@ public static class SequenceTableExtensions
             // The value is formatted and stored on the row before the table is de-localized, so
             // the update includes it.
             model.SetValue(col.GetFieldName(), model.FormatValue(col, val));
-            // The localizer returns a copy, so tableData stays the shown table that the next edit
-            // changes; the service gets the de-localized copy.
-            var stored = localizer.DeLocalizedTableByCulture(TableType.Seq, tableData, CultureInfo.CurrentUICulture.ToLanguageDef());
+            tableData = localizer.DeLocalizedTableByCulture(TableType.Seq, tableData, CultureInfo.CurrentUICulture.ToLanguageDef());
 
-            seqService.UpdateSeqTable(seqItems, stored, model.GetValue("Guid")?.ToString(), CtrlName, DataProcessType.Update);
+            seqService.UpdateSeqTable(seqItems, tableData, model.GetValue("Guid")?.ToString(), CtrlName, DataProcessType.Update);
 
-            seqService.ApplySeqTable(seqItems, stored, CtrlName);
+            seqService.ApplySeqTable(seqItems, tableData, CtrlName);
+            // The table is localized again so later renders and the state comparison keep working
+            // on display text.
+            tableData = localizer.GetLocalizedTableByCulture(TableType.Seq, tableData, CultureInfo.CurrentUICulture.ToLanguageDef());
 
             return Task.CompletedTask;
         }

@@ -126,27 +126,30 @@ namespace PelteTor.Common
             return (forward, back);
         });
 
+        /// <summary>
+        /// Translates the table in place, so the rows a grid shows stay the rows its callers edit;
+        /// the table is returned for the callers that reassign it.
+        /// </summary>
         private static TableData Translate(TableData table, Dictionary<string, string> map)
         {
-            var result = new TableData { Items = table.Items.Copy(), ColParams = mConfig.Clone(table.ColParams), Result = table.Result, Info = table.Info };
-            foreach (DataColumn column in result.Items.Columns)
+            foreach (DataColumn column in table.Items.Columns)
             {
                 if (column.ColumnName == "Guid") continue;
-                foreach (DataRow row in result.Items.Rows)
+                foreach (DataRow row in table.Items.Rows)
                 {
                     if (row.RowState != DataRowState.Deleted && row[column] is string s) row[column] = Translate(map, s);
                 }
                 var name = Translate(map, column.ColumnName);
-                var other = result.Items.Columns[name];
+                var other = table.Items.Columns[name];
                 if (other == null || other == column) column.ColumnName = name;
             }
-            foreach (var col in result.ColParams)
+            foreach (var col in table.ColParams)
             {
                 col.Name = Translate(map, col.Name);
                 col.Items = col.Items.Select(i => Translate(map, i)).ToList();
                 col.Icons = col.Icons?.ToDictionary(p => Translate(map, p.Key), p => p.Value);
             }
-            return result;
+            return table;
         }
 
         /// <summary>
