@@ -2,6 +2,7 @@ using BootstrapBlazor.Components;
 using Pelbenor.Components.Core;
 using PelteTor.DataDef;
 using System.Linq.Expressions;
+using BootstrapBlazor.AzureTranslator;
 using System.Xml.XPath;
 
 namespace Pelbenor.Components.Core

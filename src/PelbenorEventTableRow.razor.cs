@@ -7,6 +7,7 @@ using PelteTor.Logger;
 using System.Data;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
+using BootstrapBlazor.AzureTranslator;
 using PelbenorAdmin.Authentication;
 
 namespace Pelbenor.Components.Core

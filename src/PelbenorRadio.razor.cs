@@ -41,7 +41,7 @@ public class PelbenorRadio : PelbenorBindingComponentBase
                 // selected.
                 foreach (SelectedItem radio in RadioValueList)
                 {
-                    bool bvalue = BindingService.GetValue<bool>(radio.Value, BindingType.Checked, true);
+                    bool bvalue = BindingService.GetValue<bool>(radio.Value, BindingType.Checked);
                     if (bvalue == true)
                     {
                         Value = radio;
@@ -51,7 +51,7 @@ public class PelbenorRadio : PelbenorBindingComponentBase
             }
             else
             {
-                var intValue = BindingService.GetValue<int>(CtrlName!, BindingType.Text, true);
+                var intValue = BindingService.GetValue<int>(CtrlName!, BindingType.Text);
                 // An index outside the list gives null, which clears the selection. For example, a
                 // value of 3 with three items selects nothing.
                 var value = RadioValueList.ElementAtOrDefault(intValue);

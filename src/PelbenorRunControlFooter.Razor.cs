@@ -21,6 +21,8 @@ namespace Pelbenor.Components.Core
         {
             try
             {
+                // Reading State only observes the returned task and does not await it. Exceptions
+                // thrown while starting the stop are caught, but later faults of the task are not.
                 _ = SysCtrl.StopCurrentMtd().State;
             }
             catch (Exception ex)

@@ -1,3 +1,4 @@
+using BootstrapBlazor.AzureTranslator;
 using BootstrapBlazor.Components;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;

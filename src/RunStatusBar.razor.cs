@@ -172,10 +172,6 @@ namespace Pelbenor.Components.Core
                         progress = 0;
                         logo = "erroricon.ico";
                         break;
-                    case RUNState.Idle:
-                        RunStatusColor = "#45aae4";
-                        logo = "favicon.ico";
-                        break;
                     case RUNState.Warning:
                         RunStatusColor = "rgb(181,204,24)";
                         progress = 0;

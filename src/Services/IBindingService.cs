@@ -11,7 +11,7 @@ public interface IBindingService
 {
     TValue? GetCurrentValue<TValue>(string ctrlName);
 
-    TValue? GetValue<TValue>(string ctrlName, BindingType bindingType, bool binding = false);
+    TValue? GetValue<TValue>(string ctrlName, BindingType bindingType, bool binding = true);
 
     RespMsg SetValue<TValue>(string ctrlName, TValue? value, BindingType type);
 

@@ -169,9 +169,6 @@ public class StatusTests
         cut.WaitForAssertion(() => Assert.Equal("erroricon.ico", module.Invocations["setLogo"].Last().Arguments[0]), TimeSpan.FromSeconds(5));
         Assert.Contains("rgb(255,80,80)", cut.Markup);
         Assert.Contains("Error: Oven", cut.Markup);
-
-        status.RunState = RUNState.Idle;
-        cut.WaitForAssertion(() => Assert.Equal("favicon.ico", module.Invocations["setLogo"].Last().Arguments[0]), TimeSpan.FromSeconds(5));
     }
 
     [Fact]
@@ -182,10 +179,13 @@ public class StatusTests
         var sysCtrl = ctx.Services.GetRequiredService<ISysCtrl>();
         var template = await ctx.Services.GetRequiredService<IDeviceStatusTemplateProvider>().GetTemplate();
         Assert.DoesNotContain("<", template);
+        // The editor keeps a typed, unsaved value as text.
+        methods.EditingMtd!.List.Find(v => v.Name == "FID1H2")!.Params.Find(p => p.Name == "Flow")!.Value = "33";
         var cut = ctx.Render<BootstrapBlazorRoot>(p => p.AddChildContent<PelbenorMethodPreview>());
         string OvenText(double time) => sysCtrl.GetDevViewData(sysCtrl.GetPrevDatas(methods.EditingMtd!, time)).First(i => i.Tag == "Oven").Text!;
         cut.WaitForAssertion(() => Assert.Contains($">{OvenText(0)}<", cut.Markup), TimeSpan.FromSeconds(5));
         Assert.Contains("Inlet1", cut.FindAll("svg text").Select(t => t.TextContent));
+        Assert.Contains(">33.00mL/min<", cut.Markup);
 
         var next = methods.GetMtdForewordTime(methods.EditingMtd!, 0);
         cut.Find("button:has(i.fa-angles-right)").Click();
