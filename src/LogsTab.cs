@@ -38,6 +38,7 @@ public class LogsTab : ComponentBase
                 tabs.AddAttribute(6, "ChildContent", (RenderFragment)(content =>
                 {
                     content.OpenComponent<FilterLog>(7);
+                    content.SetKey(file);
                     content.AddAttribute(8, "FileName", file);
                     content.CloseComponent();
                 }));

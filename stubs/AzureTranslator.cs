@@ -1,6 +1,6 @@
 // Stand-in for the BootstrapBlazor.AzureTranslator package (and Azure.AI.Translation.Text's result
 // types): the Azure Translator is a cloud service, so this stand-in makes no network call and
-// translates nothing.
+// translates nothing: each text comes back as given.
 
 namespace BootstrapBlazor.Components
 {
@@ -42,14 +42,14 @@ namespace BootstrapBlazor.Components
 namespace BootstrapBlazor.AzureTranslator
 {
     /// <summary>
-    /// IAzureTranslatorService without the cloud service: returns no translation and logs a warning.
+    /// IAzureTranslatorService without the cloud service: gives each text back untranslated and logs a warning.
     /// </summary>
     public class AzureTranslatorService : IAzureTranslatorService
     {
         public Task<IReadOnlyList<TranslatedTextItem>> TranslateAsync(string targetLanguage, IEnumerable<string> content, string? sourceLanguage = null, CancellationToken token = default)
         {
             Log.Warn($"Azure Translator is not available here: no text translated to {targetLanguage}.");
-            return Task.FromResult<IReadOnlyList<TranslatedTextItem>>([]);
+            return Task.FromResult<IReadOnlyList<TranslatedTextItem>>(content.Select(text => new TranslatedTextItem { Translations = [new() { Text = text }] }).ToList());
         }
     }
 }

@@ -502,8 +502,12 @@ namespace PelteTor.Modules
         }
 
         private static double Param(MtdValues? mtd, string item, string param, double t) =>
-            mtd?.List.Where(v => v.Name == item && v.Time <= t + 1e-9).MaxBy(v => v.Time)?.Params.Find(p => p.Name == param)?.Value is { } value and not bool and not string
-                ? AConvert.ToDouble(value) : double.NaN;
+            mtd?.List.Where(v => v.Name == item && v.Time <= t + 1e-9).MaxBy(v => v.Time)?.Params.Find(p => p.Name == param)?.Value switch
+            {
+                null or bool => double.NaN,
+                string s => double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : double.NaN,
+                var value => AConvert.ToDouble(value),
+            };
 
         private double Trend(MtdValues mtd, string item, double t) => Program(mtd, item)(t);
 

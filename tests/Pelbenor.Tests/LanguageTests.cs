@@ -107,14 +107,14 @@ public class LanguageTests : IDisposable
     }
 
     [Fact]
-    public async Task Translator_FillMissing_TheStandInReturnsNothingAndTheUserIsTold()
+    public async Task Translator_FillMissing_FillsOnlyTheMissingTextsAndTellsTheUser()
     {
         await using var ctx = new PelbenorTestContext();
         var cut = OpenTranslator(ctx);
         Click(cut, "Fill missing texts");
-        cut.WaitForAssertion(() => Assert.Contains("filled 0 of 1 missing texts", cut.Find(".toast-body").TextContent));
-        Assert.Equal(new() { ["Sample.Section"] = new() { ["Bye"] = "" } }, Read(Path.Combine(Folder, "zh-CN.fix")));
-        Assert.Equal(["你好", ""], cut.FindAll(".table-language tbody input[type=text]").Select(i => i.GetAttribute("value") ?? ""));
+        cut.WaitForAssertion(() => Assert.Contains("filled 1 of 1 missing texts", cut.Find(".toast-body").TextContent));
+        Assert.Equal(new() { ["Sample.Section"] = new() { ["Bye"] = "Bye" } }, Read(Path.Combine(Folder, "zh-CN.fix")));
+        Assert.Equal(["你好", "Bye"], cut.FindAll(".table-language tbody input[type=text]").Select(i => i.GetAttribute("value") ?? ""));
     }
 
     [Fact]

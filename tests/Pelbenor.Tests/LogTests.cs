@@ -7,7 +7,7 @@ namespace Pelbenor.Tests;
 public class LogTests
 {
     [Fact]
-    public void LogViewer_ListsTheDayFolderAndShowsEachFileColouredByLevel()
+    public async Task LogViewer_ListsTheDayFolderAndShowsEachFileColouredByLevel()
     {
         Log.Error(new IOException("disk gone"));
         Log.Info("started");
@@ -24,6 +24,12 @@ public class LogTests
         Assert.Contains("INFO.log", tabs.Markup);
         Assert.EndsWith("ERROR.log", shown);
         tabs.WaitForAssertion(() => Assert.Equal("LVL_ERROR", tabs.Find(".pelbenor-filter-log .text-danger").TextContent), TimeSpan.FromSeconds(5));
+
+        // Another tab shows its own file, which the download then fetches.
+        await tabs.FindAll(".tabs-item").Single(t => t.TextContent == "INFO.log").ClickAsync(new());
+        Assert.EndsWith("INFO.log", shown);
+        tabs.WaitForAssertion(() => Assert.Contains("LVL_INFO", tabs.Find(".pelbenor-filter-log").TextContent), TimeSpan.FromSeconds(5));
+        Assert.DoesNotContain("LVL_ERROR", tabs.Find(".pelbenor-filter-log").TextContent);
     }
 
     [Fact]

@@ -16,7 +16,7 @@ public static class RibbonMenus
         var path = "/" + navigation.ToBaseRelativePath(navigation.Uri).Split('?')[0];
         RibbonTabItem Tab(string text, string url, params RibbonTabItem[] items)
         {
-            var tab = new RibbonTabItem { Text = localizer[text], Url = url, IsActive = path == url || path.StartsWith(url + "/") && url != "/" };
+            var tab = new RibbonTabItem { Text = localizer[text], Url = url, IsActive = path == url };
             tab.Items.AddRange(items);
             return tab;
         }
