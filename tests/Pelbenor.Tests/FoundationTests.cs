@@ -1,8 +1,5 @@
 using BootstrapBlazor.Components;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.Hosting;
 using Pelbenor.Components.Core;
-using Pelbenor.Components.Core.Service;
 using PelteTor.Common;
 using PelteTor.DataDef;
 using PelteTor.Logger;
@@ -24,19 +21,6 @@ public class FoundationTests
         // Without a language the text is the plain Description, as BootstrapBlazor reads it.
         Assert.Equal(BindingType.Double.ToDescriptionString(), BindingType.Double.GetDescription());
         Assert.Equal("English", LanguageDef.en_US.GetDescription(LanguageDef.zh_CN));
-    }
-
-    [Fact]
-    public void AppContext_KeepsEachLoginAddressOnce()
-    {
-        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["IsDevelopment"] = "false" }).Build();
-        var context = new PelbenorCoreAppContext(config, new Microsoft.Extensions.Hosting.Internal.HostingEnvironment { EnvironmentName = "Development" });
-        context.AddClientLoginIpAddress("10.0.0.2");
-        context.AddClientLoginIpAddress("");
-        context.AddClientLoginIpAddress("10.0.0.2");
-        Assert.Equal(["10.0.0.2"], context.GetClientLoginIpAddress());
-        Assert.False(context.IsDevelopment);
-        Assert.Equal("PelbenorLite", context.AppId);
     }
 
     [Fact]

@@ -62,8 +62,9 @@ public class MethodTests
 
         await Select(cut, "TbA");
         Assert.Equal("TbA", methods.EditingMtd!.Name);
-        _ = Publish(cut, "MethodAdd");
+        var add = Publish(cut, "MethodAdd");
         await NameDialog(cut, "TbB");
+        await add;
         Shown(cut, "TbB");
         Assert.Equal("TbB", methods.EditingMtd!.Name);
         Assert.True(File.Exists(MtdFile("TbB")));
@@ -76,9 +77,10 @@ public class MethodTests
         Assert.Equal(265.0, Convert.ToDouble(Param(methods.EditingMtd!, "Inlet1Temp", "Temp")));
 
         // Save as over an existing name overwrites it after confirming.
-        _ = Publish(cut, "MethodSaveAs");
+        var saveAs = Publish(cut, "MethodSaveAs");
         await NameDialog(cut, "TbA");
         await Swal(cut, "Method exists", true);
+        await saveAs;
         Shown(cut, "TbA");
         Assert.Equal(265.0, Param(methods.LoadFromName("TbA", false)!, "Inlet1Temp", "Temp"));
 
@@ -86,8 +88,9 @@ public class MethodTests
         Assert.Equal("TbA", methods.CurMtd?.Name);
 
         // Deleting the selected method selects the one that followed it.
-        _ = Publish(cut, "MethodDelete");
+        var delete = Publish(cut, "MethodDelete");
         await Swal(cut, "Delete method", true);
+        await delete;
         Shown(cut, "TbB");
         Assert.False(File.Exists(MtdFile("TbA")));
         Assert.Equal("TbB", methods.EditingMtd!.Name);

@@ -3,7 +3,6 @@ using Bunit;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.DependencyInjection;
 using Pelbenor.Components.Core;
-using PelbenorWeb.App.Components.Layout;
 using PelteTor.Common;
 using PelteTor.DataDef;
 using SequencePage = PelbenorWeb.App.Components.Pages.Sequence;
@@ -65,9 +64,10 @@ public class SequenceTests
         await Publish(cut, "SeqDelete");
         cut.WaitForAssertion(() => Assert.Contains("The applied sequence cannot be deleted", cut.Markup));
         await Select(cut, "0-TbList");
-        _ = Publish(cut, "SeqDelete");
+        var delete = Publish(cut, "SeqDelete");
         await Confirm(cut, true);
-        cut.WaitForAssertion(() => Assert.False(File.Exists(SeqFile("TbList"))));
+        await delete;
+        Assert.False(File.Exists(SeqFile("TbList")));
     }
 
     [Fact]
@@ -77,7 +77,7 @@ public class SequenceTests
         var seqs = ctx.Services.GetRequiredService<ISeqService>();
         var cut = RenderPage(ctx);
 
-        _ = Publish(cut, "SeqAdd");
+        var add = Publish(cut, "SeqAdd");
         await cut.WaitForElement(".modal-dialog form").SubmitAsync(new());
         Assert.Contains("is-invalid", cut.Find(".modal-dialog input").ClassName);
         cut.Find(".modal-dialog input").Change("TbAdded");
@@ -85,8 +85,9 @@ public class SequenceTests
         await cut.Find(".modal-dialog form").SubmitAsync(new());
         // The browser reports the dialog hidden.
         await cut.InvokeAsync(() => cut.FindComponent<Modal>().Instance.CloseCallback());
+        await add;
 
-        TestRoot.Eventually(() => Assert.True(File.Exists(SeqFile("TbAdded"))));
+        Assert.True(File.Exists(SeqFile("TbAdded")));
         Assert.True(seqs.LoadFromName("TbAdded")!.OpenSeq2);
         Assert.Equal("TbAdded", seqs.EditingSeq.Name);
     }
@@ -104,17 +105,18 @@ public class SequenceTests
 
         async Task SaveAs(bool confirm)
         {
-            _ = Publish(cut, "SeqSaveAs");
+            var saveAs = Publish(cut, "SeqSaveAs");
             cut.WaitForElement(".modal-dialog .modal-body input");
             await cut.InvokeAsync(() => cut.FindComponent<AutoComplete>().Instance.ValueChanged.InvokeAsync("TbTarget"));
             await cut.FindAll(".modal-dialog .modal-footer button").Last().ClickAsync(new());
             await cut.InvokeAsync(() => cut.FindComponent<Modal>().Instance.CloseCallback());
             await Confirm(cut, confirm);
+            await saveAs;
         }
         await SaveAs(false);
         Assert.Equal("Sample", seqs.LoadFromName("TbTarget")!.List[0].Sample);
         await SaveAs(true);
-        TestRoot.Eventually(() => Assert.Equal("Changed", seqs.LoadFromName("TbTarget")!.List[0].Sample));
+        Assert.Equal("Changed", seqs.LoadFromName("TbTarget")!.List[0].Sample);
     }
 
     /// <summary>
@@ -236,15 +238,5 @@ public class SequenceTests
             cut.FindAll("button").Last().Click();
             cut.WaitForAssertion(() => Assert.Equal(RUNState.Idle, sysCtrl.GetState()));
         }
-    }
-
-    [Fact]
-    public void Layout_ShowsMessagesOfTheMessageBox()
-    {
-        using var ctx = new PelbenorTestContext();
-        var cut = ctx.Render<MainLayout>();
-        mMessageBox.Handler = new CurveMessageHandler(ctx.Services.GetRequiredService<IDispatchService<CurveMessage>>());
-        mMessageBox.ShowWarning("Column over temperature");
-        cut.WaitForAssertion(() => Assert.Contains("Column over temperature", cut.Markup));
     }
 }

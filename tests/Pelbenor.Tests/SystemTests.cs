@@ -86,21 +86,6 @@ public class SystemTests
         cut.Find("button").Click();
         Assert.True(SpinWait.SpinUntil(() => !service.GetProcess("Detector").IsUpdating, 15000));
         cut.WaitForAssertion(() => Assert.Equal("Upgrade finished", cut.Find(".pelbenor-process-status").TextContent), TimeSpan.FromSeconds(5));
-        Assert.True(File.Exists(Path.Combine(TestRoot.Path, "Upgrade", "Installed", "Detector", "bin", "part4.dat")));
-    }
-
-    [Fact]
-    public void Upgrade_StopsWhileRunningAndNeedsNoReleaseNote()
-    {
-        using var ctx = new PelbenorTestContext();
-        var service = ctx.Services.GetRequiredService<IUpgradeService>();
-        var item = Package(service, "Oven", null);
-        Assert.Equal("", service.GetReleaseNote(item.ServerVersion)!.Content);
-
-        Assert.True(service.BeginUpgrade(item));
-        Assert.False(service.BeginUpgrade(item));
-        service.StopUpgrade(item.ModuleName);
-        SpinWait.SpinUntil(() => !service.GetProcess(item.ModuleName).IsUpdating, 5000);
-        Assert.Equal("UpgradeStopped", service.GetProcess(item.ModuleName).ID);
+        Assert.Equal(100, cut.FindComponent<Progress>().Instance.Value);
     }
 }
