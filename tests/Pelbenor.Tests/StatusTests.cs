@@ -202,6 +202,13 @@ public class StatusTests
         Assert.Equal("FID2H2", item.MtdValue.Name);
         Assert.Equal(35.0, item.MtdValue.Params.Find(p => p.Name == "Flow")!.Value);
         Assert.Equal("FID2氢气设置到35mL/min", item.MtdValue.Context);
+        // Temperatures, and a column's flow or pressure: its Value in constant flow or pressure mode.
+        var steps = new[] { ("", "炉膛温度"), ("二号", "进样口温度"), ("一号", "检测器温度"), ("一号", "色谱柱流量"), ("二号", "色谱柱压力") }
+            .Select(s => sysCtrl.AnalyzeSentence(s.Item1, s.Item2, "设置", "120")!.MtdValue).ToList();
+        Assert.Equal(["Oven", "Inlet2Temp", "FID1Temp", "Column1", "Column2"], steps.Select(s => s.Name));
+        Assert.All(steps, s => Assert.Equal(120.0, s.Params.Find(p => p.Name is "Temp" or "Value")!.Value));
+        Assert.Equal(["炉膛温度设置到120摄氏度", "Inlet2温度设置到120摄氏度", "FID1温度设置到120摄氏度", "Column1流量", "Column2压力"], steps.Select(s => s.Context));
+        Assert.Equal([1.0, 0.0], steps.Skip(3).Select(s => (double)s.Params.Find(p => p.Name == "Mode")!.Value!));
         Assert.Equal(SpeechCtrlAction.Stop, sysCtrl.AnalyzeSentence("", "运行", "停止", "")!.ActionType);
         Assert.Null(sysCtrl.AnalyzeSentence("一号", "天气", "设置", "35"));
         Assert.Null(sysCtrl.AnalyzeSentence("一号", "检测器氢气", "", "35"));

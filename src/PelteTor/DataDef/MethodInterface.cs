@@ -57,11 +57,13 @@ namespace PelteTor.DataDef
 
         /// <summary>
         /// A step switching the item on or off (its first bool parameter) at the value (its first
-        /// number parameter).
+        /// number parameter). The spoken names of AnalyzeSentence name the items: "炉膛温度" Oven,
+        /// "Inlet1温度" Inlet1Temp, "Column1流量" and "Column1压力" Column1 (at constant flow or pressure).
         /// </summary>
         public MtdValue CreateMtdValue(string name, double time, bool on, double value)
         {
-            var mtd = Create(name);
+            var mtd = Create(name == "炉膛温度" ? "Oven" : name.EndsWith("温度") ? name[..^2] + "Temp" : name.EndsWith("流量") || name.EndsWith("压力") ? name[..^2] : name);
+            if (name.EndsWith("流量") && mtd.Params.Find(p => p.Name == "Mode") is { } mode) mode.Value = (double)CONTROL_MODE.ConstFlow;
             mtd.Time = time;
             if (mtd.Params.Count == 0) mtd.Params = [new("On", on), new("Value", value)];
             if (mtd.Params.Find(p => p.Value is bool) is { } onParam) onParam.Value = on;
