@@ -139,6 +139,20 @@ public class HistoryTests
             TimeSpan.FromSeconds(5));
     }
 
+    [Fact]
+    public async Task Trend_ShowsConcentrationsInTheChosenUnitOfTheChromaSettings()
+    {
+        var day = new DateTime(2001, 5, 1, 10, 0, 0);
+        Run("HisUnit", day, 1.2, "Xylene");
+        await using var ctx = new PelbenorTestContext();
+        var value = new HistoryDataParam { Sample = "HisUnit", BeginTime = day, EndTime = day.AddHours(1), Unit = "ppbV" };
+        var cut = ctx.Render<BootstrapBlazorRoot>(p => p.AddChildContent<PelbenorCurve>(c => c.Add(x => x.Gas, "Xylene").Add(x => x.Value, value)));
+        var curve = cut.FindComponent<PelbenorCurve>();
+        await cut.InvokeAsync(() => curve.Instance.RenderPlot(null, value));
+        // 12 ppm (factor 1) is 12000 ppbV (factor 0.001).
+        Assert.Equal("Xylene(12000.000~12000.000) [RSD=0.000%]", curve.Instance.Model!.Series.Single().Title);
+    }
+
     /// <summary>
     /// The instrument's signal for the real-time plot: FID1 runs until End minutes, one point a tenth of a minute.
     /// </summary>

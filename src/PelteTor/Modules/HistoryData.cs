@@ -1,4 +1,5 @@
 using System.Globalization;
+using PelteTor.Chroma.Models;
 using PelteTor.DataDef;
 
 namespace PelteTor.Modules
@@ -70,7 +71,8 @@ namespace PelteTor.Modules
 
         /// <summary>
         /// Writes the value named by paramName into each point's Result.Comment as invariant text; a
-        /// concentration is converted to unit when both units' factors are known.
+        /// concentration is converted to unit when both units' factors are known (the compound's stored
+        /// factor of unit, else the chroma settings' factor of unit).
         /// </summary>
         public void Convert2ShowPlot(ref List<HistoryPoint> list, string paramName, string unit)
         {
@@ -82,6 +84,7 @@ namespace PelteTor.Modules
                 if (type == HistoryDataType.Concentration && !string.IsNullOrEmpty(unit) && unit != cell.Unit && cell.UnitFactor > 0)
                 {
                     var factor = Sqliter.GetInstance().GetUnitFactor(cell.Name, unit);
+                    if (factor <= 0) factor = ProChromCfg.GetInstance().UsrCfg.Channels.SelectMany(c => c.Units).FirstOrDefault(u => u.Name == unit)?.defFactor ?? 0;
                     if (factor > 0) value = value * cell.UnitFactor / factor;
                 }
                 cell.Comment = value.ToString("R", CultureInfo.InvariantCulture);
