@@ -1,6 +1,6 @@
 // Stand-in for the OxyPlot.Blazor package's BlazorPlotView: draws the PlotModel as SVG through
 // OxyPlot.Core's SvgExporter and hands the browser's mouse events to the plot controller. Its JS
-// module is src/wwwroot/stubs/BlazorPlotView.js.
+// module is stubs/BlazorPlotView.js.
 using Microsoft.AspNetCore.Components.Rendering;
 
 namespace OxyPlot.Blazor;
