@@ -35,6 +35,15 @@ public abstract class EventComponentBase : PelbenorComponentBase
         EventBus.RegisterHandler(ribbonTabEvent);
     }
 
+    /// <summary>
+    /// Runs action on the command, then renders.
+    /// </summary>
+    protected void Subscribe(string commandName, Func<Task> action) => SubscribeEvent(commandName, async _ =>
+    {
+        await action();
+        StateHasChanged();
+    });
+
     protected override ValueTask DisposeAsync(bool disposing)
     {
         // Handlers are unregistered only when disposing is true.

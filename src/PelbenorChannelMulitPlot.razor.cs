@@ -1,10 +1,8 @@
 using System.Diagnostics.CodeAnalysis;
-using BootstrapBlazor.Components;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using OxyPlot;
 using OxyPlot.Axes;
-using OxyPlot.Blazor;
 using OxyPlot.Series;
 using PelteTor.Chroma;
 using PelteTor.DataDef;
@@ -53,12 +51,6 @@ namespace Pelbenor.Components.Core
             Model = model;
         }
 
-        private void ResetZoom()
-        {
-            Model.ResetAllAxes();
-            Model.InvalidatePlot(false);
-        }
-
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
             builder.OpenElement(0, "div");
@@ -74,28 +66,7 @@ namespace Pelbenor.Components.Core
                 builder.CloseElement();
             }
             builder.CloseElement();
-            builder.OpenElement(7, "div");
-            builder.AddAttribute(8, "class", "pelbenor-multi-plot-body");
-            builder.OpenElement(9, "div");
-            builder.AddAttribute(10, "class", "pelbenor-multi-plot-view");
-            builder.OpenComponent<BlazorPlotView>(11);
-            builder.AddAttribute(12, "Model", Model);
-            builder.AddAttribute(13, "MouseOptimized", true);
-            builder.AddAttribute(14, "RefreshTime", 100);
-            builder.AddAttribute(15, "ReverseMouseWheel", true);
-            builder.CloseComponent();
-            builder.CloseElement();
-            if (ShowRightToolBar)
-            {
-                builder.OpenElement(16, "div");
-                builder.AddAttribute(17, "class", "pelbenor-multi-plot-toolbar");
-                builder.OpenComponent<Button>(18);
-                builder.AddAttribute(19, "Icon", "fa-solid fa-expand");
-                builder.AddAttribute(20, "OnClickWithoutRender", new Func<Task>(() => { ResetZoom(); return Task.CompletedTask; }));
-                builder.CloseComponent();
-                builder.CloseElement();
-            }
-            builder.CloseElement();
+            builder.CreatePlotView(7, "pelbenor-multi-plot", Model, ShowRightToolBar);
             builder.CloseElement();
         }
     }

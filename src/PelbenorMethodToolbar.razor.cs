@@ -33,10 +33,4 @@ public partial class PelbenorMethodToolbar
         Subscribe("MethodCompare", CompareAsync);
         Subscribe("MethodPreview", OnPreviewMethod);
     }
-
-    private void Subscribe(string command, Func<Task> action) => SubscribeEvent(command, async _ =>
-    {
-        await action();
-        StateHasChanged();
-    });
 }

@@ -1,9 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
-using BootstrapBlazor.Components;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using OxyPlot;
-using OxyPlot.Blazor;
 using PelteTor.Chroma;
 using PelteTor.DataDef;
 
@@ -47,13 +45,6 @@ namespace Pelbenor.Components.Core
             Model = ChromaService.PlotModels.ElementAtOrDefault(DataSource.Index) ?? new();
         }
 
-        private Task ResetZoom()
-        {
-            Model.ResetAllAxes();
-            Model.InvalidatePlot(false);
-            return Task.CompletedTask;
-        }
-
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
             builder.OpenElement(0, "div");
@@ -65,28 +56,7 @@ namespace Pelbenor.Components.Core
                 builder.AddContent(4, $"{ChromaInfo?.Sample} {DataSource.Info.Name} ({DataSource.Info.YUnit})");
                 builder.CloseElement();
             }
-            builder.OpenElement(5, "div");
-            builder.AddAttribute(6, "class", "pelbenor-plot-channel-body");
-            builder.OpenElement(7, "div");
-            builder.AddAttribute(8, "class", "pelbenor-plot-channel-view");
-            builder.OpenComponent<BlazorPlotView>(9);
-            builder.AddAttribute(10, "Model", Model);
-            builder.AddAttribute(11, "MouseOptimized", true);
-            builder.AddAttribute(12, "RefreshTime", 100);
-            builder.AddAttribute(13, "ReverseMouseWheel", true);
-            builder.CloseComponent();
-            builder.CloseElement();
-            if (ShowRightToolbar)
-            {
-                builder.OpenElement(14, "div");
-                builder.AddAttribute(15, "class", "pelbenor-plot-channel-toolbar");
-                builder.OpenComponent<Button>(16);
-                builder.AddAttribute(17, "Icon", "fa-solid fa-expand");
-                builder.AddAttribute(18, "OnClickWithoutRender", new Func<Task>(ResetZoom));
-                builder.CloseComponent();
-                builder.CloseElement();
-            }
-            builder.CloseElement();
+            builder.CreatePlotView(5, "pelbenor-plot-channel", Model, ShowRightToolbar);
             builder.CloseElement();
         }
     }

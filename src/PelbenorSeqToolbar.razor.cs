@@ -22,10 +22,4 @@ public partial class PelbenorSeqToolbar
             ShowCloseButton = false
         }));
     }
-
-    private void Subscribe(string command, Func<Task> action) => SubscribeEvent(command, async _ =>
-    {
-        await action();
-        StateHasChanged();
-    });
 }

@@ -208,10 +208,9 @@ namespace PelteTor.Chroma
         /// </summary>
         public TableData GetMultiChromaReport(string ctrlName, int channelIndex)
         {
-            var table = new TableData();
-            try
+            var datas = SelectedDatas.ToList();
+            return ReportTable(ctrlName, () =>
             {
-                var datas = SelectedDatas.ToList();
                 var rt = ((ResultColID)1).GetDescription(null, true);
                 var area = ((ResultColID)2).GetDescription(null, true);
                 var con = ((ResultColID)7).GetDescription(null, true);
@@ -219,17 +218,16 @@ namespace PelteTor.Chroma
                 cols.AddRange(datas.Select((d, i) => new TableColParam($"{i + 1}:{DataName(d)}", typeof(double))));
                 cols.AddRange(new TableColParam[] { new(area + " Mean", typeof(double)), new(area + " RSD(%)", typeof(double)),
                     new(con + " Mean", typeof(double)), new(con + " RSD(%)", typeof(double)), new("Guid", typeof(string)) { Visible = false } });
-                cols.ForEach(c => c.Editable = false);
-                ViewConfigs.GetInstance().UpdateTableColumnConfig(ctrlName, cols);
-                table.ColParams = cols;
-                cols.ForEach(c => table.Items.Columns.Add(c.Name, c.Type));
+                return cols;
+            }, items =>
+            {
                 var peaks = datas.Select(d => NamedPeaks(d, channelIndex)).ToList();
                 var names = peaks.SelectMany(p => p).GroupBy(p => p.name).OrderBy(g => g.Average(p => p.apexTime)).Select(g => g.Key);
                 foreach (var name in names)
                 {
                     var found = peaks.Select(list => list.Find(p => p.name == name)).ToList();
                     var present = found.Where(p => p != null).Cast<PeakStruct>().ToList();
-                    var row = table.Items.NewRow();
+                    var row = items.NewRow();
                     row[0] = name;
                     row[1] = Math.Round(present.Average(p => p.apexTime), 4);
                     row[2] = Rsd(present.Select(p => p.apexTime));
@@ -240,16 +238,9 @@ namespace PelteTor.Chroma
                     row[c + 2] = Math.Round(present.Average(p => p.rawCon), 4);
                     row[c + 3] = Rsd(present.Select(p => p.rawCon));
                     row[c + 4] = name;
-                    table.Items.Rows.Add(row);
+                    items.Rows.Add(row);
                 }
-                table.Result = true;
-            }
-            catch (Exception e)
-            {
-                table.Info = e.Message;
-                Log.Error(e);
-            }
-            return table;
+            });
         }
 
         /// <summary>
@@ -258,34 +249,32 @@ namespace PelteTor.Chroma
         /// </summary>
         public TableData GetSinglePeakReport(string ctrlName, int channelIndex, string peakName)
         {
-            var table = new TableData();
-            try
+            Func<PeakStruct, double>[] values = [p => p.apexTime, p => p.area, p => p.height, p => p.width, p => p.rawCon, p => p.normalCon];
+            return ReportTable(ctrlName, () =>
             {
                 var cols = new List<TableColParam> { new("Data", typeof(string)) };
                 var ids = new[] { 1, 2, 5, 6, 7, 9 };
                 var suffixes = new[] { "(min)", "", "", "", "", "(%)" };
                 cols.AddRange(ids.Select((id, i) => new TableColParam(((ResultColID)id).GetDescription(null, true) + suffixes[i], typeof(double))));
                 cols.Add(new TableColParam("Guid", typeof(string)) { Visible = false });
-                cols.ForEach(c => c.Editable = false);
-                ViewConfigs.GetInstance().UpdateTableColumnConfig(ctrlName, cols);
-                table.ColParams = cols;
-                cols.ForEach(c => table.Items.Columns.Add(c.Name, c.Type));
-                Func<PeakStruct, double>[] values = [p => p.apexTime, p => p.area, p => p.height, p => p.width, p => p.rawCon, p => p.normalCon];
+                return cols;
+            }, items =>
+            {
                 var found = new List<PeakStruct>();
                 foreach (var data in SelectedDatas.ToList())
                 {
                     var peak = NamedPeaks(data, channelIndex).Find(p => p.name == peakName);
-                    var row = table.Items.NewRow();
+                    var row = items.NewRow();
                     row[0] = DataName(data);
                     for (int i = 0; i < values.Length; i++) row[1 + i] = peak == null ? DBNull.Value : Math.Round(values[i](peak), 4);
                     row["Guid"] = data.ChromInfo.RawPath;
-                    table.Items.Rows.Add(row);
+                    items.Rows.Add(row);
                     if (peak != null) found.Add(peak);
                 }
                 if (found.Count > 0)
                 {
-                    var mean = table.Items.NewRow();
-                    var rsd = table.Items.NewRow();
+                    var mean = items.NewRow();
+                    var rsd = items.NewRow();
                     mean[0] = mean["Guid"] = "Mean";
                     rsd[0] = rsd["Guid"] = "RSD(%)";
                     for (int i = 0; i < values.Length; i++)
@@ -293,9 +282,27 @@ namespace PelteTor.Chroma
                         mean[1 + i] = Math.Round(found.Average(values[i]), 4);
                         rsd[1 + i] = Rsd(found.Select(values[i]));
                     }
-                    table.Items.Rows.Add(mean);
-                    table.Items.Rows.Add(rsd);
+                    items.Rows.Add(mean);
+                    items.Rows.Add(rsd);
                 }
+            });
+        }
+
+        /// <summary>
+        /// A read-only report table: the columns, laid out by the view configuration of ctrlName, and
+        /// the rows fill adds; an error leaves Result false and its message in Info.
+        /// </summary>
+        private static TableData ReportTable(string ctrlName, Func<List<TableColParam>> columns, Action<DataTable> fill)
+        {
+            var table = new TableData();
+            try
+            {
+                var cols = columns();
+                cols.ForEach(c => c.Editable = false);
+                ViewConfigs.GetInstance().UpdateTableColumnConfig(ctrlName, cols);
+                table.ColParams = cols;
+                cols.ForEach(c => table.Items.Columns.Add(c.Name, c.Type));
+                fill(table.Items);
                 table.Result = true;
             }
             catch (Exception e)
