@@ -115,6 +115,18 @@ public class DataTests
     }
 
     [Fact]
+    public void IntegralEvent_ShowsTheSavedEventsByTheirLocaleText()
+    {
+        var path = Package("integ", "saved").ChromInfo.RawPath;
+        using var ctx = new PelbenorTestContext();
+        // The table lays out for the browser's width before it shows rows.
+        ctx.JSInterop.SetupModule(_ => true).Setup<BreakPoint>("getResponsive", _ => true).SetResult(BreakPoint.ExtraExtraLarge);
+        var cut = ctx.Render<PelbenorIntegralEvent>(p => p.Add(x => x.DataSource, ChromDataPackage.Load(path)!.Channels[0]));
+        cut.WaitForAssertion(() => Assert.Equal(["Peak width", "Slope sensitivity", "Minimum area", "Minimum height", "Integration off", "Dead time"],
+            cut.FindAll(".select input").Select(i => i.GetAttribute("value"))));
+    }
+
+    [Fact]
     public void Load_KeepsChannelsWhoseFilesAreMissing()
     {
         var data = Package("missing", "part");

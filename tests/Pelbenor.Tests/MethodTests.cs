@@ -245,4 +245,17 @@ public class MethodTests
         methods.ApplyMtdTable(mtd, ramp, "GridOven");
         Assert.Equal(300.0, methods.GetParamTrend(mtd, "Oven")!.Last().Y);
     }
+
+    [Fact]
+    public void EventTable_OffersEveryEventItemByItsLocaleText()
+    {
+        using var ctx = new PelbenorTestContext();
+        var methods = ctx.Services.GetRequiredService<IMethodService>();
+        var localizer = ctx.Services.GetRequiredService<IPelbenorLocalizationResolve>();
+        foreach (var (lang, names) in new[] { (LanguageDef.en_US, "Valve 1,Valve 2,Valve 3,Valve 4,Auto zero"), (LanguageDef.zh_CN, "阀1,阀2,阀3,阀4,自动调零") })
+        {
+            var table = localizer.GetLocalizedTableByCulture(TableType.EventTable, methods.GetMtdTable(methods.CreateMtdValues(), "GridEvent"), lang);
+            Assert.Equal(names, string.Join(",", table.ColParams.Single(c => c.Items.Count > 0).Items));
+        }
+    }
 }
