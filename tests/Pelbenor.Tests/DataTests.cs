@@ -215,6 +215,8 @@ public class DataTests
         var html = File.ReadAllText($"{web}/report/report.html");
         Assert.Contains("report", html);
         Assert.Contains("<svg", html);
+        // Integration events by their locale text.
+        Assert.Contains("<td>Integration off</td>", html);
     }
 
     [Fact]

@@ -4,6 +4,7 @@ using System.Text;
 using OxyPlot;
 using OxyPlot.Axes;
 using Pelbenor.Components.Core;
+using PelteTor.Chroma.Algorithm;
 using PelteTor.Chroma.Models;
 using PelteTor.Common;
 using PelteTor.DataDef;
@@ -61,6 +62,7 @@ namespace PelteTor.Chroma
             private readonly StringBuilder _html = new();
             private int _svgs;
             private readonly PelteTorLocalizer _texts = new(typeof(PelbenorReport));
+            private readonly PelteTorLocalizer _items = new(typeof(DataStruct));
             private readonly LanguageDef _lang = CultureInfo.CurrentUICulture.ToLanguageDef();
             private readonly int _decimals = view?.BindList.Find(i => i.ctrlname == "comboDecimal")?.mString is { Length: > 0 } d ? AConvert.ToInt32(d) : 4;
 
@@ -177,11 +179,11 @@ namespace PelteTor.Chroma
                     _html.Append($"<p>{T("Method")}: {WebUtility.HtmlEncode(data.RunMtd.Name is { Length: > 0 } name ? name : data.ChromInfo.Method)}</p>");
                     if (On("checkInstrParam"))
                         Table([_texts["Item"], _texts["Time"], _texts["Parameters"]], data.RunMtd.List.Select(v => new[]
-                            { v.Name, v.Time == 0 ? "" : Format(v.Time), string.Join("; ", v.Params.Select(p => $"{p.Name}={Convert.ToString(p.Value, CultureInfo.InvariantCulture)}")) }));
+                            { _items[v.Name], v.Time == 0 ? "" : Format(v.Time), string.Join("; ", v.Params.Select(p => $"{_items[p.Name]}={Convert.ToString(p.Value, CultureInfo.InvariantCulture)}")) }));
                     if (On("checkIntegEvent"))
                         foreach (var i in channels)
                             Table([_texts["Time"], _texts["Event"], _texts["Value"]],
-                                data.Channels[i].Events.List.OrderBy(e => e.Time).Select(e => new[] { Format(e.Time), e.Name, e.Value }), data.ChromInfo.List[i].Name);
+                                data.Channels[i].Events.List.OrderBy(e => e.Time).Select(e => new[] { Format(e.Time), Enum.TryParse<IntegEventID>(e.Name, out var id) ? id.GetDescription(_lang) : e.Name, e.Value }), data.ChromInfo.List[i].Name);
                 });
             }
 
