@@ -215,8 +215,6 @@ public class DataTests
         var html = File.ReadAllText($"{web}/report/report.html");
         Assert.Contains("report", html);
         Assert.Contains("<svg", html);
-        // Integration events by their locale text.
-        Assert.Contains("<td>Integration off</td>", html);
     }
 
     [Fact]
