@@ -118,7 +118,7 @@ public class CompareTests
         var root = ctx.Render<BootstrapBlazorRoot>();
         var cut = Drawer(ctx, "process", source, targets);
         cut.FindAll("button").First(b => b.TextContent.Contains("Start processing")).Click();
-        root.WaitForAssertion(() => Assert.Contains("Finished: 2 data files", root.Markup), TimeSpan.FromSeconds(10));
+        root.WaitForAssertion(() => Assert.Contains("Finished: 2 data files", root.Markup));
         Assert.All(targets, t => Assert.Equal(["A", "B", "C"], Names(t.ChromInfo.RawPath)));
     }
 

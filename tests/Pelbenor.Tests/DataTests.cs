@@ -211,7 +211,7 @@ public class DataTests
         var web = Directory.CreateTempSubdirectory("pelbenor-web-").FullName;
         ctx.Services.AddSingleton<IWebHostEnvironment>(new WebEnvironment { WebRootPath = web });
         var cut = ctx.Render<ChromaReportView>(p => p.Add(x => x.DataSource, data).Add(x => x.ChromaService, ctx.Services.GetRequiredService<IChromaService>()));
-        cut.WaitForAssertion(() => cut.Find("iframe[src='/report/report.html']"), TimeSpan.FromSeconds(10));
+        cut.WaitForAssertion(() => cut.Find("iframe[src='/report/report.html']"));
         var html = File.ReadAllText($"{web}/report/report.html");
         Assert.Contains("report", html);
         Assert.Contains("<svg", html);

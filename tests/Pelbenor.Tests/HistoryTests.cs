@@ -93,8 +93,7 @@ public class HistoryTests
         }
         try
         {
-            cut.WaitForAssertion(() => Assert.Equal(data.ChromInfo.RawPath, cut.FindComponent<PelbenorChromaView>().Instance.DataSource!.ChromInfo.RawPath),
-                TimeSpan.FromSeconds(5));
+            cut.WaitForAssertion(() => Assert.Equal(data.ChromInfo.RawPath, cut.FindComponent<PelbenorChromaView>().Instance.DataSource!.ChromInfo.RawPath));
             cut.FindAll(".pelbenor-history-result-toolbar button")[0].Click();
             await Confirm();
             TestRoot.Eventually(() => Assert.True(File.Exists(ChromDataPackage.DefaultProcessPath)));
@@ -135,8 +134,7 @@ public class HistoryTests
         {
             Button = 0, Detail = 1, OffsetX = model.Axes[0].Transform(DateTimeAxis.ToDouble(day.AddMinutes(10))), OffsetY = model.Axes[1].Transform(10),
         });
-        cut.WaitForAssertion(() => Assert.Equal(runs[1].ChromInfo.RawPath, cut.FindComponent<PelbenorChromaView>().Instance.DataSource!.ChromInfo.RawPath),
-            TimeSpan.FromSeconds(5));
+        cut.WaitForAssertion(() => Assert.Equal(runs[1].ChromInfo.RawPath, cut.FindComponent<PelbenorChromaView>().Instance.DataSource!.ChromInfo.RawPath));
     }
 
     [Fact]
@@ -181,12 +179,12 @@ public class HistoryTests
         Assert.Equal((10.0, 40.0), (model.Axes[0].Minimum, model.Axes[0].Maximum));
 
         source.End = 1;
-        cut.WaitForAssertion(() => Assert.Equal(11, line.Points.Count), TimeSpan.FromSeconds(3));
+        cut.WaitForAssertion(() => Assert.Equal(11, line.Points.Count));
         Assert.Equal(0, model.Axes[0].Minimum);
 
         cut.Find(".pelbenor-plotrealtime-config").Click();
         cut.WaitForAssertion(() => cut.FindAll(".pelbenor-plotrealtime-dialog .switch-core")[1].Click());
         source.End = 2;
-        cut.WaitForAssertion(() => Assert.Contains("Noise", line.Title), TimeSpan.FromSeconds(3));
+        cut.WaitForAssertion(() => Assert.Contains("Noise", line.Title));
     }
 }

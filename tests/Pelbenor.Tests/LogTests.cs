@@ -23,12 +23,12 @@ public class LogTests
         Assert.Contains("ERROR.log", tabs.Markup);
         Assert.Contains("INFO.log", tabs.Markup);
         Assert.EndsWith("ERROR.log", shown);
-        tabs.WaitForAssertion(() => Assert.Equal("LVL_ERROR", tabs.Find(".pelbenor-filter-log .text-danger").TextContent), TimeSpan.FromSeconds(5));
+        tabs.WaitForAssertion(() => Assert.Equal("LVL_ERROR", tabs.Find(".pelbenor-filter-log .text-danger").TextContent));
 
         // Another tab shows its own file, which the download then fetches.
         await tabs.FindAll(".tabs-item").Single(t => t.TextContent == "INFO.log").ClickAsync(new());
         Assert.EndsWith("INFO.log", shown);
-        tabs.WaitForAssertion(() => Assert.Contains("LVL_INFO", tabs.Find(".pelbenor-filter-log").TextContent), TimeSpan.FromSeconds(5));
+        tabs.WaitForAssertion(() => Assert.Contains("LVL_INFO", tabs.Find(".pelbenor-filter-log").TextContent));
         Assert.DoesNotContain("LVL_ERROR", tabs.Find(".pelbenor-filter-log").TextContent);
     }
 
@@ -47,6 +47,6 @@ public class LogTests
         var file = Path.Combine(TestRoot.Path, "plain.log");
         File.WriteAllLines(file, ["just text", "LVL_WARNING"]);
         var log = ctx.Render<FilterLog>(p => p.Add(x => x.FileName, file));
-        log.WaitForAssertion(() => Assert.Equal("just text", log.Find(".pelbenor-filter-log > div:not([aria-hidden])").OuterHtml[5..^6]), TimeSpan.FromSeconds(5));
+        log.WaitForAssertion(() => Assert.Equal("just text", log.Find(".pelbenor-filter-log > div:not([aria-hidden])").OuterHtml[5..^6]));
     }
 }

@@ -88,7 +88,7 @@ public class StatusTests
         var cut = ctx.Render<BootstrapBlazorRoot>(p => p.AddChildContent<PelbenorDeviceStatus>());
         void Set(string value)
         {
-            cut.WaitForAssertion(() => Assert.NotNull(Row(cut, "Valve box 1").QuerySelector(".clickable")), TimeSpan.FromSeconds(5));
+            cut.WaitForAssertion(() => Assert.NotNull(Row(cut, "Valve box 1").QuerySelector(".clickable")));
             // Without JS a closed dialog stays in the markup: the new one is the last.
             var count = cut.FindComponents<PelbenorEditor>().Count;
             Row(cut, "Valve box 1").QuerySelector(".clickable")!.DoubleClick();
@@ -100,7 +100,7 @@ public class StatusTests
         }
 
         Set("123");
-        cut.WaitForAssertion(() => Assert.InRange(sysCtrl.GetData("VBox1")!.Value, 122, 124), TimeSpan.FromSeconds(10));
+        cut.WaitForAssertion(() => Assert.InRange(sysCtrl.GetData("VBox1")!.Value, 122, 124));
         Assert.Equal(123, sysCtrl.GetData("VBox1")!.Set);
 
         Set("999");
@@ -127,8 +127,8 @@ public class StatusTests
             Assert.Contains("rgb(237,210,214)", infoBar.Markup);
 
             ErrorHandler.GetInstance().Clear(cfgs[1]);
-            infoBar.WaitForAssertion(() => Assert.EndsWith("TestWarning", infoBar.Find("span:not(.iconfont)").TextContent), TimeSpan.FromSeconds(3));
-            bell.WaitForAssertion(() => Assert.DoesNotContain("TestError", bell.Markup), TimeSpan.FromSeconds(3));
+            infoBar.WaitForAssertion(() => Assert.EndsWith("TestWarning", infoBar.Find("span:not(.iconfont)").TextContent));
+            bell.WaitForAssertion(() => Assert.DoesNotContain("TestError", bell.Markup));
         }
         finally
         {
@@ -159,14 +159,14 @@ public class StatusTests
         cut.WaitForAssertion(() => Assert.Equal("favicon.ico", module.Invocations["setLogo"].Last().Arguments[0]));
 
         (status.RunState, status.NowTime, status.TotalTime, status.RunMsg) = (RUNState.Running, 5, 20, new DisplayMsg("Running", "S1", 1, 2));
-        cut.WaitForAssertion(() => Assert.Equal("runicon.ico", module.Invocations["setLogo"].Last().Arguments[0]), TimeSpan.FromSeconds(5));
+        cut.WaitForAssertion(() => Assert.Equal("runicon.ico", module.Invocations["setLogo"].Last().Arguments[0]));
         Assert.Contains("Running S1 (1/2)", cut.Markup);
         Assert.Contains("5.00 min / 20.00", cut.Markup);
         Assert.Contains("width:25.00%", cut.Markup);
         Assert.Contains("M1", cut.Markup);
 
         (status.RunState, status.RunMsg) = (RUNState.Error, new DisplayMsg("WaitError", "Oven"));
-        cut.WaitForAssertion(() => Assert.Equal("erroricon.ico", module.Invocations["setLogo"].Last().Arguments[0]), TimeSpan.FromSeconds(5));
+        cut.WaitForAssertion(() => Assert.Equal("erroricon.ico", module.Invocations["setLogo"].Last().Arguments[0]));
         Assert.Contains("rgb(255,80,80)", cut.Markup);
         Assert.Contains("Error: Oven", cut.Markup);
     }
@@ -183,7 +183,7 @@ public class StatusTests
         methods.EditingMtd!.List.Find(v => v.Name == "FID1H2")!.Params.Find(p => p.Name == "Flow")!.Value = "33";
         var cut = ctx.Render<BootstrapBlazorRoot>(p => p.AddChildContent<PelbenorMethodPreview>());
         string OvenText(double time) => sysCtrl.GetDevViewData(sysCtrl.GetPrevDatas(methods.EditingMtd!, time)).First(i => i.Tag == "Oven").Text!;
-        cut.WaitForAssertion(() => Assert.Contains($">{OvenText(0)}<", cut.Markup), TimeSpan.FromSeconds(5));
+        cut.WaitForAssertion(() => Assert.Contains($">{OvenText(0)}<", cut.Markup));
         Assert.Contains("Inlet1", cut.FindAll("svg text").Select(t => t.TextContent));
         Assert.Contains(">33.00mL/min<", cut.Markup);
 

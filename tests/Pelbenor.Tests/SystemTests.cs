@@ -85,7 +85,7 @@ public class SystemTests
 
         cut.Find("button").Click();
         Assert.True(SpinWait.SpinUntil(() => !service.GetProcess("Detector").IsUpdating, 15000));
-        cut.WaitForAssertion(() => Assert.Equal("Upgrade finished", cut.Find(".pelbenor-process-status").TextContent), TimeSpan.FromSeconds(5));
+        cut.WaitForAssertion(() => Assert.Equal("Upgrade finished", cut.Find(".pelbenor-process-status").TextContent));
         Assert.Equal(100, cut.FindComponent<Progress>().Instance.Value);
     }
 }

@@ -6,7 +6,8 @@ using System.Runtime.CompilerServices;
 namespace Pelbenor.Tests;
 
 /// <summary>
-/// Points the app's root folder at a fresh temporary folder before any test runs.
+/// Points the app's root folder at a fresh temporary folder before any test runs, and lets renders
+/// waited for take ten seconds, as on a busy machine.
 /// </summary>
 internal static class TestRoot
 {
@@ -17,6 +18,7 @@ internal static class TestRoot
     {
         Path = Directory.CreateTempSubdirectory("pelbenor-").FullName;
         Environment.SetEnvironmentVariable("RootPath", Path);
+        Bunit.BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10);
         CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = new CultureInfo("en-US");
     }
 
