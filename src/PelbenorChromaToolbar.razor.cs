@@ -36,6 +36,9 @@ namespace Pelbenor.Components.Core
         private IStringLocalizer<PelbenorChromaToolbar>? Localizer { get; set; }
 
         [Inject, NotNull]
+        private IStringLocalizer<ProCalib>? CalibLocalizer { get; set; }
+
+        [Inject, NotNull]
         private DialogService? DialogService { get; set; }
 
         [Inject, NotNull]
@@ -64,10 +67,14 @@ namespace Pelbenor.Components.Core
             if (OnIntegrated != null) await OnIntegrated();
         }
 
+        /// <summary>
+        /// Saves the package as its own calibration source, re-calibrated, with its results in the history.
+        /// </summary>
         private async Task Save()
         {
-            DataSource!.Save();
-            await ToastService.Success(Localizer["SaveText"], Localizer["SaveSucceed"]);
+            var resp = PelbenorChromaExtensions.ReApply(DataSource!, -1);
+            if (resp.Result) await ToastService.Success(Localizer["SaveText"], Localizer["SaveSucceed"]);
+            else await ToastService.Error(Localizer["SaveText"], resp.Msg.ToString(CalibLocalizer));
         }
 
         /// <summary>

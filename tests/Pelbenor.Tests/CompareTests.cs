@@ -3,6 +3,7 @@ using System.Globalization;
 using BootstrapBlazor.Components;
 using AngleSharp.Dom;
 using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using OxyPlot.Blazor;
 using Pelbenor.Components.Core;
@@ -87,6 +88,33 @@ public class CompareTests
         Assert.Equal("B", drawer.Find(".drawer-header-title").TextContent);
         // a row per file, then the mean and the RSD
         Assert.Equal(5, drawer.FindAll("tbody tr").Count);
+    }
+
+    [Fact]
+    public async Task Page_ComparesAtMostTheSetNumberOfCheckedFiles()
+    {
+        CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("en-US");
+        string[] names = ["max1", "max2", "max3"];
+        foreach (var name in names) Package("max", name, [50, 80, 30]);
+        var cfg = ProChromCfg.GetInstance().UsrCfg;
+        var max = cfg.MultiMaxCount;
+        cfg.MultiMaxCount = 2;
+        try
+        {
+            await using var ctx = new PelbenorTestContext();
+            ctx.SetRendererInfo(new RendererInfo("Server", true));
+            var cut = ctx.Render<BootstrapBlazorRoot>(p => p.AddChildContent<PelbenorWeb.App.Components.Pages.Compare>());
+            IElement Row(string text) => cut.FindAll(".tree-content-body").First(n => n.QuerySelector(".tree-node-text")?.TextContent == text);
+            Row("CompareTests").QuerySelector(".tree-node")!.Click();
+            cut.WaitForAssertion(() => Row("max").QuerySelector(".tree-node")!.Click());
+            foreach (var name in names) cut.WaitForAssertion(() => Row(name).QuerySelector("input[type=checkbox]")!.Click());
+            cut.WaitForAssertion(() => Assert.Contains("Only the first 2 checked data files are compared", cut.Find(".toast").TextContent));
+            Assert.Equal(2, ctx.Services.GetRequiredService<IChromaService>().SelectedDatas.Count);
+        }
+        finally
+        {
+            cfg.MultiMaxCount = max;
+        }
     }
 
     [Fact]

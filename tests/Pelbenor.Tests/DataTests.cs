@@ -115,6 +115,21 @@ public class DataTests
     }
 
     [Fact]
+    public void Toolbar_SaveMakesThePackageItsOwnCalibrationSourceAndStoresItsResults()
+    {
+        var data = Package("save", "histsave");
+        var chan = data.Channels[0];
+        chan.Calibs.List.Add(new PeakStruct { name = "Benzene", apexTime = 1.0, area = chan.Results.List[1].area / 2, rawCon = 10, level = 1, unit = "ppm", unitFactor = 1 });
+        using var ctx = new PelbenorTestContext();
+        var cut = ctx.Render<BootstrapBlazorRoot>(p => p.AddChildContent<PelbenorChromaView>(v => v.Add(x => x.DataSource, data).Add(x => x.ChromaService, ctx.Services.GetRequiredService<IChromaService>())));
+        cut.FindAll(".pelbenor-chroma-toolbar button")[2].Click();
+        cut.WaitForAssertion(() => cut.Find(".toast"));
+        Assert.Equal(data.ChromInfo.RawPath.Replace(mConfig.GetRootPath(), ""), ChromDataPackage.Load(data.ChromInfo.RawPath)!.ChromInfo.CalibSource);
+        var history = ctx.Render<PelbenorData>(p => p.Add(x => x.Value, new HistoryDataParam { Sample = "histsave", BeginTime = DateTime.Now.AddHours(-1), EndTime = DateTime.Now.AddHours(1) }));
+        history.WaitForAssertion(() => Assert.Equal("20.000ppm", history.Find(".pelbenor-unit").ParentElement!.TextContent));
+    }
+
+    [Fact]
     public void IntegralEvent_ShowsTheSavedEventsByTheirLocaleText()
     {
         var path = Package("integ", "saved").ChromInfo.RawPath;
@@ -208,6 +223,11 @@ public class DataTests
     {
         var data = Package("print", "report");
         using var ctx = new PelbenorTestContext();
+        // The settings the app starts with, or those other tests saved, with header and footer heights set.
+        var path = mConfig.GetRootPath() + "/UsrCfg/ViewReportSet.xml";
+        var set = mConfig.XmlRead<ViewState>(File.Exists(path) ? path : AppContext.BaseDirectory + "/Config/ViewReportSet.xml");
+        (set.BindList.Find(i => i.ctrlname == "numHeaderHeight")!.mString, set.BindList.Find(i => i.ctrlname == "numFooterHeight")!.mString) = ("30", "20");
+        mConfig.XmlWrite(path, set);
         var web = Directory.CreateTempSubdirectory("pelbenor-web-").FullName;
         ctx.Services.AddSingleton<IWebHostEnvironment>(new WebEnvironment { WebRootPath = web });
         var cut = ctx.Render<ChromaReportView>(p => p.Add(x => x.DataSource, data).Add(x => x.ChromaService, ctx.Services.GetRequiredService<IChromaService>()));
@@ -215,6 +235,7 @@ public class DataTests
         var html = File.ReadAllText($"{web}/report/report.html");
         Assert.Contains("report", html);
         Assert.Contains("<svg", html);
+        Assert.Contains(".header{height:30mm}.footer{height:20mm}", html);
     }
 
     [Fact]

@@ -89,6 +89,7 @@ namespace PelteTor.Chroma
                     .Append("body{font-family:sans-serif;font-size:12px;margin:8px}h1{font-size:18px;text-align:center}h2{font-size:14px;border-bottom:1px solid #333}")
                     .Append($"section{{margin-bottom:{Number("numBlockMargin", 5).ToString(CultureInfo.InvariantCulture)}mm}}")
                     .Append("table{border-collapse:collapse;width:100%;margin:4px 0}th,td{border:1px solid #999;padding:2px 4px;text-align:left}th{background:#eee}caption{text-align:left;font-weight:bold}")
+                    .Append($".header{{height:{Number("numHeaderHeight", 10).ToString(CultureInfo.InvariantCulture)}mm}}.footer{{height:{Number("numFooterHeight", 10).ToString(CultureInfo.InvariantCulture)}mm}}")
                     .Append(".header,.footer{display:flex;justify-content:space-between;color:#555}.end{text-align:center}</style></head><body>");
                 if (On("checkHeader")) _html.Append($"<div class=\"header\"><span>{Text("textCorpName")}</span><span>{(On("checkDateTime") ? DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") : "")}</span></div>");
                 if (On("checkTitle")) _html.Append($"<h1>{(Text("textTitle") is { Length: > 0 } title ? title : T("Report"))}</h1>");
