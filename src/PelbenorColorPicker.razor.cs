@@ -34,9 +34,8 @@ public class PelbenorColorPicker : ComponentBase
         base.OnParametersSet();
 
         // Reorders "#AARRGGBB" into the picker's "#RRGGBBAA", e.g. "#80FF0000" becomes
-        // "#FF000080". A null Value yields "#", and a non-null Value shorter than 9 characters
-        // makes Substring throw.
-        _argbValueString = "#" + Value?.Substring(3, 6) + Value?.Substring(1, 2);
+        // "#FF000080"; a null Value or a "#RRGGBB" without alpha is handed on as it is.
+        _argbValueString = Value?.Length == 9 ? "#" + Value.Substring(3, 6) + Value.Substring(1, 2) : Value;
 
         // The list lives as long as the component, so the presets are added once, not on every
         // parameter update.

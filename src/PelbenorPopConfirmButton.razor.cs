@@ -54,24 +54,40 @@ namespace Pelbenor.Components.Core
 
         private bool IsAuthorized { get; set; } = false;
 
+        private Func<Task>? Original { get; set; }
+
+        private Func<Task>? Audited { get; set; }
+
         protected override void OnInitialized()
         {
             base.OnInitialized();
 
-            var original = this.OnConfirm;
             // Wraps the caller's OnConfirm so every confirmation is written to the audit log
             // before the caller's handler runs.
-            this.OnConfirm = async () =>
+            Audited = async () =>
             {
                 // The log call is not awaited and runs before the original handler, so the handler
                 // still runs after a successful log.
-                AuditService!.Log(new AuditMesg { Module = AuditModule, User = Context!.DisplayName, SN= Context!.DeviceSN, IP = Context!.IP, Description = Localizer!["Description", Context!.DisplayName, AuditModule, Text] });
+                AuditService!.Log(new AuditMesg { Module = AuditModule, Operation = Operation, User = Context!.DisplayName, SN= Context!.DeviceSN, IP = Context!.IP, Description = Localizer!["Description", Context!.DisplayName, AuditModule, Text] });
                 // A button with no OnConfirm of its own still logs the confirmation.
-                if (original != null)
+                if (Original != null)
                 {
-                    await original.Invoke();
+                    await Original.Invoke();
                 }
             };
+        }
+
+        protected override void OnParametersSet()
+        {
+            base.OnParametersSet();
+
+            // A parent's re-render sets OnConfirm again, so the caller's new handler is wrapped
+            // in turn.
+            if (OnConfirm != Audited)
+            {
+                Original = OnConfirm;
+                OnConfirm = Audited;
+            }
         }
 
         protected override async Task OnInitializedAsync()

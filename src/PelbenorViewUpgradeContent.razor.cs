@@ -105,6 +105,7 @@ namespace Pelbenor.Components.Core
                 else
                 {
                     await ToastService.Error(Localizer["ToastUpgradeErrorTitle"], Localizer["ToastUpgradeErrorContent"], true);
+                    ResetStart();
                 }
             }
             else
@@ -115,14 +116,19 @@ namespace Pelbenor.Components.Core
 
         /// <summary>
         /// Runs on the thread pool so a click or dispose returns without waiting for StopUpgrade;
-        /// ResetStart then cancels the polling token, which ends ShowProcess.
+        /// ResetStart then cancels the polling token on the dispatcher, which ends ShowProcess, and
+        /// the view shows the Start button again.
         /// </summary>
         private void Stop()
         {
-            _ = Task.Run(() =>
+            _ = Task.Run(async () =>
             {
                 UpgradeService.StopUpgrade(Item.ModuleName);
-                ResetStart();
+                await InvokeAsync(() =>
+                {
+                    ResetStart();
+                    StateHasChanged();
+                });
             });
         }
 

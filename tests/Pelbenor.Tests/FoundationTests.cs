@@ -1,4 +1,5 @@
 using BootstrapBlazor.Components;
+using Bunit;
 using Pelbenor.Components.Core;
 using PelteTor.Common;
 using PelteTor.DataDef;
@@ -21,6 +22,14 @@ public class FoundationTests
         // Without a language the text is the plain Description, as BootstrapBlazor reads it.
         Assert.Equal(BindingType.Double.ToDescriptionString(), BindingType.Double.GetDescription());
         Assert.Equal("English", LanguageDef.en_US.GetDescription(LanguageDef.zh_CN));
+    }
+
+    [Fact]
+    public void ColorPicker_TakesAColourWithoutAlpha()
+    {
+        using var ctx = new PelbenorTestContext();
+        var cut = ctx.Render<PelbenorColorPicker>(p => p.Add(c => c.Value, "#4E9A06"));
+        Assert.Equal("#4E9A06", cut.FindComponent<ColorPicker>().Instance.Value);
     }
 
     [Fact]

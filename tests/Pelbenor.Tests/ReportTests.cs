@@ -116,10 +116,15 @@ public class ReportTests(ReportHost host) : IClassFixture<ReportHost>
         var button = ctx.Render<PelbenorButton>(p => p.Add(b => b.Text, "Print").Add(b => b.AuthorizationKey, "ReportBlock").Add(b => b.AuditModule, AuditModule.Report));
         var checkedButton = ctx.Render<PelbenorCheckedButton>(p => p.Add(b => b.Text, "Mark").Add(b => b.AuthorizationKey, "ReportBlock"));
         var confirm = ctx.Render<PelbenorPopConfirmButton>(p => p.Add(b => b.Text, "Erase").Add(b => b.AuthorizationKey, "ReportBlock"));
+        var erased = 0;
+        // A parent's re-render hands the button its handler again.
+        confirm.WaitForAssertion(() => confirm.Find("button"));
+        confirm.Render(p => p.Add(b => b.OnConfirm, () => Task.FromResult(erased++)));
 
         button.WaitForAssertion(() => button.Find("button").Click());
         checkedButton.WaitForAssertion(() => checkedButton.Find("button").Click());
         confirm.WaitForAssertion(() => confirm.Find(".popover-confirm-buttons .btn-primary").Click());
+        confirm.WaitForAssertion(() => Assert.Equal(1, erased));
 
         var audit = mConfig.GetRootPath() + "/Audit/audit.jsonl";
         TestRoot.Eventually(() =>

@@ -83,6 +83,13 @@ public class SystemTests
         var cut = ctx.Render<BootstrapBlazorRoot>(r => r.AddChildContent<PelbenorViewUpgradeContent>(p => p.Add(x => x.Item, item).Add(x => x.UpgradeService, service).Add(x => x.OnClose, () => Task.CompletedTask)));
         Assert.Contains("<em>flame</em>", cut.Find(".pelbenor-upg-md").InnerHtml);
 
+        // Stopped while the progress is polled, the view offers Start again.
+        cut.Find("button").Click();
+        cut.WaitForAssertion(() => Assert.NotEmpty(cut.Find(".pelbenor-process-status").TextContent));
+        cut.Find("button").Click();
+        cut.WaitForAssertion(() => Assert.Equal("Start", cut.Find("button").TextContent.Trim()));
+        Assert.True(SpinWait.SpinUntil(() => !service.GetProcess("Detector").IsUpdating, 15000));
+
         cut.Find("button").Click();
         Assert.True(SpinWait.SpinUntil(() => !service.GetProcess("Detector").IsUpdating, 15000));
         cut.WaitForAssertion(() => Assert.Equal("Upgrade finished", cut.Find(".pelbenor-process-status").TextContent));
