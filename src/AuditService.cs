@@ -31,7 +31,7 @@ public class AuditService : IAuditService
     {
         try
         {
-            await Client.PostAsJsonAsync("Audit", auditMsg);
+            (await Client.PostAsJsonAsync("Audit", auditMsg)).EnsureSuccessStatusCode();
         }
         catch (Exception e)
         {

@@ -83,9 +83,9 @@ namespace Pelbenor.Components.Core
                     builder.AddAttribute(8, "class", "selected");
 
                 builder.OpenElement(9, "a");
-                // redirectUri is appended without URL encoding, so any '&' or '?' in it changes
-                // the query string.
-                builder.AddAttribute(10, "href", "./Culture/SetCulture?culture=" + language.Culture + "&redirectUri=" + redirectUri);
+                // redirectUri is URL-encoded, so a page address with its own query string reaches
+                // the endpoint whole.
+                builder.AddAttribute(10, "href", "./Culture/SetCulture?culture=" + language.Culture + "&redirectUri=" + Uri.EscapeDataString(redirectUri));
                 // For these entries the default click is suppressed, so the link does not navigate
                 // and only OnCultureChanged runs.
                 if (language.PreventDefault)

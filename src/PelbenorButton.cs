@@ -98,6 +98,7 @@ namespace Pelbenor.Components.Core;
             AuditService!.Log(new AuditMesg
             {
                 Module = AuditModule,
+                Operation = Operation,
                 User = Context!.DisplayName,
                 SN = Context.DeviceSN,
                 IP = clientInfo.Ip,

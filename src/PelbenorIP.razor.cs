@@ -132,7 +132,7 @@ namespace Pelbenor.Components.Core
                 return false;
             }
             var Lines = File.ReadAllLines(DhcpcdConf);
-            var result = Lines.Any(x => x.StartsWith("static ip_address=") && x.Contains(ip));
+            var result = Lines.Any(x => x.StartsWith("static ip_address=") && x.Substring(18).Split('/')[0].Trim() == ip);
             return !result;
         }
 
@@ -190,7 +190,7 @@ namespace Pelbenor.Components.Core
             var routes = ShellUtility.GetResult("ip route");
             var resolvconf = ShellUtility.GetResult("resolvconf -l");
             // Matches header lines such as "2: eth0: <...>" and captures "eth0".
-            var matches = Regex.Matches(output, @"[1-9]: (.*?):");
+            var matches = Regex.Matches(output, @"[0-9]: (.*?):");
             if (matches != null)
             {
                 foreach (Match reg in matches)
@@ -291,7 +291,7 @@ namespace Pelbenor.Components.Core
         {
             try
             {
-                var p = new Process();
+                using var p = new Process();
                 p.StartInfo.FileName = "/bin/bash";
                 var ips = GetIP();
                 if (ips != null)

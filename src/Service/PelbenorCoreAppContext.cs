@@ -110,9 +110,11 @@ namespace Pelbenor.Components.Core.Service
         /// <returns></returns>
         public List<string> GetClientLoginIpAddress()
         {
-            // Returns the live list without taking the lock, so callers read it while adds may
-            // still happen.
-            return _clientLoginIpAddress;
+            // Returns a copy taken under the lock, so callers may read it while adds still happen.
+            lock (_lock)
+            {
+                return _clientLoginIpAddress.ToList();
+            }
         }
 
         /// <summary>
