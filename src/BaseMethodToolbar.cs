@@ -273,10 +273,10 @@ public abstract class BaseMethodToolbar : EventComponentBase
             v.Name = methodName;
             MethodService.EditingMtd = v;
 
-            // The result is not checked, so the new name is loaded even if saving failed
-            // validation.
+            // A successful save makes the new name MethodName; a failed one leaves the selected
+            // method's name, and that stored method is loaded again.
             await SaveAsync(methodName);
-            await UpdateMethod(methodName);
+            await UpdateMethod(MethodName);
         }
     }
 

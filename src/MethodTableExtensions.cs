@@ -180,9 +180,8 @@ namespace Pelbenor.Components.Core
                 }
             };
             #endregion
-            // This compares boxed objects by reference, so two rows count as equal only when they
-            // return the same object for "Guid".
-            context.EqualityComparer = (x, y) => x.GetValue("Guid") == y.GetValue("Guid"); // 动态数据判断是否相等
+            // Two rows are equal when their "Guid" values are equal.
+            context.EqualityComparer = (x, y) => Equals(x.GetValue("Guid"), y.GetValue("Guid")); // 动态数据判断是否相等
             if (updateData != null)
             {
                 // The table passed out may be in the base language, if an edit, add or delete has

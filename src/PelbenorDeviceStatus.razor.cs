@@ -100,10 +100,11 @@ namespace Pelbenor.Components.Core
             {
                 // The refresh loop runs on a background task and is started only on the first
                 // render, so there is one loop per component instance. Rendering goes through
-                // InvokeAsync because this code is off the renderer's context.
+                // InvokeAsync because this code is off the renderer's context. The source is made
+                // here, so a disposal before the task runs leaves it null and the loop never starts.
+                AutoRefreshCancellationTokenSource ??= new();
                 _ = Task.Run(async () =>
                 {
-                    AutoRefreshCancellationTokenSource ??= new();
                     try
                     {
                         while (AutoRefreshCancellationTokenSource != null && !AutoRefreshCancellationTokenSource.IsCancellationRequested)

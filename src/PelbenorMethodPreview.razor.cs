@@ -178,10 +178,12 @@ public class PelbenorMethodPreview : BootstrapModuleComponentBase, IDisposable
             // An existing source is reused; OnClickStop cancels it and sets it to null, so the
             // next play gets a new one.
             _playTokenSource ??= new();
+            // Each loop keeps the token of its own play, so a stop ends it even after the next play.
+            var token = _playTokenSource.Token;
 
             _ = Task.Run(async () =>
             {
-                while (_timePoint < _maxTimePoint && !_playTokenSource.IsCancellationRequested)
+                while (_timePoint < _maxTimePoint && !token.IsCancellationRequested)
                 {
                     // Each tick advances by _rate percent of the whole run, in hundredths of a
                     // minute. For a 20 min run (_maxTimePoint 2000) at rate 2 the step is 40, i.e.
@@ -194,10 +196,19 @@ public class PelbenorMethodPreview : BootstrapModuleComponentBase, IDisposable
                     // cancellation and end the loop.
                     try
                     {
-                        await Task.Delay(500, _playTokenSource.Token);
+                        await Task.Delay(500, token);
                     }
                     catch { }
                 }
+                // Played to the end: the play button and the step controls come back.
+                await InvokeAsync(() =>
+                {
+                    if (!token.IsCancellationRequested)
+                    {
+                        OnClickStop();
+                        StateHasChanged();
+                    }
+                });
             });
         }
     }

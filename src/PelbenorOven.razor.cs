@@ -154,6 +154,7 @@ namespace Pelbenor.Components.Core
                 // The series are cleared before the name check, so an unbound oven drops any
                 // earlier line.
                 Models[index].Series.Clear();
+                Models[index].InvalidatePlot(true);
 
                 if (string.IsNullOrEmpty(PlotParamNames[index]))
                 {

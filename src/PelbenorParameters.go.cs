@@ -95,7 +95,8 @@ public partial class PelbenorParameters
     switch (BindingType)
     {
       case BindingType.Double:
-        BindingService.SetValue<double>(CtrlName, Convert.ToDouble(_paramText), BindingType);
+        // Text that is no number is not stored.
+        if (double.TryParse(_paramText, out var number)) BindingService.SetValue<double>(CtrlName, number, BindingType);
         break;
       case BindingType.Bool:
         BindingService.SetValue<bool>(CtrlName, Convert.ToBoolean(_paramText), BindingType);

@@ -102,7 +102,7 @@ namespace Pelbenor.Components.Core
 
             });
         }
-        private bool HasMtdValue { get { return RunningModel != null && RunningModel.List.Count > 0; } }
+        private bool HasMtdValue { get { return RunningModel != null && RunningModel.List?.Count > 0; } }
         [NotNull]
         private DataTableDynamicContext? DataTableDynamicContext { get; set; }
         private DataTable? RunningArgs { get; set; }

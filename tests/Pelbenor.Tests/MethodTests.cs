@@ -1,6 +1,7 @@
 using System.Data;
 using BootstrapBlazor.Components;
 using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Pelbenor.Components.Core;
 using PelteTor.DataDef;
@@ -175,6 +176,26 @@ public class MethodTests
         Assert.Equal(2, rows.Count);
         Assert.Contains(rows, r => r.Contains("Changed") && r.Contains("Oven Temp: 50 → 60"));
         Assert.Contains(rows, r => r.Contains("Added") && r.Contains("Valve2 at 0 min"));
+    }
+
+    [Fact]
+    public async Task RunningArgs_AMethodWithoutStepListShowsNoValues()
+    {
+        await using var ctx = new PelbenorTestContext();
+        var cut = ctx.Render<PelbenorRunningArgs>(p => p.Add(a => a.RunningModel, Newtonsoft.Json.JsonConvert.DeserializeObject<MtdValues>("{\"Name\":\"R\",\"List\":null}")));
+        Assert.Contains("No method values", cut.Markup);
+    }
+
+    [Fact]
+    public async Task ReportMethodSetting_CurveWidthKeepsItsValueForTextThatIsNoNumber()
+    {
+        await using var ctx = new PelbenorTestContext();
+        var report = new ReportConfigBindingService();
+        var cut = ctx.Render<CascadingValue<ReportConfigBindingService>>(p => p.Add(c => c.Value, report).Add(c => c.IsFixed, true).AddChildContent<MethodSetting>());
+        var width = cut.FindComponents<PelbenorParameters>().First(c => c.Instance.CtrlName == "textCurveWidth");
+        await width.Find("input").ChangeAsync(new() { Value = "80" });
+        await width.Find("input").ChangeAsync(new() { Value = "abc" });
+        Assert.Equal(80.0, report.ViewState.BindList.Find(i => i.ctrlname == "textCurveWidth")!.mDouble);
     }
 
     [Fact]

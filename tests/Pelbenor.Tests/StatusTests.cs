@@ -191,6 +191,14 @@ public class StatusTests
         cut.Find("button:has(i.fa-angles-right)").Click();
         cut.WaitForAssertion(() => Assert.StartsWith($"{next:0.00}min", cut.Find(".indicator").TextContent));
         Assert.Contains($">{OvenText(next)}<", cut.Markup);
+
+        // Played to the end, the play button and the step back come back.
+        var end = methods.CalcRunTime(methods.EditingMtd!) * 100;
+        cut.Find("input[type=range]").Change(end - 1);
+        cut.Find("button:has(i.fa-play)").Click();
+        cut.WaitForElement("button:has(i.fa-play)");
+        Assert.StartsWith($"{end / 100:0.00}min", cut.Find(".indicator").TextContent);
+        Assert.False(cut.Find("button:has(i.fa-angles-left)").HasAttribute("disabled"));
     }
 
     [Fact]

@@ -148,11 +148,10 @@ namespace Pelbenor.Components
                                         {
                                             if (col.GetFieldName() == nameFieldName)
                                             {
-                                                // IndexOf finds the group anywhere in the name, but
-                                                // the cut always removes the first groupName.Length
-                                                // characters. For example, with group "AB" the name
-                                                // "ABSpeed" becomes "Speed".
-                                                if (bv.IndexOf(groupName) > -1)
+                                                // Only a name that starts with the group is cut. For
+                                                // example, with group "AB" the name "ABSpeed" becomes
+                                                // "Speed".
+                                                if (bv.StartsWith(groupName))
                                                 {
                                                     bv = bv.Substring(groupName.Length, bv.Length - groupName.Length);
                                                 }
