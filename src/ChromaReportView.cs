@@ -6,6 +6,7 @@ using Microsoft.Extensions.Localization;
 using System.Diagnostics.CodeAnalysis;
 using PelteTor.Chroma;
 using PelteTor.DataDef;
+using PelteTor.Logger;
 
 namespace Pelbenor.Components.Core
 {
@@ -58,9 +59,9 @@ namespace Pelbenor.Components.Core
                         Directory.CreateDirectory(rootFolderPath);
                     }
 
-                    // Every view writes to the same fixed path, so the iframe src can stay
-                    // constant. The old file is deleted first, so a stale report is never shown.
-                    ReportFileName = Path.Combine(rootFolderPath, "report.html");
+                    // Every view writes to its own file, so views open at the same time never
+                    // show or delete each other's report.
+                    ReportFileName = Path.Combine(rootFolderPath, $"report{Guid.NewGuid():N}.html");
                     if (File.Exists(ReportFileName))
                     {
                         File.Delete(ReportFileName);
@@ -79,7 +80,12 @@ namespace Pelbenor.Components.Core
 
                     Loading = false;
                     await InvokeAsync(StateHasChanged);
-                });
+                }).ContinueWith(t =>
+                {
+                    // A failure that throws is told like an export failure.
+                    Log.Error(t.Exception!.GetBaseException());
+                    return ToastService.Warning(Localizer["ToastDownloadTitle"], Localizer["ToastDownloadWaringContent1"], true);
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
         }
 
@@ -108,8 +114,20 @@ namespace Pelbenor.Components.Core
             {
                 // The path is relative to the web root and must match the file written by
                 // OnInitialized.
-                builder.AddMarkupContent(8, "<iframe style=\"width:100%;height:100%\" src=\"/report/report.html\" id=\"reportframe\"></iframe>");
+                builder.AddMarkupContent(8, $"<iframe style=\"width:100%;height:100%\" src=\"/report/{Path.GetFileName(ReportFileName)}\" id=\"reportframe\"></iframe>");
             }
+        }
+
+        /// <summary>
+        /// The view's report file goes with the view.
+        /// </summary>
+        protected override ValueTask DisposeAsync(bool disposing)
+        {
+            if (disposing && File.Exists(ReportFileName))
+            {
+                File.Delete(ReportFileName);
+            }
+            return base.DisposeAsync(disposing);
         }
         #endregion
 

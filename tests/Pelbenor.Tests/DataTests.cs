@@ -228,14 +228,30 @@ public class DataTests
         var set = mConfig.XmlRead<ViewState>(File.Exists(path) ? path : AppContext.BaseDirectory + "/Config/ViewReportSet.xml");
         (set.BindList.Find(i => i.ctrlname == "numHeaderHeight")!.mString, set.BindList.Find(i => i.ctrlname == "numFooterHeight")!.mString) = ("30", "20");
         mConfig.XmlWrite(path, set);
-        var web = Directory.CreateTempSubdirectory("pelbenor-web-").FullName;
-        ctx.Services.AddSingleton<IWebHostEnvironment>(new WebEnvironment { WebRootPath = web });
-        var cut = ctx.Render<ChromaReportView>(p => p.Add(x => x.DataSource, data).Add(x => x.ChromaService, ctx.Services.GetRequiredService<IChromaService>()));
-        cut.WaitForAssertion(() => cut.Find("iframe[src='/report/report.html']"));
-        var html = File.ReadAllText($"{web}/report/report.html");
-        Assert.Contains("report", html);
+        var web = new WebEnvironment { WebRootPath = Directory.CreateTempSubdirectory("pelbenor-web-").FullName };
+        ctx.Services.AddSingleton<IWebHostEnvironment>(web);
+        IRenderedComponent<ChromaReportView> View(ChromDataPackage package) =>
+            ctx.Render<ChromaReportView>(p => p.Add(x => x.DataSource, package).Add(x => x.ChromaService, ctx.Services.GetRequiredService<IChromaService>()));
+        string Shown(IRenderedComponent<ChromaReportView> view)
+        {
+            var src = "";
+            view.WaitForAssertion(() => src = view.Find("iframe").GetAttribute("src")!);
+            return File.ReadAllText(web.WebRootPath + src);
+        }
+        var cut = View(data);
+        var html = Shown(cut);
+        Assert.Contains("<title>report</title>", html);
         Assert.Contains("<svg", html);
         Assert.Contains(".header{height:30mm}.footer{height:20mm}", html);
+        // A second view open at the same time keeps to its own report.
+        Assert.Contains("<title>second</title>", Shown(View(Package("print", "second"))));
+        Assert.Contains("<title>report</title>", Shown(cut));
+
+        // A failure that throws (here the report folder can't be made) is told.
+        web.WebRootPath = Directory.CreateTempSubdirectory("pelbenor-web-").FullName;
+        File.WriteAllText(web.WebRootPath + "/report", "");
+        var root = ctx.Render<BootstrapBlazorRoot>(p => p.AddChildContent<ChromaReportView>(v => v.Add(x => x.DataSource, data).Add(x => x.ChromaService, ctx.Services.GetRequiredService<IChromaService>())));
+        root.WaitForAssertion(() => root.Find(".toast"));
     }
 
     [Fact]
