@@ -89,11 +89,11 @@ namespace Pelbenor.Components.Core
                                 if (!string.IsNullOrEmpty(content))
                                 {
                                     // Text such as "12.5(mg)" is rendered as "12.5" plus "mg" in a
-                                    // unit span. This assumes the unit runs to a closing character
-                                    // at the very end. Both parts are HTML-encoded before being
+                                    // unit span; text that does not end in the closing bracket is
+                                    // shown whole. Both parts are HTML-encoded before being
                                     // wrapped in MarkupString.
                                     int idx = content.IndexOf('(');
-                                    if (idx > -1)
+                                    if (idx > -1 && content.EndsWith(')'))
                                     {
                                         content = System.Net.WebUtility.HtmlEncode(content.Substring(0, idx)) + "<span class=\"pelbenor-unit\">" + System.Net.WebUtility.HtmlEncode(content.Substring(idx + 1, content.Length - idx - 2)) + "</span>";
                                     }

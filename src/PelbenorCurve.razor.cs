@@ -263,6 +263,7 @@ namespace Pelbenor.Components.Core
         {
             try
             {
+                Value = value;
                 // It's data check, make sure we didn't change the curves.
                 if (Model != null
                 && Value.Sample != null

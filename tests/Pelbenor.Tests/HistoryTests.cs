@@ -55,6 +55,11 @@ public class HistoryTests
 
         cut.Render(p => p.Add(x => x.Value, new HistoryDataParam { Sample = "HisTable", BeginTime = day.AddYears(-1), EndTime = day.AddDays(-1) }));
         cut.WaitForAssertion(() => Assert.Empty(cut.FindAll("a")));
+
+        // Text with an opening bracket but no closing one at its end is shown whole.
+        Run("HisTable(", day.AddMinutes(30), 1);
+        cut.Render(p => p.Add(x => x.Value, new HistoryDataParam { Sample = "HisTable(", BeginTime = day, EndTime = day.AddHours(1) }));
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("div"), d => d.OuterHtml == "<div>HisTable(</div>"));
     }
 
     [Fact]
@@ -122,7 +127,8 @@ public class HistoryTests
         // One point has no RSD (NaN), shown as 0.
         await cut.InvokeAsync(() => curve.Instance.RenderPlot(null, value));
         Assert.Equal("Benzene(11.000~11.000) [RSD=0.000%]", Title());
-        value.BeginTime = day.AddMinutes(-5);
+        // A new parameter object is drawn as passed.
+        value = new HistoryDataParam { Sample = "HisTrend", BeginTime = day.AddMinutes(-5), EndTime = value.EndTime };
         await cut.InvokeAsync(() => curve.Instance.RenderPlot(null, value));
         Assert.Equal("Benzene(9.000~11.000) [RSD=10.000%]", Title());
 
