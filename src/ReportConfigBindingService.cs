@@ -68,7 +68,8 @@ public class ReportConfigBindingService : BindingServiceBase
         if (viewItem != null)
         {
             // The item's type string names the ViewItem property that holds the value, e.g.
-            // "mDouble" means the value is stored in mDouble.
+            // "mDouble" means the value is stored in mDouble; an entry without one stores text.
+            viewItem.type ??= "mString";
             var property = viewItem.GetType().GetProperty(viewItem.type);
             if (property != null)
             {

@@ -93,10 +93,9 @@ namespace PelteTor.Common
             using (Stream fileStream = await CreateFileStream(plotPath))
             {
                 await d.DownloadFromStreamAsync($"{prefix}.{format.ToString()}", fileStream);
-                // The file is deleted while the stream is still open. This only succeeds where the
-                // platform allows deleting an open file.
-                File.Delete(plotPath);
             }
+            // Deleted once the stream has closed the file, as Windows allows no other way.
+            File.Delete(plotPath);
 
         }
 
@@ -108,6 +107,7 @@ namespace PelteTor.Common
             // 添加流验证逻辑
             if (stream.Length == 0)
             {
+                stream.Dispose();
                 throw new InvalidOperationException("文件内容为空");
             }
             return Task.FromResult<Stream>(stream);
