@@ -39,6 +39,8 @@ namespace Pelbenor.Components.Core {
                 // The table keeps the collected list itself, so an edited amount is written to the
                 // PeakStruct instances gathered here.
                 _intStdTable = new IntStdTable(_intstds);
+            } else {
+                _intStdTable = null;
             }
             // Runs even when DataSource is null; the context then stays null and nothing is
             // rendered.

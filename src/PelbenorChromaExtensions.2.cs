@@ -54,6 +54,7 @@ namespace Pelbenor.Components.Core
             catch (Exception ex)
             {
                 Log.Error(ex);
+                resp = new RespMsg(false, "CalibFailed", ex.Message);
             }
             return resp;
         }
@@ -130,7 +131,7 @@ namespace Pelbenor.Components.Core
             var context = new DataTableDynamicContext(items, cpf, invisibleColumns, null, hiddenColumns);
             // Rows are matched by their Guid column, so the grid can find the same row again after
             // the table is rebuilt.
-            context.EqualityComparer = (x, y) => x.GetValue("Guid") == y.GetValue("Guid");
+            context.EqualityComparer = (x, y) => Equals(x.GetValue("Guid"), y.GetValue("Guid"));
             return context;
         }
 
@@ -191,7 +192,7 @@ namespace Pelbenor.Components.Core
             }
 
             var context = new DataTableDynamicContext(items, cqc, invisibleColumns, null, hiddenColumns);
-            context.EqualityComparer = (x, y) => x.GetValue("Guid") == y.GetValue("Guid");
+            context.EqualityComparer = (x, y) => Equals(x.GetValue("Guid"), y.GetValue("Guid"));
             return context;
         }
 
@@ -268,17 +269,20 @@ namespace Pelbenor.Components.Core
                 OnDeleteAsync = items =>
                 {
                     // Each deleted row is applied at once. The rows are found by Guid, so the
-                    // deletion order does not matter.
+                    // deletion order does not matter. The rows are applied in stored form and then
+                    // shown again, because the grid reads this table once more after a delete.
+                    tableData=pelbenorLocalizer.DeLocalizedTableByCulture(TableType.CalibTable, tableData, CultureInfo.CurrentUICulture.ToLanguageDef());
                     foreach (var it in items.Select(i => i.GetValue("Guid")?.ToString()))
                     {
                         UpdateCalibTable(chroma, DataSource, tableData, it, ctrlName, DataProcessType.RowDelete);
                         ApplyCalibTable(chroma, DataSource, tableData, ctrlName);
                     }
+                    tableData=pelbenorLocalizer.GetLocalizedTableByCulture(TableType.CalibTable, tableData, CultureInfo.CurrentUICulture.ToLanguageDef());
                     callback();
                     return Task.FromResult(true);
                 },
             };
-            context.EqualityComparer = (x, y) => x.GetValue("Guid") == y.GetValue("Guid");
+            context.EqualityComparer = (x, y) => Equals(x.GetValue("Guid"), y.GetValue("Guid"));
             return context;
         }
         public static DataTableDynamicContext InitDetailTableContext(this IChromaService chroma, ComponentBase component, ChannelDataPackage DataSource, string ctrlName, Action<string> callback, IStringLocalizer localizer, IPelbenorLocalizationResolve pelbenorLocalizer, string sortName = null, SortOrder sortOrder = SortOrder.Unset, string guid = "", DataProcessType? dataProcessType = null)
@@ -354,16 +358,18 @@ namespace Pelbenor.Components.Core
                 },
                 OnDeleteAsync = items =>
                 {
+                    tableData=pelbenorLocalizer.DeLocalizedTableByCulture(TableType.CalibTable, tableData, CultureInfo.CurrentUICulture.ToLanguageDef());
                     foreach (var it in items.Select(i => i.GetValue("Guid")?.ToString()))
                     {
                         UpdateCalibDetailTable(chroma, DataSource, tableData, peakname, it, ctrlName, DataProcessType.RowDelete);
                         ApplyCalibDetailTable(chroma, DataSource, tableData, ctrlName, peakname);
                     }
+                    tableData=pelbenorLocalizer.GetLocalizedTableByCulture(TableType.CalibTable, tableData, CultureInfo.CurrentUICulture.ToLanguageDef());
                     callback(guid);
                     return Task.FromResult(true);
                 },
             };
-            context.EqualityComparer = (x, y) => x.GetValue("Guid") == y.GetValue("Guid");
+            context.EqualityComparer = (x, y) => Equals(x.GetValue("Guid"), y.GetValue("Guid"));
             return context;
         }
 
@@ -512,8 +518,8 @@ namespace Pelbenor.Components.Core
         public static List<TableColParam> GetCalibTableColumns(string ctrlname, ChannelDataPackage DataSource)
         {
             // The column layout is cached per channel index and built only while the list is
-            // empty. Clearing the list, as the unit updates do, forces a rebuild with fresh unit
-            // items.
+            // empty. Clearing the list, as the unit list update does, forces a rebuild with fresh
+            // unit items.
             if (!CalibTableColIndexs.ContainsKey(DataSource.Index))
             {
                 CalibTableColIndexs[DataSource.Index] = new List<TableColParam>();
@@ -653,10 +659,10 @@ namespace Pelbenor.Components.Core
                 }
                 plotcfg.Units.Add(new UnitCfg { Name = unit, defFactor = 1 });
                 ProChromCfg.GetInstance().SaveUsrCfg();
-                // Clearing the cached columns makes the next GetCalibTableColumns rebuild the unit
-                // items with the new unit included. This throws if the channel has no cache yet,
-                // and that exception is logged.
-                CalibTableColIndexs[chan].Clear();
+                // The cached unit column takes the new unit list. The rest of the cache stays,
+                // because the apply that follows a unit edit reads it. This throws if the channel
+                // has no cache yet, and that exception is logged.
+                CalibTableColIndexs[chan][11].Items = plotcfg.Units.Select(a => a.Name).ToList();
             }
             catch (Exception ex)
             {
@@ -806,9 +812,9 @@ namespace Pelbenor.Components.Core
                                 conc = conc * oldFactor / factor;
                                 rows[i][10] = conc;
                             }
-                            // A unit typed here joins the channel unit list. That call also clears
-                            // the cached calibration columns, so the unit drop-down is rebuilt on
-                            // the next load.
+                            // A unit typed here joins the channel unit list. That call also adds it
+                            // to the cached unit column, so the unit drop-down lists it on the next
+                            // load.
                             UpDateUnitList(DataSource.Index, unitName);
                         }
                         break;
@@ -1396,7 +1402,7 @@ namespace Pelbenor.Components.Core
                     return Task.FromResult(true);
                 },
             };
-            context.EqualityComparer = (x, y) => x.GetValue("Guid") == y.GetValue("Guid");
+            context.EqualityComparer = (x, y) => Equals(x.GetValue("Guid"), y.GetValue("Guid"));
             return context;
         }
         public static List<TableColParam> GetResultTableColumns(string ctrlname, ChannelDataPackage DataSource)

@@ -160,7 +160,7 @@ namespace Pelbenor.Components.Core
             {
                 col.DefaultVisible = visible;//不要修改原始数据，保留原始状态，否则语言切换时，列表存在字段缺失问题
             }
-            tableObj = PelbenorLocalizer.DeLocalizedTableByCulture(TableType.PeakCalibration, tableObj, CultureInfo.CurrentUICulture.ToLanguageDef());
+            tableObj = PelbenorLocalizer.DeLocalizedTableByCulture(TableType.PeakResult, tableObj, CultureInfo.CurrentUICulture.ToLanguageDef());
             Chroma.ApplyResultTable(DataSource, tableObj, CtrlName);//存储表设置
 
             ViewConfigs.GetInstance().RefreshTableColumnConfig(CtrlName, tableObj.ColParams);//刷新当前值，语言切换时，不会修改工作区的值

@@ -41,6 +41,15 @@ public class CalibTests
 
     private static void SetCell(TableData table, int row, CalibColumnID column, object value) => table.Items.Rows[row][(int)column] = value;
 
+    /// <summary>
+    /// Ticks the row of the grid and confirms the grid's Delete.
+    /// </summary>
+    private static void DeleteRow<T>(IRenderedComponent<T> cut, string grid, int row) where T : Microsoft.AspNetCore.Components.IComponent
+    {
+        cut.FindAll($"{grid} tbody tr")[row].QuerySelector(".form-check-input")!.Click();
+        cut.WaitForAssertion(() => cut.Find($"{grid} .table-toolbar .popover-confirm-buttons .btn-danger").Click());
+    }
+
     [Fact]
     public void CorrectionTable_FromResults_EditUnitAndApply_RecalculatesResults()
     {
@@ -67,6 +76,38 @@ public class CalibTests
         var result = ChromDataPackage.Load(data.ChromInfo.RawPath)!.Channels[0].Results.List.Single(p => p.name == "A");
         Assert.Equal(10000, result.rawCon, 2);
         Assert.Equal("ppbV", result.unit);
+    }
+
+    [Fact]
+    public void CalibAndLevelGrids_DeleteInChinese_KeepTheOtherRowsAsStored()
+    {
+        var data = Package("delete", 1);
+        var chan = data.Channels[0];
+        chan.Calibs.List.AddRange([new() { name = "A", apexTime = 2, area = 100 }, new() { name = "ISTD", apexTime = 4, area = 50 },
+            new() { name = "ISTD", apexTime = 4, area = 60, level = 2 }, new() { name = "C", apexTime = 6, area = 80 }]);
+        chan.Calibs.Curve.AddRange([new() { Name = "A", MtdType = CalibMtdType.IntStd, StdCpd = "ISTD" }, new() { Name = "ISTD", IsStd = true }]);
+        using var ctx = Context(out var chroma);
+        CultureInfo.CurrentUICulture = CultureInfo.CurrentCulture = new CultureInfo("zh-CN");
+        try
+        {
+            var cut = ctx.Render<BootstrapBlazorRoot>(p => p.AddChildContent<PelbenorCorrection>(q => q.Add(x => x.DataSource, chan).Add(x => x.ChromaService, chroma)));
+            DeleteRow(cut, ".table-correct", 2);
+            cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll(".table-correct tbody tr").Count));
+            // The grid shows "ISTD" and the method in Chinese; what is stored stays as it was.
+            Assert.Equal(["A", "ISTD", "ISTD"], chan.Calibs.List.Select(p => p.name));
+            Assert.Equal(CalibMtdType.IntStd, chan.Calibs.Curve.Single(c => c.Name == "A").MtdType);
+
+            cut.FindAll(".table-correct tbody tr")[1].QuerySelector(".form-check-input")!.Click();
+            Button(cut, "fa-crop").Click();
+            cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll(".drawer-correction tbody tr").Count));
+            DeleteRow(cut, ".drawer-correction", 1);
+            cut.WaitForAssertion(() => Assert.Single(cut.FindAll(".drawer-correction tbody tr")));
+            Assert.Equal(["A", "ISTD"], chan.Calibs.List.Select(p => p.name));
+        }
+        finally
+        {
+            CultureInfo.CurrentUICulture = CultureInfo.CurrentCulture = new CultureInfo("en-US");
+        }
     }
 
     [Fact]
@@ -158,6 +199,58 @@ public class CalibTests
         chroma.UpdateCalibTable(chan, table, chan.Calibs.List[0].Guid, "Units", DataProcessType.CellUpdate, unitColumn);
         Assert.Equal(10 * 1 / 4d, chan.Calibs.List[0].rawCon, 9);
         Assert.Contains(PelteTor.Chroma.Models.ProChromCfg.GetInstance().UsrCfg.Channels[0].Units, u => u.Name == "mg");
+    }
+
+    /// <summary>
+    /// An add-on's calibration column whose value is kept with the peak it was applied to.
+    /// </summary>
+    private class NoteColumn(ChannelDataPackage chan) : IChromPluginModel
+    {
+        public readonly System.Runtime.CompilerServices.ConditionalWeakTable<PeakStruct, object> Notes = new();
+
+        public void UpdateCalibTableColumns(ChannelDataPackage c, List<TableColParam> cols)
+        {
+            if (c == chan && !cols.Exists(x => x.Name == "Note")) cols.Add(new TableColParam("Note", typeof(string)));
+        }
+
+        public object? GetCalibCell(ChannelDataPackage c, PeakStruct peak, string column) => c == chan && column == "Note" && Notes.TryGetValue(peak, out var note) ? note : null;
+
+        public void ApplyCalibCell(ChannelDataPackage c, PeakStruct peak, string column, object value)
+        {
+            if (c == chan && column == "Note") Notes.AddOrUpdate(peak, value);
+        }
+
+        public void UpdateResultTableColumns(ChannelDataPackage c, List<TableColParam> cols) { }
+
+        public object? GetResultCell(ChannelDataPackage c, PeakStruct peak, string column) => null;
+    }
+
+    [Fact]
+    public void NewUnitTypedInTheTable_KeepsTheAddOnCells()
+    {
+        // The third channel, whose column cache no other test uses.
+        var signal = Package("addon", 1).Channels[0].Signal;
+        var chan = ChromDataPackage.Create($"{TestRoot.Path}/Data/CalibTests/addon3.data", "addon3", "M1", "op", DateTime.Now, new(),
+            [("FID1", "mV", 0.1, signal), ("FID2", "mV", 0.1, signal), ("FID3", "mV", 0.1, signal)]).Channels[2];
+        chan.Calibs.List.Add(new() { name = "A", apexTime = 2, area = 100, rawCon = 10, unit = "ppmV" });
+        var addon = new NoteColumn(chan);
+        ChromPluginManager.GetInstance().Models.Add(addon);
+        try
+        {
+            var chroma = new PelbenorChroma();
+            var table = chroma.GetCalibTable(chan, "Notes");
+            table.Items.Rows[0]["Note"] = "checked";
+            SetCell(table, 0, CalibColumnID.UnitIndex, "ng");
+            chroma.UpdateCalibTable(chan, table, chan.Calibs.List[0].Guid, "Notes", DataProcessType.CellUpdate, CalibColumnID.UnitIndex.GetDescription(CultureInfo.CurrentUICulture.ToLanguageDef(), true));
+            chroma.ApplyCalibTable(chan, table, "Notes");
+            Assert.Equal("ng", chan.Calibs.List[0].unit);
+            Assert.True(addon.Notes.TryGetValue(chan.Calibs.List[0], out var note));
+            Assert.Equal("checked", note);
+        }
+        finally
+        {
+            ChromPluginManager.GetInstance().Models.Remove(addon);
+        }
     }
 
     [Fact]
