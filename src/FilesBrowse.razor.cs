@@ -120,6 +120,9 @@ namespace Pelbenor.Components.Core
 
         private async Task OnListViewItemClick(Logs item)
         {
+            // A name reported in an earlier dialog belongs to another folder, so each dialog starts
+            // without one.
+            FileName = null;
             DialogOption option = new DialogOption()
             {
                 // 标题使用文件名
@@ -143,7 +146,7 @@ namespace Pelbenor.Components.Core
 
                             // FileName is only set when a LogsTab reports a name, so a plain file
                             // entry downloads its own path.
-                            using var stream = new FileStream(name, FileMode.OpenOrCreate);
+                            using var stream = new FileStream(name, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                             await DownloadService.DownloadFromStreamAsync(Path.GetFileName(name), stream);
                         }
                         catch (Exception) { throw; }
@@ -194,9 +197,8 @@ namespace Pelbenor.Components.Core
         {
             try
             {
-                // Names come from enumerating LogPath and carry its prefix. When a name is rooted,
-                // Path.Combine returns it unchanged.
-                var path = Path.Combine(LogPath!, item.Name);
+                // Names come from enumerating LogPath and already carry its prefix.
+                var path = item.Name;
                 if (File.Exists(path))
                 {
                     File.Delete(path);

@@ -31,11 +31,13 @@ namespace Pelbenor.Components.Core
         {
             if (!string.IsNullOrEmpty(FileName)&& System.IO.File.Exists(FileName))
             {
+                // The token source is created before the reader starts, so a Dispose that runs
+                // first cancels it.
+                CancellationTokeSource ??= new CancellationTokenSource();
+                // A failure to open or read the file is shown in a toast titled with the file's
+                // name, instead of ending the task unobserved.
                 Task.Run(async () =>
                 {
-                    // The token source is created on the background thread, so a Dispose that runs
-                    // before this line finds nothing to cancel and reading carries on.
-                    CancellationTokeSource ??= new CancellationTokenSource();
                     using var fs = new StreamReader(File.OpenRead(FileName));
                     while (!fs.EndOfStream && !CancellationTokeSource.IsCancellationRequested)
                     {
@@ -44,7 +46,7 @@ namespace Pelbenor.Components.Core
                         // the next condition check.
                         if (!CancellationTokeSource.IsCancellationRequested)
                         {
-                            Logs.Add(line);
+                            lock (Logs) Logs.Add(line);
                         }
                         // Percentage of bytes consumed, floored to a whole number. For example,
                         // position 512 of a 2048-byte file gives 25. Position is that of the
@@ -62,13 +64,18 @@ namespace Pelbenor.Components.Core
                             
                         }
                     }
-                });
+                    // Virtualize asks for lines only when its view changes, so the lines read after
+                    // its last request are announced once the file has been read.
+                    if (!CancellationTokeSource.IsCancellationRequested)
+                        await InvokeAsync(async () => { await LogList.RefreshDataAsync(); StateHasChanged(); });
+                }).ContinueWith(t => InvokeAsync(() => ToastService.Error(Path.GetFileName(FileName), t.Exception!.InnerException!.Message)),
+                    TaskContinuationOptions.OnlyOnFaulted);
             }
         }
 
         /// <summary>
         /// Items provider for Virtualize. Logs keeps growing while this runs, so the total count it
-        /// reports is a snapshot.
+        /// reports is a snapshot; ReadLogs asks for a refresh once the whole file is read.
         /// </summary>
         async ValueTask<ItemsProviderResult<string>> LoadLogs(ItemsProviderRequest request)
         {
@@ -79,12 +86,17 @@ namespace Pelbenor.Components.Core
             {
                 await Task.Delay(500);
             }
-            var numProducts = Logs.Count;
-            // Clamps the page to the lines that exist. For example, with 30 lines, start 25 and
-            // count 10, it returns 5.
-            var numToReturn = Math.Min(request.Count, numProducts - request.StartIndex);
-            var products =Logs.Skip(request.StartIndex).Take(numToReturn);
-            return new ItemsProviderResult<string>(products, numProducts);
+            // The reader adds lines on its own thread, so the count and the page are taken under
+            // the list's lock and the page is copied before it is let go.
+            lock (Logs)
+            {
+                var numProducts = Logs.Count;
+                // Clamps the page to the lines that exist. For example, with 30 lines, start 25 and
+                // count 10, it returns 5.
+                var numToReturn = Math.Min(request.Count, numProducts - request.StartIndex);
+                var products =Logs.Skip(request.StartIndex).Take(numToReturn).ToList();
+                return new ItemsProviderResult<string>(products, numProducts);
+            }
         }
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -98,6 +110,7 @@ namespace Pelbenor.Components.Core
             builder.AddAttribute(6, "ChildContent", (RenderFragment<string>)RenderLine);
             // Shown for rows that Virtualize has not loaded yet.
             builder.AddAttribute(7, "Placeholder", (RenderFragment<PlaceholderContext>)(_ => placeholder => placeholder.AddMarkupContent(0, "<div>loading</div>")));
+            builder.AddComponentReferenceCapture(12, component => LogList = (Virtualize<string>)component);
             builder.CloseComponent();
             builder.CloseElement();
             builder.AddMarkupContent(8, "\r\n");
@@ -179,6 +192,11 @@ namespace Pelbenor.Components.Core
         private CancellationTokenSource CancellationTokeSource { get; set; }
 
         private ReadFileProgress ReadProgress { [return: NotNull] get; set; }
+
+        private Virtualize<string> LogList { get; set; }
+
+        [Inject, NotNull]
+        private ToastService? ToastService { get; set; }
     #region Implementation of IDisposable
 
         /// <summary>
