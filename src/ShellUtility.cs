@@ -24,7 +24,7 @@ namespace Pelbenor.Components.Core
                 {
                     return "";
                 }
-                Process process = new Process();
+                using Process process = new Process();
                 //有些命令带参数-前面会有空格，导致shell会当文件名执行，从而报错误。
                 process.StartInfo.FileName = "/bin/bash";
                 // Inner double quotes are escaped so the whole command stays one quoted -c
@@ -36,13 +36,15 @@ namespace Pelbenor.Components.Core
                 process.StartInfo.RedirectStandardOutput = true;
                 process.StartInfo.RedirectStandardError = true;
                 process.Start();
+                // Stderr is drained alongside, so a command that fills its pipe does not wait on us.
+                var error = process.StandardError.ReadToEndAsync();
                 string output = "";
                 // ReadToEnd returns only once bash closes stdout, so this call waits for the
                 // command's output to finish.
                 output += process.StandardOutput.ReadToEnd();
                 // Stderr is appended after all of stdout, so the two streams are never interleaved
                 // in the result.
-                output += process.StandardError.ReadToEnd();
+                output += error.Result;
                 process.Close();
                 process.Dispose();
                 return output;
@@ -69,7 +71,7 @@ namespace Pelbenor.Components.Core
                 {
                     return "";
                 }
-                Process process = new Process();
+                using Process process = new Process();
                 //有些命令带参数-前面会有空格，导致shell会当文件名执行，从而报错误。
                 process.StartInfo.FileName = "/bin/bash";
                 command = command.Replace("\"", "\\\"");
@@ -78,18 +80,24 @@ namespace Pelbenor.Components.Core
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardOutput = true;
                 process.StartInfo.RedirectStandardError = true;
+                process.StartInfo.RedirectStandardInput = true;
                 process.Start();
-                string output = "";
-                output += process.StandardOutput.ReadToEnd();
-                // The check looks for the literal text "(y|n)", and only after all stdout has been
-                // read.
-                if(output.Contains("(y|n)"))
-                    process.StandardInput.WriteLine(args);
+                var error = process.StandardError.ReadToEndAsync();
+                var output = new System.Text.StringBuilder();
+                // Stdout is read as it comes, so the answer is written while the script waits at
+                // a prompt that ends with the literal text "(y|n)".
+                int c;
+                while ((c = process.StandardOutput.Read()) >= 0)
+                {
+                    output.Append((char)c);
+                    if (c == ')' && output.ToString().EndsWith("(y|n)"))
+                        process.StandardInput.WriteLine(args);
+                }
                 // Stderr is appended after stdout, as in the single-argument version.
-                output += process.StandardError.ReadToEnd();
+                output.Append(error.Result);
                 process.Close();
                 process.Dispose();
-                return output;
+                return output.ToString();
             }
             catch (Exception ex)
             {

@@ -39,10 +39,10 @@ namespace Pelbenor.Components.Core
                     foreach (var strArr in Split(result))
                     {
                         int index = 0;
-                        // A six-column row has a leading status marker in front of the unit name,
-                        // so every column index shifts by one; SUB is the fourth column after the
-                        // name.
-                        if (strArr.Length == 6)
+                        // A row whose first column is not a service name has a leading status
+                        // marker in front of the unit name, so every column index shifts by one;
+                        // SUB is the fourth column after the name.
+                        if (!strArr[0].EndsWith(".service"))
                             index = 1;
                         _pelbenorServices.Add(new PelbenorService
                         {

@@ -36,6 +36,17 @@ public class SystemTests
         Assert.False(unknown.Result);
         Assert.Contains("not found", unknown.Info);
         Assert.Equal("Invalid service name", manager.RestartService("a;reboot").Info);
+
+        // A failed unit is listed with systemd's marker in front of its name.
+        File.AppendAllText(Path.Combine(TestRoot.Path, "StandIns", "services"), "PelbenorFail.service enabled failed\n");
+        Assert.Equal("failed", manager.GetPelbenorServices().Single(s => s.UNIT == "PelbenorFail.service").SUB);
+    }
+
+    [Fact]
+    public async Task ShellUtility_AnswersAYesNoPromptWhileTheScriptWaits()
+    {
+        var answered = Task.Run(() => ShellUtility.GetResult("echo -n 'Continue (y|n)'; read a; echo answered $a", "y"));
+        Assert.Equal("Continue (y|n)answered y\n", await answered.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]
