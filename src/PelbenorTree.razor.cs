@@ -339,7 +339,7 @@ namespace Pelbenor.Components.Core
             StateHasChanged();
         }
 
-        private async void OnChange(InputFileChangeEventArgs args)
+        private async Task OnChange(InputFileChangeEventArgs args)
         {
             if (OnFileUpload != null)
             {

@@ -59,8 +59,8 @@ public class PelbenorChromaSelectDataDialog : ComponentBase
             // Each channel's Select value is its position in ChromInfo.List as a string, so the
             // selected int maps straight to PlotModels and Channels.
             _channels = _dataSource.ChromInfo.List.Select((c, index) => new SelectedItem(index.ToString(), c.Name)).ToList();
-            // The preview shows the first plot, but _channelIndex is not reset here and keeps any
-            // earlier choice.
+            // A new file starts at its first channel, so the preview and the returned index agree.
+            _channelIndex = 0;
             _plotManager.Init(ChromaService.PlotModels[0]);
 
             StateHasChanged();
