@@ -236,7 +236,7 @@ public partial class PelbenorDataProccess : PelbenorComponentBase
             var commonPath = temp.First();
             while (!string.IsNullOrEmpty(commonPath))
             {
-                if (temp.Find(a => !a.Contains(commonPath)) == null)
+                if (temp.Find(a => !a.StartsWith(commonPath.TrimEnd('/') + "/")) == null)
                 {
                     break;
                 }
@@ -473,9 +473,9 @@ public partial class PelbenorDataProccess : PelbenorComponentBase
         {
             if (Directory.Exists(path))
             {
-                _deleteSuccessCount++;
                 Backups.Copy(path);
                 Directory.Delete(path, true);
+                _deleteSuccessCount++;
             }
         }
         catch (Exception ex)
