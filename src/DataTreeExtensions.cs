@@ -111,9 +111,7 @@ namespace Pelbenor.Components.Core {
                     }
                     else
                     {
-                        // GetFileNameWithoutExtension drops the text after a dot in a folder name,
-                        // e.g. "run.v2" shows as "run". The lazy version keeps the whole name.
-                        item.Text = Path.GetFileNameWithoutExtension(dir.FullName);
+                        item.Text = Path.GetFileName(dir.FullName);
                         item.Icon = "fa-solid fa-folder";
                         item.ExpandIcon = "fa-solid fa-folder-open";
                         item.HasChildren = (showData) ? Directory.EnumerateFileSystemEntries(dir.FullName).Any()
@@ -169,6 +167,7 @@ namespace Pelbenor.Components.Core {
                 //遍历直到根节点
                 var temp = dir;
                 TreeViewItem<string> childItem = null;
+                var first = true;
                 // The walk stops at rootdir, so the root itself never becomes a node. Paths are
                 // compared by FullName, so the separator style must match.
                 while (temp != null && temp.FullName != rootdir.FullName)
@@ -197,7 +196,7 @@ namespace Pelbenor.Components.Core {
                             {
                                 // The first real folder above a match gets its direct
                                 // subdirectories loaded, so its siblings are listed as well.
-                                LoadData(matchedParent, showData, temp);
+                                LoadData(matchedParent, showData, temp, allItems);
                             }
                             childItem = matchedParent;
                             allItems.Add(matchedParent);
@@ -214,7 +213,14 @@ namespace Pelbenor.Components.Core {
                                 // are already linked, so linking stops here.
                                 childItem = null;
                             }
+                            else if (first)
+                            {
+                                // A first real folder built earlier, e.g. only as an ancestor,
+                                // gets the match and its siblings loaded as well.
+                                LoadData(matchedParent, showData, temp, allItems);
+                            }
                         }
+                        first = false;
                     }
                     temp = temp.Parent;
                 }
@@ -232,9 +238,10 @@ namespace Pelbenor.Components.Core {
 
         /// <summary>
         /// Adds every direct subdirectory of directory under parent, skipping any whose FullName is
-        /// already a child. It expands parent only if at least one subdirectory exists.
+        /// already a child, and registers each new node in allItems so that a later match reuses it.
+        /// It expands parent only if at least one subdirectory exists.
         /// </summary>
-        private static void LoadData(TreeViewItem<string> parent, bool showData, DirectoryInfo directory)
+        private static void LoadData(TreeViewItem<string> parent, bool showData, DirectoryInfo directory, List<TreeViewItem<string>> allItems)
         {
             var dirs = directory.EnumerateDirectories();
             parent.IsExpand= dirs.Any();
@@ -258,6 +265,7 @@ namespace Pelbenor.Components.Core {
                             : Directory.EnumerateFileSystemEntries(item.FullName).Any(i => !IsData(i));//是否有可展开的节点						
                     }
                     parent.Items.Add(subitem);
+                    allItems.Add(subitem);
                 }//if (parent.Items.Find(i=>i.Value==item.FullName) is null)
             }
         }
