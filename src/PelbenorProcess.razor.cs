@@ -39,10 +39,10 @@ public class PelbenorProcess : PelbenorComponentBase
 
     int Value { get; set; } = 0;
 
-    protected override void OnInitialized()
+    protected override async Task OnInitializedAsync()
     {
-        base.OnInitialized();
-        OnStart();
+        await base.OnInitializedAsync();
+        await OnStart();
     }
 
     /// <summary>

@@ -24,8 +24,7 @@ namespace Pelbenor.Components.Core
         protected override void OnParametersSet()
         {
             base.OnParametersSet();
-            if (DataSource.ChromInfo.ESignatures != null)
-                _canSignuture = DataSource.ChromInfo.ESignatures.Find(i => i.SignedBy == AppContext.UserName) == null;
+            _canSignuture = DataSource.ChromInfo.ESignatures?.Find(i => i.SignedBy == AppContext.UserName) == null;
         }
         private Task OnShowESignDialog()
         {
