@@ -223,6 +223,9 @@ public class CompareTests
         Assert.True(File.Exists($"{Folder("move/copy")}/m1.data/info.json"));
         Assert.True(File.Exists($"{Folder("move/copy")}/sub/m2.data/info.json"));
         Assert.All(paths, p => Assert.True(Directory.Exists(p)));
+        // A single folder keeps its name below the target.
+        Assert.True(PelbenorDataProccess.MoveDatasToPath([Folder("move/from/sub")], "Data/CompareTests/move/one").Result);
+        Assert.True(File.Exists($"{Folder("move/one")}/sub/m2.data/info.json"));
 
         Assert.True(PelbenorDataProccess.MoveDatasToPath(paths, "Data/CompareTests/move/to", false).Result);
         Assert.True(File.Exists($"{Folder("move/to")}/sub/m2.data/info.json"));

@@ -35,6 +35,10 @@ public class DataTests
         Thread.Sleep(20);
         Package("sort", "a_second");
         Package("search/deep", "needle");
+        Package("multi/x", "qq1");
+        Package("multi/x/qq2", "in");
+        Package("multi/y/z", "qq3");
+        Package("multi/y", "qq4");
         var cfg = ProChromCfg.GetInstance().UsrCfg;
         var (type, desc) = (cfg.SortType, cfg.SortDesc);
         try
@@ -48,6 +52,11 @@ public class DataTests
             Assert.Equal(["b_first", "a_second"], Names(DataSortType.FileExtension, true));
             Assert.Equal(["b_first", "a_second"], Names(DataSortType.CreationTime, false));
             Assert.Equal(["a_second", "b_first"], Names(DataSortType.CreationTime, true));
+            // By name, qq2 comes after qq1 has listed it, and qq4 after qq3 has built its folder y.
+            (cfg.SortType, cfg.SortDesc) = (DataSortType.FileExtension, false);
+            var multi = Assert.Single(DataTreeExtensions.GetSearchedTreeViewItems($"{TestRoot.Path}/Data/DataTests", "qq"));
+            Assert.Equal(["qq1", "qq2"], multi.Items.Single(i => i.Text == "x").Items.Select(i => i.Text).Order());
+            Assert.Contains(multi.Items.Single(i => i.Text == "y").Items, i => i.Text == "qq4");
         }
         finally
         {
@@ -59,6 +68,20 @@ public class DataTests
         Assert.Equal("search", search.Text);
         Assert.True(search.IsExpand);
         Assert.Equal("needle", search.Items.Single().Items.Single().Text);
+    }
+
+    [Fact]
+    public void Tree_ShowsWhatTheUploadCallbackAdded()
+    {
+        using var ctx = new PelbenorTestContext();
+        List<TreeViewItem<string>> items = [];
+        var cut = ctx.Render<PelbenorTree>(p => p.Add(x => x.Items, items).Add(x => x.OnFileUpload, async e =>
+        {
+            await Task.Yield();
+            items.Add(new TreeViewItem<string>(e.File.Name) { Text = e.File.Name });
+        }));
+        cut.FindComponent<Microsoft.AspNetCore.Components.Forms.InputFile>().UploadFiles(InputFileContent.CreateFromText("x", "uploaded.txt"));
+        cut.WaitForAssertion(() => Assert.Contains("uploaded.txt", cut.Markup));
     }
 
     [Fact]
@@ -171,6 +194,9 @@ public class DataTests
         dialog.Find("form").Submit();
         dialog.WaitForAssertion(() => Assert.Equal(user, signature?.SignedBy));
 
+        data.ChromInfo.ESignatures = null;
+        Assert.Single(ctx.Render<PelbenorSignuature>(p => p.Add(x => x.DataSource, data)).FindAll("button"));
+        data.ChromInfo.ESignatures = [];
         var cut = ctx.Render<PelbenorSignuature>(p => p.Add(x => x.DataSource, data));
         Assert.Single(cut.FindAll("button"));
         data.ChromInfo.ESignatures!.Add(signature!);
@@ -206,6 +232,9 @@ public class DataTests
     public void SelectDialog_PreviewsTheClickedPackage()
     {
         var data = Package("select", "preview");
+        var one = Package("select", "single");
+        one.ChromInfo.List.RemoveAt(1);
+        one.Save();
         using var ctx = new PelbenorTestContext();
         (string Path, int Channel) chosen = default;
         var cut = ctx.Render<PelbenorChromaSelectDataDialog>(p => p.Add(x => x.Callback, (path, channel) => { chosen = (path, channel); return Task.CompletedTask; }));
@@ -216,6 +245,11 @@ public class DataTests
         cut.WaitForAssertion(() => Assert.Single(cut.FindAll(".plot-view .pelbenor-plot-channel")));
         cut.Find(".form-footer button").Click();
         Assert.Equal((data.ChromInfo.RawPath + "/", 0), chosen);
+        // After the second channel, a file with one channel opens at its first.
+        cut.FindAll(".pelbenor-chroma-select-dialog-plot .dropdown-item")[1].Click();
+        cut.FindAll(".tree-node").First(n => n.TextContent.Contains("single")).Click();
+        cut.Find(".form-footer button").Click();
+        Assert.Equal((one.ChromInfo.RawPath + "/", 0), chosen);
     }
 
     [Fact]
