@@ -98,9 +98,9 @@ namespace Pelbenor.Components.Core
                 }
             }
 
-            // With no stored names firstValue stays empty, so the selection is "1-", whose name
-            // part is an empty string.
-            await RefreshItemList("1-" + firstValue);
+            // While no sequence is applied, the first stored name is selected as its "0-" entry.
+            // With no stored names firstValue stays empty, so the name part is an empty string.
+            await RefreshItemList((SeqService.CurSeq is not null ? "1-" : "0-") + firstValue);
         }
 
         protected override void OnRegisterEvent()
@@ -311,7 +311,7 @@ namespace Pelbenor.Components.Core
                 {
                     SN = Context.DeviceSN,
                     Module = AuditModule.SequnceSet,
-                    Operation = AuditOperation.Upload,
+                    Operation = AuditOperation.load,
                     User = Context.DisplayName,
                     Description = "",
                     MsgID = "",
@@ -359,7 +359,7 @@ namespace Pelbenor.Components.Core
                     // item is last. Indices are taken from the old list, so they may point to a
                     // different entry after the refresh. With a single item idx becomes -1 and the
                     // selection is cleared.
-                    int idx = ItemNames.FindIndex(a => a.Text == seqName);
+                    int idx = ItemNames.FindIndex(a => a.Value == ItemName);
                     if (idx < ItemNames.Count - 1)
                     {
                         idx++;

@@ -206,7 +206,7 @@ public class PelbenorRunControl : PelbenorComponentBase
         }
         catch (Exception ex)
         {
-            System.Console.WriteLine(ex.Message);
+            Log.Error(ex);
         }
     }
 

@@ -97,11 +97,13 @@ namespace Pelbenor.Components.Core
                 }
             }
 
-            // A re-render can reset the tab strip, so the second tab is activated again whenever
-            // the second table was the one last in use.
-            if (CurrentIndex == 1)
+            // The tab strip is built anew when the spreadsheet closes, so the second tab is
+            // activated once when the second table was the one in use; later renders keep the
+            // tab the user picks.
+            if (CurrentIndex == 1 && !IsExcel)
             {
                 _tab?.ActiveTab(1);
+                CurrentIndex = 0;
             }
         }
 
@@ -151,8 +153,8 @@ namespace Pelbenor.Components.Core
             if (IsExcel)
             {
                 // In spreadsheet mode a reload rebuilds the sheet data instead of the table
-                // contexts. This always goes back to the first table and sets CurrentIndex to 0.
-                await SwitchExcel(0);
+                // contexts, of the table in use, or of the first when there is no second table.
+                await SwitchExcel(ShowTable2 ? CurrentIndex : 0);
             }
             else
             {
@@ -288,13 +290,14 @@ namespace Pelbenor.Components.Core
         }
         private Task OnPostDataAsync(object data)
         {
-            if (data is JsonElement root)
+            if (data is JsonElement root && !ShowCurSeq)
             {
                 SaveDataFromExcel(root);
             }
 
             // The component leaves spreadsheet mode even when the posted data is not a JSON
-            // element, and then nothing is saved.
+            // element or the sheet shows the running sequence, which is read-only; then nothing is
+            // saved.
             IsExcel = false;
 
             StateHasChanged();

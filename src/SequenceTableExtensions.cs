@@ -53,7 +53,7 @@ public static class SequenceTableExtensions
         return new DataTableDynamicContext(itemsTable, SetColumnAttributes, invisibleColumns, null, defaultVisibleColumns)
         {
             OnAddAsync = AddRowAsync, OnDeleteAsync = DeleteRowsAsync,
-            EqualityComparer = (x, y) => x.GetValue("Guid") == y.GetValue("Guid")
+            EqualityComparer = (x, y) => Equals(x.GetValue("Guid"), y.GetValue("Guid"))
 
         };
 

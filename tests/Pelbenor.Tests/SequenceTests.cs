@@ -3,13 +3,14 @@ using Bunit;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.DependencyInjection;
 using Pelbenor.Components.Core;
+using PelbenorAdmin.Authentication;
 using PelteTor.Common;
 using PelteTor.DataDef;
 using SequencePage = PelbenorWeb.App.Components.Pages.Sequence;
 
 namespace Pelbenor.Tests;
 
-public class SequenceTests
+public class SequenceTests(ReportHost host) : IClassFixture<ReportHost>
 {
     private static string SeqFile(string name) => $"{TestRoot.Path}/Sequences/{name}.sq";
 
@@ -43,6 +44,7 @@ public class SequenceTests
     public async Task Toolbar_ListsSelectsAppliesDownloadsAndDeletesSequences()
     {
         await using var ctx = new PelbenorTestContext();
+        ctx.Services.Configure<AdminAuthenticationOptions>(options => options.AdminUrl = host.AdminUrl);
         var seqs = ctx.Services.GetRequiredService<ISeqService>();
         seqs.SaveAs(seqs.CreateSeq(), "TbList");
         var cut = RenderPage(ctx);
@@ -59,6 +61,8 @@ public class SequenceTests
 
         await Publish(cut, "SeqDownload");
         cut.WaitForAssertion(() => Assert.Contains("TbList downloaded", cut.Markup));
+        // The admin server's audit records it as a download ("load"), not as an upload.
+        TestRoot.Eventually(() => Assert.Contains("\"Module\":\"SequnceSet\",\"Operation\":\"load\"", File.ReadAllText($"{TestRoot.Path}/Audit/audit.jsonl")));
 
         // The applied entry cannot be deleted; the stored one can, after confirming.
         await Publish(cut, "SeqDelete");
@@ -177,6 +181,46 @@ public class SequenceTests
     }
 
     [Fact]
+    public async Task Sheet_SavesIntoTheTableItShowsButNotIntoTheRunningSequence()
+    {
+        await using var ctx = new PelbenorTestContext();
+        var seqs = ctx.Services.GetRequiredService<ISeqService>();
+        var seq = seqs.CreateSeq();
+        seq.OpenSeq2 = true;
+        seqs.SaveAs(seq, "TbSheet");
+        var cut = RenderPage(ctx);
+        await Select(cut, "0-TbSheet");
+        string Tabs() => string.Concat(cut.FindAll(".pelbenor-sequence .tabs-item-wrap").Select(t => t.ClassList.Contains("active") ? "A" : "-"));
+        async Task<IFrame> OpenSecondSheet()
+        {
+            await cut.FindAll(".tabs-item")[1].ClickAsync(new());
+            await cut.FindAll(".table-seq .fa-table").Last().ParentElement!.ClickAsync(new());
+            return cut.FindComponent<IFrame>().Instance;
+        }
+        Task Post(IFrame sheet, string sample) => cut.InvokeAsync(() => sheet.OnPostDataAsync!(System.Text.Json.JsonDocument.Parse(
+            $"[[true, \"Modified\", \"{sample}\", \"{seq.List[0].Method}\", 1, \"Data\", \"\"]]").RootElement));
+
+        // Saving the sequence under another name while the second table's sheet is open keeps that sheet.
+        var sheet = await OpenSecondSheet();
+        var saveAs = Publish(cut, "SeqSaveAs");
+        await cut.WaitForElement(".modal-dialog .modal-footer .btn-primary").ClickAsync(new());
+        await cut.InvokeAsync(() => cut.FindComponent<Modal>().Instance.CloseCallback());
+        await saveAs;
+        await Post(sheet, "Sheet");
+        Assert.Equal(("Sample", "Sheet"), (seqs.EditingSeq.List[0].Sample, seqs.EditingSeq.List2[0].Sample));
+        // The second tab shows again once, then the tab the user picks stays through later renders.
+        Assert.Equal("-A", Tabs());
+        await cut.FindAll(".tabs-item")[0].ClickAsync(new());
+        await cut.FindAll(".table-seq .table-toolbar button").First(b => b.TextContent == "Run all").ClickAsync(new());
+        Assert.Equal("A-", Tabs());
+
+        // The running sequence's sheet is shown but not saved.
+        await Publish(cut, "SeqApply");
+        await Post(await OpenSecondSheet(), "Changed");
+        Assert.Equal(("Sheet", SeqState.Pending), (seqs.CurSeq!.List2[0].Sample, seqs.CurSeq.List2[0].State));
+    }
+
+    [Fact]
     public void NewRows_RunTheAppliedMethodOnlyWhileItIsStored()
     {
         using var ctx = new PelbenorTestContext();
@@ -209,6 +253,13 @@ public class SequenceTests
         Assert.Equal("CAB", Move("C", DataProcessType.MoveTop));
         Assert.Equal("ABC", Move("C", DataProcessType.MoveBottom));
         Assert.Equal("BAC", Move("A", DataProcessType.MoveDown));
+
+        // A row of the table built again from the stored sequence is the same row, matched by its Guid.
+        seqs.SaveAs(seq, "TbMove");
+        var shown = seqs.InitDataTableContext(new PelbenorSequenceTable(), "GridSeq1", 0, () => { }, localizer)!.GetItems().First();
+        seqs.EditingSeq = seqs.LoadFromName("TbMove")!;
+        var rebuilt = seqs.InitDataTableContext(new PelbenorSequenceTable(), "GridSeq1", 0, () => { }, localizer)!;
+        Assert.True(rebuilt.EqualityComparer!(shown, rebuilt.GetItems().First()));
     }
 
     [Fact]
