@@ -31,8 +31,8 @@ public static class DataTableDynamicExtensions
         var dataSource = tableData.Items;
         // These lists hold the columns whose flag is false, so this list holds hidden columns, not
         // visible ones.
-        var visibleColumns = tableData.ColParams.Where(i => !i.Visible).Select(i => i.Name).ToList()!;
-        var defaultVisible = tableData.ColParams.Where(i => !i.DefaultVisible).Select(i => i.Name).ToList()!;
+        var invisibleColumns = tableData.ColParams.Where(i => !i.Visible).Select(i => i.Name).ToList()!;
+        var hiddenColumns = tableData.ColParams.Where(i => !i.DefaultVisible).Select(i => i.Name).ToList()!;
         var readonlyColumns = tableData.ColParams.Where(i => !i.Editable).Select(i => i.Name).ToList()!;
         var sortColumns = tableData.ColParams.Where(i => i.Sortable).Select(i => i.Name).ToList()!;
 
@@ -73,7 +73,7 @@ public static class DataTableDynamicExtensions
                     }
                 };
             };
-        }, visibleColumns, null, defaultVisible)
+        }, invisibleColumns, null, hiddenColumns)
         {
             OnDeleteAsync = items =>
             {

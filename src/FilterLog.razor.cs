@@ -33,18 +33,18 @@ namespace Pelbenor.Components.Core
             {
                 // The token source is created before the reader starts, so a Dispose that runs
                 // first cancels it.
-                CancellationTokeSource ??= new CancellationTokenSource();
+                CancellationTokenSource ??= new CancellationTokenSource();
                 // A failure to open or read the file is shown in a toast titled with the file's
                 // name, instead of ending the task unobserved.
                 Task.Run(async () =>
                 {
                     using var fs = new StreamReader(File.OpenRead(FileName));
-                    while (!fs.EndOfStream && !CancellationTokeSource.IsCancellationRequested)
+                    while (!fs.EndOfStream && !CancellationTokenSource.IsCancellationRequested)
                     {
                         var line = await fs.ReadLineAsync();
                         // A line read after cancellation is dropped, but the loop only stops at
                         // the next condition check.
-                        if (!CancellationTokeSource.IsCancellationRequested)
+                        if (!CancellationTokenSource.IsCancellationRequested)
                         {
                             lock (Logs) Logs.Add(line);
                         }
@@ -66,7 +66,7 @@ namespace Pelbenor.Components.Core
                     }
                     // Virtualize asks for lines only when its view changes, so the lines read after
                     // its last request are announced once the file has been read.
-                    if (!CancellationTokeSource.IsCancellationRequested)
+                    if (!CancellationTokenSource.IsCancellationRequested)
                         await InvokeAsync(async () => { await LogList.RefreshDataAsync(); StateHasChanged(); });
                 }).ContinueWith(t => InvokeAsync(() => ToastService.Error(Path.GetFileName(FileName), t.Exception!.InnerException!.Message)),
                     TaskContinuationOptions.OnlyOnFaulted);
@@ -189,7 +189,7 @@ namespace Pelbenor.Components.Core
 
         double Value { get; set; }
 
-        private CancellationTokenSource CancellationTokeSource { get; set; }
+        private CancellationTokenSource CancellationTokenSource { get; set; }
 
         private ReadFileProgress ReadProgress { [return: NotNull] get; set; }
 
@@ -206,8 +206,8 @@ namespace Pelbenor.Components.Core
         {
             if (disposing)
             {
-                CancellationTokeSource?.Cancel();
-                CancellationTokeSource?.Dispose();
+                CancellationTokenSource?.Cancel();
+                CancellationTokenSource?.Dispose();
             }
         }
 

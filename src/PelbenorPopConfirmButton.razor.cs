@@ -94,7 +94,7 @@ namespace Pelbenor.Components.Core
         {
             // Until this check completes IsAuthorized stays false, so the button renders nothing
             // at first and appears only for authorized users.
-            IsAuthorized = await Authorizate();
+            IsAuthorized = await Authorize();
         }
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -106,7 +106,7 @@ namespace Pelbenor.Components.Core
             }
         }
 
-        private Task<bool> Authorizate()
+        private Task<bool> Authorize()
         {
             // Authorization is checked against the user name and AuthorizationKey once, at
             // initialization; later parameter changes do not re-check it.

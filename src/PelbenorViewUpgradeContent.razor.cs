@@ -54,7 +54,7 @@ namespace Pelbenor.Components.Core
 
         private string StatusText { get; set; }
 
-        private CancellationTokenSource CancellationToken { get; set; }
+        private CancellationTokenSource StopTokenSource { get; set; }
 
         private bool IsUpdating { get; set; }
 
@@ -138,8 +138,8 @@ namespace Pelbenor.Components.Core
             ButtonColor = Color.Success;
             ButtonIcon = ButtonStartIcon;
             // Nulled after cancelling so the next ShowProcess creates a fresh source through ??=.
-            CancellationToken?.Cancel();
-            CancellationToken = null;
+            StopTokenSource?.Cancel();
+            StopTokenSource = null;
             Value = 0;
             StatusText = "";
         }
@@ -159,22 +159,22 @@ namespace Pelbenor.Components.Core
         private async Task ShowProcess()
         {
             IsUpdating = true;
-            CancellationToken ??= new CancellationTokenSource();
+            StopTokenSource ??= new CancellationTokenSource();
             // Polling ends when either this view's stop token or the inherited
             // CancellationTokenSource token is cancelled.
-            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(CancellationToken.Token, CancellationTokenSource.Token);
-            while (!timeout.IsCancellationRequested)
+            using var polling = CancellationTokenSource.CreateLinkedTokenSource(StopTokenSource.Token, CancellationTokenSource.Token);
+            while (!polling.IsCancellationRequested)
             {
                 var process = UpgradeService.GetProcess(Item.ModuleName);
                 // Cancellation is checked again because it may arrive while GetProcess runs.
-                if (process.IsUpdating && !timeout.IsCancellationRequested)
+                if (process.IsUpdating && !polling.IsCancellationRequested)
                 {
                     Value = process.Percent;
                     StatusText = UpgradeLocalizer[process];
                     await InvokeAsync(StateHasChanged);
                     // One poll per second; cancelling during the delay throws
                     // OperationCanceledException out of the loop.
-                    await Task.Delay(1000, timeout.Token);
+                    await Task.Delay(1000, polling.Token);
                 }
                 else if(process.IsUpdating == false)
                 {
