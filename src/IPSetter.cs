@@ -58,9 +58,9 @@ namespace Pelbenor.Components.Core
             return "";
         }
 
-        public static string GetIpAddr(string suorce, string AddrName)
+        public static string GetIpAddr(string source, string AddrName)
         {
-            var reg = Regex.Match(suorce, $"inet (.*?)/[0-9]{{1,2}} brd .*? {AddrName}");
+            var reg = Regex.Match(source, $"inet (.*?)/[0-9]{{1,2}} brd .*? {AddrName}");
             if (reg.Groups.Count >= 2)
             {
                 return reg.Groups[1].Value.Trim();
@@ -68,10 +68,10 @@ namespace Pelbenor.Components.Core
             return "";
         }
 
-        public static List<string[]> GetIpAddress(string suorce, string AddrName)
+        public static List<string[]> GetIpAddress(string source, string AddrName)
         {
             var values = new List<string[]>() { };
-            var matches = Regex.Matches(suorce, $"inet (.*?)/([0-9]{{1,2}}) .*? {AddrName}:");
+            var matches = Regex.Matches(source, $"inet (.*?)/([0-9]{{1,2}}) .*? {AddrName}:");
             if (matches != null)
             {
                 foreach (Match reg in matches)
@@ -88,10 +88,10 @@ namespace Pelbenor.Components.Core
         /// <summary>
         /// 获取子网掩码
         /// </summary>
-        public static string GetIpMask(string suorce, string AddrName)
+        public static string GetIpMask(string source, string AddrName)
         {
             // Returns the prefix length, e.g. "24", not a dotted mask.
-            var reg = Regex.Match(suorce, $"inet (.*?)/([0-9]{{1,2}}).*? {AddrName}");
+            var reg = Regex.Match(source, $"inet (.*?)/([0-9]{{1,2}}).*? {AddrName}");
             if (reg.Groups.Count >= 3)
             {
                 return reg.Groups[2].Value.Trim();
@@ -102,9 +102,9 @@ namespace Pelbenor.Components.Core
         /// <summary>
         /// CIDR 掩码
         /// </summary>
-        public static string GetIPNetwork(string suorce, string AddrName)
+        public static string GetIPNetwork(string source, string AddrName)
         {
-            var reg = Regex.Match(suorce, $"inet (.*?/[0-9]{{1,2}}) .*? {AddrName}");
+            var reg = Regex.Match(source, $"inet (.*?/[0-9]{{1,2}}) .*? {AddrName}");
             if (reg.Groups.Count >= 2)
             {
                 return reg.Groups[1].Value.Trim();
@@ -115,9 +115,9 @@ namespace Pelbenor.Components.Core
         /// <summary>
         /// Operation Status
         /// </summary>
-        public static string GetOperationalStatus(string suorce, string AddrName)
+        public static string GetOperationalStatus(string source, string AddrName)
         {
-            var reg = Regex.Match(suorce, AddrName + ":.*?state (.*?) group");
+            var reg = Regex.Match(source, AddrName + ":.*?state (.*?) group");
             if (reg.Groups.Count >= 2)
             {
                 return reg.Groups[1].Value.Trim();
@@ -136,11 +136,11 @@ namespace Pelbenor.Components.Core
             return !result;
         }
 
-        public static bool IsDHCP(string suorce, string name)
+        public static bool IsDHCP(string source, string name)
         {
             if (!string.IsNullOrWhiteSpace(name))
             {
-                var reg = Regex.Match(suorce, $"inet .*? dynamic .*? {name}");
+                var reg = Regex.Match(source, $"inet .*? dynamic .*? {name}");
                 if (reg.Success)
                 {
                     return true;
@@ -149,13 +149,13 @@ namespace Pelbenor.Components.Core
             return false;
         }
 
-        public static string[] GetRoute(string suorce, string name, string ip)
+        public static string[] GetRoute(string source, string name, string ip)
         {
             string[] values = null;
-            var reg = Regex.Match(suorce, $@"via (.*?) dev {name} .*? {ip} metric ([0-9]{{1,4}})");
+            var reg = Regex.Match(source, $@"via (.*?) dev {name} .*? {ip} metric ([0-9]{{1,4}})");
             if (!reg.Success)
             {
-                reg = Regex.Match(suorce, $@"dev {name} .*? {ip} metric ([0-9]{{1,4}})");
+                reg = Regex.Match(source, $@"dev {name} .*? {ip} metric ([0-9]{{1,4}})");
             }
             if (reg.Success && reg.Groups.Count == 3)
             {
@@ -172,10 +172,10 @@ namespace Pelbenor.Components.Core
             return values;
         }
 
-        public static string GetDNS(string suorce, string name)
+        public static string GetDNS(string source, string name)
         {
             // Takes the first nameserver line after the first occurrence of name.
-            var reg = Regex.Match(suorce, name + @".*?\nnameserver (.*?)\n");
+            var reg = Regex.Match(source, name + @".*?\nnameserver (.*?)\n");
             if (reg.Success && reg.Groups.Count == 2)
             {
                 return reg.Groups[1].Value.Trim();
@@ -230,10 +230,10 @@ namespace Pelbenor.Components.Core
                             nc.DNS = dns;
                         }
 
-                        var ipaddrs2 = GetIpAddress(output, name);
-                        if (ipaddrs2 != null)
+                        var ipAddresses = GetIpAddress(output, name);
+                        if (ipAddresses != null)
                         {
-                            foreach (var item in ipaddrs2)
+                            foreach (var item in ipAddresses)
                             {
                                 var config = new IPConfig()
                                 {
@@ -253,10 +253,10 @@ namespace Pelbenor.Components.Core
         }
 
         /// <summary>
-        /// Replaces every saved entry for IPName with pv4_2s and keeps the others, then rewrites
-        /// the whole file. Entries of pv4_2s are added as given, whatever their NCName.
+        /// Replaces every saved entry for IPName with ipConfigs and keeps the others, then rewrites
+        /// the whole file. Entries of ipConfigs are added as given, whatever their NCName.
         /// </summary>
-        public static void SetIPv4(List<IPConfig> pv4_2s, string IPName)
+        public static void SetIPv4(List<IPConfig> ipConfigs, string IPName)
         {
             try
             {
@@ -269,7 +269,7 @@ namespace Pelbenor.Components.Core
                 {
                     ips = new List<IPConfig>();
                 }
-                ips.AddRange(pv4_2s);
+                ips.AddRange(ipConfigs);
 
                 var path = Directory.GetCurrentDirectory() + "/PiIP.json";
                 var json = JsonConvert.SerializeObject(ips);

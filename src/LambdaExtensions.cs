@@ -49,15 +49,15 @@ namespace Pelbenor.Components.Core
                 {
                     // Area is compared as a double here, whereas the identified rule above passes
                     // an int zero.
-                    var unConfirmterAction = new FilterKeyValueAction() { FieldKey = "area", FilterAction = FilterAction.Equal, FieldValue = (double)0 };
-                    filterAction.Filters.Add(unConfirmterAction);
+                    var undetectedFilterAction = new FilterKeyValueAction() { FieldKey = "area", FilterAction = FilterAction.Equal, FieldValue = (double)0 };
+                    filterAction.Filters.Add(undetectedFilterAction);
                 }
 
                 // Custom conditions are combined among themselves by CustomConditionLogic, then
                 // ANDed with the category group.
                 if (filter.Filters != null)
                 {
-                    var noMustFilterAction = new FilterKeyValueAction() { FilterLogic = filter.CustomConditionLogic, Filters = filter.Filters.ToList() };
+                    var customFilterAction = new FilterKeyValueAction() { FilterLogic = filter.CustomConditionLogic, Filters = filter.Filters.ToList() };
 
                     // The category group is kept and nested so custom conditions cannot widen it,
                     // e.g. "identified OR unidentified" AND "area > 5".
@@ -67,7 +67,7 @@ namespace Pelbenor.Components.Core
                         FilterLogic = FilterLogic.And,
                         Filters = new List<FilterKeyValueAction>()
                         {
-                            noMustFilterAction,
+                            customFilterAction,
                             preFilterAction
                         }
                     };

@@ -29,10 +29,10 @@ namespace Pelbenor.Components.Core {
                 List<object> paras = new List<object>();
                 foreach (object p in msg.Params)
                 {
-                    Type type1 = p.GetType();
+                    Type type = p.GetType();
                     // String parameters are localized themselves before being formatted into the
                     // message. Other values are passed through unchanged.
-                    if ((Nullable.GetUnderlyingType(type1) ?? type1) == typeof(string))
+                    if ((Nullable.GetUnderlyingType(type) ?? type) == typeof(string))
                         paras.Add(localizer[p.ToString()]);
                     else
                         paras.Add(p);

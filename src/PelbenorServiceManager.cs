@@ -32,8 +32,8 @@ namespace Pelbenor.Components.Core
             List<PelbenorService> _pelbenorServices = new List<PelbenorService>();
             try
             {
-                string GetServiceCommand = @"sudo systemctl list-units --all --type=service|grep Pelbenor";
-                var result = ShellUtility.GetResult(GetServiceCommand);
+                string command = @"sudo systemctl list-units --all --type=service|grep Pelbenor";
+                var result = ShellUtility.GetResult(command);
                 if (!string.IsNullOrWhiteSpace(result))
                 {
                     foreach (var strArr in Split(result))
@@ -51,8 +51,8 @@ namespace Pelbenor.Components.Core
                         });
                     }
                 }
-                GetServiceCommand = @"sudo systemctl list-unit-files | grep Pelbenor";
-                result = ShellUtility.GetResult(GetServiceCommand);
+                command = @"sudo systemctl list-unit-files | grep Pelbenor";
+                result = ShellUtility.GetResult(command);
                 if (!string.IsNullOrWhiteSpace(result))
                 {
                     foreach (var strArr in Split(result))
@@ -86,8 +86,8 @@ namespace Pelbenor.Components.Core
                     respMsg.Info = "Invalid service name";
                     return respMsg;
                 }
-                string GetServiceCommand = @$"sudo systemctl restart {UNIT}";
-                var result = ShellUtility.GetResult(GetServiceCommand);
+                string command = @$"sudo systemctl restart {UNIT}";
+                var result = ShellUtility.GetResult(command);
                 if (!string.IsNullOrWhiteSpace(result))
                 {
                     respMsg.Info = result;

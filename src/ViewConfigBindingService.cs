@@ -22,11 +22,11 @@ public class ViewConfigBindingService : BindingServiceBase
 
     private MtdValues? MtdValues => MethodService.EditingMtd;
 
-    public ViewConfigBindingService(IMethodService methodService, ISysCtrl sysCtrl, IStringLocalizer<ViewState> l)
+    public ViewConfigBindingService(IMethodService methodService, ISysCtrl sysCtrl, IStringLocalizer<ViewState> localizer)
     {
         MethodService = methodService;
         SysCtrl = sysCtrl;
-        Localizer = l;
+        Localizer = localizer;
     }
 
 
