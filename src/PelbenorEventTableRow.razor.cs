@@ -44,10 +44,10 @@ namespace Pelbenor.Components.Core
             // With a header "Param", column "Param(2)" gives paramIdx 1.
             if (colName.Contains(EventTableColID.Params.GetDescription(ld) + "("))
             {
-                var mtdGuid = row.GetValue(EventTableColID.Step.GetDescription(ld));
-                if (mtdGuid != null)
+                var stepName = row.GetValue(EventTableColID.Step.GetDescription(ld));
+                if (stepName != null)
                 {
-                    var mtd = MtdService.GetMtdItem(PelbenorLocalizer.GetParamName(mtdGuid.ToString(), ld));
+                    var mtd = MtdService.GetMtdItem(PelbenorLocalizer.GetParamName(stepName.ToString(), ld));
                     int paramIdx = colName.Replace(EventTableColID.Params.GetDescription(ld), "").TrimStart('(').TrimEnd(')').ToInt32() - 1;
                     if (mtd != null && mtd.Params.Count > paramIdx)
                     {

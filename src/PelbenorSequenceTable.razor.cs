@@ -260,12 +260,12 @@ namespace Pelbenor.Components.Core
             var states = new List<object>(50);
             foreach (DataRow row in seqTable.Items.Rows)
             {
-                var tmp = new List<object?>(colNames.Count);
+                var cells = new List<object?>(colNames.Count);
                 foreach (DataColumn col in seqTable.Items.Columns)
                 {
-                    tmp.Add(row[col]);
+                    cells.Add(row[col]);
                 }
-                rows.Add(tmp);
+                rows.Add(cells);
                 // Color is true for every row whose state is anything other than Pending,
                 // including an empty state.
                 var flag = row[stateKeyStr]?.ToString() != SeqState.Pending.GetDescription(System.Globalization.CultureInfo.CurrentUICulture.ToLanguageDef(), true);
@@ -387,13 +387,13 @@ namespace Pelbenor.Components.Core
 
             // TryGetDouble is tried first, so a number that fits a double comes back as a double,
             // for example 3 becomes 3.0. A number that fits neither type gives null.
-            if (element.TryGetDouble(out var intVal))
-            {
-                val = intVal;
-            }
-            else if (element.TryGetInt32(out var doubleVal))
+            if (element.TryGetDouble(out var doubleVal))
             {
                 val = doubleVal;
+            }
+            else if (element.TryGetInt32(out var intVal))
+            {
+                val = intVal;
             }
             return val;
         }

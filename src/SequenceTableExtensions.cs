@@ -11,7 +11,7 @@ public static class SequenceTableExtensions
 {
     public static Sequence? GetSequence(this ISeqService seqService, bool currentSequence)
     {
-        return currentSequence ? seqService.CurSeq : seqService.EditingSeq ?? seqService.EditingSeq;
+        return currentSequence ? seqService.CurSeq : seqService.EditingSeq;
     }
 
     public static DataTableDynamicContext? InitDataTableContext(this ISeqService seqService, ComponentBase component, string CtrlName,
@@ -39,7 +39,7 @@ public static class SequenceTableExtensions
         var invisibleColumns = tableData.ColParams
             .Where(a => !a.Visible).Select(b => b.Name).ToList();
         // This collects the columns whose DefaultVisible flag is false.
-        var defaultVisibleColumns = tableData.ColParams
+        var defaultHiddenColumns = tableData.ColParams
             .Where(a => !a.DefaultVisible).Select(b => b.Name).ToList();
         var readonlyColumns = tableData.ColParams
             .Where(a => !a.Editable).Select(b => b.Name).ToList();
@@ -50,7 +50,7 @@ public static class SequenceTableExtensions
         // CurrentUICulture.
         var stateColumn = SeqParamID.State.GetDescription(CultureInfo.CurrentUICulture.ToLanguageDef(), true);
 
-        return new DataTableDynamicContext(itemsTable, SetColumnAttributes, invisibleColumns, null, defaultVisibleColumns)
+        return new DataTableDynamicContext(itemsTable, SetColumnAttributes, invisibleColumns, null, defaultHiddenColumns)
         {
             OnAddAsync = AddRowAsync, OnDeleteAsync = DeleteRowsAsync,
             EqualityComparer = (x, y) => Equals(x.GetValue("Guid"), y.GetValue("Guid"))
@@ -61,21 +61,21 @@ public static class SequenceTableExtensions
         {
             var fieldName = col.GetFieldName();
             col.Readonly = readonlyColumns.Any(i => i == fieldName);
-            var temp = tableData.ColParams.FirstOrDefault(i => i.Name == fieldName);
-            if (temp != null)
+            var columnInfo = tableData.ColParams.FirstOrDefault(i => i.Name == fieldName);
+            if (columnInfo != null)
             {
-                if (temp.Width > 0) {
-                    col.Width = temp.Width;
+                if (columnInfo.Width > 0) {
+                    col.Width = columnInfo.Width;
                 }
 
-                col.Align = temp.Align switch
+                col.Align = columnInfo.Align switch
                 {
                     AlignDef.Left => Alignment.Left,
                     AlignDef.Center => Alignment.Center,
                     AlignDef.Right => Alignment.Right,
                     _ => Alignment.None
                 };
-                col.FormatString = temp.FormatString;
+                col.FormatString = columnInfo.FormatString;
             }
             
             // The template is rebuilt on every render, so Items, ComponentParameters and CssClass
@@ -161,17 +161,17 @@ public static class SequenceTableExtensions
 
         Task<bool> DeleteRowsAsync(IEnumerable<IDynamicObject> items)
         {
-            var itm =
+            var ids =
                 from i in items
                 select i.GetValue("Guid")?.ToString();
 
             // Values must be de-localized before the service stores them. After a delete,
             // tableData stays de-localized and is not localized again.
             tableData = localizer.DeLocalizedTableByCulture(TableType.Seq, tableData, CultureInfo.CurrentUICulture.ToLanguageDef());
-            foreach (var item in itm) {
+            foreach (var id in ids) {
                 // Each Guid is deleted and applied separately, so a failure partway leaves the
                 // earlier rows already removed. A null Guid is passed through as is.
-                seqService.UpdateSeqTable(seqItems, tableData, item, CtrlName, DataProcessType.Delete);
+                seqService.UpdateSeqTable(seqItems, tableData, id, CtrlName, DataProcessType.Delete);
 
                 seqService.ApplySeqTable(seqItems, tableData, CtrlName);
             }
@@ -185,10 +185,10 @@ public static class SequenceTableExtensions
         {
             // If there is no new row or it has no Guid, an empty string is passed as the insert
             // key.
-            var item = (
+            var id = (
                 items.FirstOrDefault()?.GetValue("Guid")?.ToString() ?? string.Empty);
             tableData = localizer.DeLocalizedTableByCulture(TableType.Seq, tableData, CultureInfo.CurrentUICulture.ToLanguageDef());
-            seqService.UpdateSeqTable(seqItems, tableData, item, CtrlName, DataProcessType.Insert);
+            seqService.UpdateSeqTable(seqItems, tableData, id, CtrlName, DataProcessType.Insert);
 
             // Like delete, this leaves tableData de-localized.
             seqService.ApplySeqTable(seqItems, tableData, CtrlName);

@@ -474,11 +474,11 @@ namespace Pelbenor.Components.Core.Extensions
             if (UnitConverter.IsPresUnit(item.Unit))
             {
                 //传感器单位统一以kPa为基础，显示时需要转换为显示单位
-                var del = Enum.Parse<PresUnit>(item.Unit);
+                var unit = Enum.Parse<PresUnit>(item.Unit);
                 // Limits are kept in kPa. item.Unit must match a PresUnit member name exactly, or
                 // Enum.Parse throws.
-                max = UnitConverter.ChangekPa2Display(max, del);
-                min = UnitConverter.ChangekPa2Display(min, del);
+                max = UnitConverter.ChangekPa2Display(max, unit);
+                min = UnitConverter.ChangekPa2Display(min, unit);
             }
             // Example: limits 0 and 450.123 with "°C" give "(<Range>:0 °C~450.12 °C)".
             return $"({Localizer["Range"]}:{Math.Round(min, 2)} {item.Unit}~{Math.Round(max, 2)} {item.Unit})";

@@ -32,7 +32,7 @@ namespace Pelbenor.Components
             tableData = localizer.GetLocalizedTableByCulture(TableType.Active,tableData, CultureInfo.CurrentUICulture.ToLanguageDef());
 
             string nameFieldName = tableData.Items.Columns[nameCol].ColumnName;// "列名";
-            var columns = tableData.Items;// 数据源
+            var dataSource = tableData.Items;// 数据源
             var NoVisibleColumns = tableData.ColParams.Where(a => !a.Visible).Select(b => b.Name).ToList(); // 不显示的列
             var NoDefaultVisibleColumns = tableData.ColParams.Where(a => !a.DefaultVisible).Select(b => b.Name).ToList(); // 默认不显示的列
             var readonlyColumns = tableData.ColParams.Where(a => !a.Editable).Select(b => b.Name).ToList(); // 不可编辑的列
@@ -88,7 +88,7 @@ namespace Pelbenor.Components
 
             // Columns in NoVisibleColumns are hidden entirely, and those in
             // NoDefaultVisibleColumns start hidden but can be shown.
-            return new DataTableDynamicContext(columns, (context, col) =>
+            return new DataTableDynamicContext(dataSource, (context, col) =>
             {
                 // 设置只读列
                 var fieldName = col.GetFieldName();
