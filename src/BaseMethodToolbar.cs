@@ -22,7 +22,7 @@ public abstract class BaseMethodToolbar : EventComponentBase
     private IAppContext? Context { get; set; }
 
     [Inject, NotNull]
-    private NavigationManager? NM { get; set; }
+    private NavigationManager? NavigationManager { get; set; }
 
     [Inject]
     [NotNull]
@@ -48,7 +48,7 @@ public abstract class BaseMethodToolbar : EventComponentBase
 
     [Inject]
     [NotNull]
-    private IDeviceStatusTemplateProvider? ChartProvider { get; set; }
+    private IDeviceStatusTemplateProvider? TemplateProvider { get; set; }
 
     [Inject]
     [NotNull]
@@ -83,7 +83,7 @@ public abstract class BaseMethodToolbar : EventComponentBase
 
     protected bool IsLocalUrl {
         get {
-            Uri uri = new Uri(NM.Uri);
+            Uri uri = new Uri(NavigationManager.Uri);
             return uri.IsLoopback;
         }
     }

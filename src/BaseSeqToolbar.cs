@@ -34,7 +34,7 @@ namespace Pelbenor.Components.Core
 
         [Inject]
         [NotNull]
-        protected NavigationManager? NM { get; set; }
+        protected NavigationManager? NavigationManager { get; set; }
 
         [Inject]
         [NotNull]
@@ -60,7 +60,7 @@ namespace Pelbenor.Components.Core
         {
             get
             {
-                return new Uri(NM.Uri).IsLoopback;
+                return new Uri(NavigationManager.Uri).IsLoopback;
             }
         }
 

@@ -23,7 +23,7 @@ public class InfoBar : PelbenorComponentBase
     /// Once false, the bar renders nothing, whatever errors exist. Within this class only
     /// OnClickClose clears it.
     /// </summary>
-    public bool DP { get; set; } = true;
+    public bool IsDisplayed { get; set; } = true;
 
     /// <summary>
     /// Background tied to the displayed severity. It is recomputed on each poll while collapsed.
@@ -40,7 +40,7 @@ public class InfoBar : PelbenorComponentBase
     {
         // Cleared before the callback so the bar hides on the next render even when
         // OnToggleInfoBar is null.
-        DP = false;
+        IsDisplayed = false;
         if (OnToggleInfoBar != null)
         {
             await OnToggleInfoBar(false);
@@ -147,7 +147,7 @@ public class InfoBar : PelbenorComponentBase
         if (errorStatusesList != null && errorStatusesList.Count > 0)
         {
             // Expanded view: all errors in a block fixed just above the bottom edge.
-            if (Open && DP)
+            if (Open && IsDisplayed)
             {
                 // Only the first row gets the collapse and close icons; later rows show text only.
                 bool isFirst = true;
@@ -196,7 +196,7 @@ public class InfoBar : PelbenorComponentBase
                 }
                 __builder.CloseElement();
             }
-            else if (DP)
+            else if (IsDisplayed)
             {
                 __builder.OpenElement(30, "div");
                 __builder.AddAttribute(31, "class", "d-flex justify-content-between px-3 py-2");

@@ -37,7 +37,7 @@ public class PelbenorMethodPreview : BootstrapModuleComponentBase, IDisposable
 
     [Inject]
     [NotNull]
-    IDeviceStatusTemplateProvider? ChartProvider { get; set; }
+    IDeviceStatusTemplateProvider? TemplateProvider { get; set; }
 
     [Inject]
     [NotNull]
@@ -93,11 +93,11 @@ public class PelbenorMethodPreview : BootstrapModuleComponentBase, IDisposable
     protected override async Task OnInitializedAsync()
     {
         await base.OnInitializedAsync();
-        List<string> viewnames = await ChartProvider.GetViews();
+        List<string> viewnames = await TemplateProvider.GetViews();
         _views = [.. viewnames.Select(i => new SelectedItem(i, i))];
         // The first view listed is the one shown at start.
         _currentViewName = _views.FirstOrDefault()?.Value;
-        _content = await ChartProvider.GetTemplate(_currentViewName);
+        _content = await TemplateProvider.GetTemplate(_currentViewName);
     }
 
     /// <summary>
@@ -280,7 +280,7 @@ public class PelbenorMethodPreview : BootstrapModuleComponentBase, IDisposable
         if (_currentViewName != viewName)
         {
             _currentViewName = viewName;
-            _content = await ChartProvider.GetTemplate(_currentViewName);
+            _content = await TemplateProvider.GetTemplate(_currentViewName);
             StateHasChanged();
         }
     }

@@ -31,7 +31,7 @@ public class PelbenorRunControl : PelbenorComponentBase
     IStringLocalizer<PelbenorRunControl>? Localizer { get; set; }
 
     [Inject]
-    NavigationManager? nm { get; set; }
+    NavigationManager? NavigationManager { get; set; }
 
     [CascadingParameter]
     Func<Task>? OnCloseAsync { get; set; }
@@ -40,9 +40,9 @@ public class PelbenorRunControl : PelbenorComponentBase
     /// Repeat count used only in mode 2. The input below limits it to 1..999 and is disabled in the
     /// other modes.
     /// </summary>
-    private int radioNumber { get; set; } = 5;
+    private int RepeatCount { get; set; } = 5;
 
-    private int Number { get; set; } = 1;
+    private int RunMode { get; set; } = 1;
 
     IEnumerable<SelectedItem>? Items { get; set; }
     IEnumerable<SelectedItem>? RadioItems { get; set; }
@@ -112,23 +112,23 @@ public class PelbenorRunControl : PelbenorComponentBase
         {
             if (Name != null)
             {
-                int intNumber = 0;
+                int runCount = 0;
                 // Maps the radio mode to a run count: 0 gives -1 (unlimited), 1 gives 1, and 2
-                // gives radioNumber, for example 5. Any other mode leaves 0, which SetRun turns
+                // gives RepeatCount, for example 5. Any other mode leaves 0, which SetRun turns
                 // into -1.
-                if (Number == 0)
+                if (RunMode == 0)
                 {//不限
-                    intNumber = -1;
+                    runCount = -1;
                 }
-                else if (Number == 1)
+                else if (RunMode == 1)
                 { //单运
-                    intNumber = 1;
+                    runCount = 1;
                 }
-                else if (Number == 2)
+                else if (RunMode == 2)
                 {//做多次
-                    intNumber = radioNumber;
+                    runCount = RepeatCount;
                 }
-                RunRespMsg run = await this.SetRun(Name!, intNumber);
+                RunRespMsg run = await this.SetRun(Name!, runCount);
                 if (!run.Result)
                 {
                     await ToastService.Error(this.Localizer["WarningText"]!, run.Info);
@@ -235,9 +235,9 @@ public class PelbenorRunControl : PelbenorComponentBase
         builder.OpenComponent<RadioList<int>>(15);
         builder.AddAttribute(16, "Items", RadioItems);
         builder.AddAttribute(17, "IsVertical", true);
-        builder.AddAttribute(18, "Value", Number);
-        builder.AddAttribute(19, "ValueChanged", EventCallback.Factory.Create<int>(this, value => Number = value));
-        builder.AddAttribute(20, "ValueExpression", (Expression<Func<int>>)(() => Number));
+        builder.AddAttribute(18, "Value", RunMode);
+        builder.AddAttribute(19, "ValueChanged", EventCallback.Factory.Create<int>(this, value => RunMode = value));
+        builder.AddAttribute(20, "ValueExpression", (Expression<Func<int>>)(() => RunMode));
         builder.CloseComponent();
         builder.CloseElement();
 
@@ -246,10 +246,10 @@ public class PelbenorRunControl : PelbenorComponentBase
         builder.OpenComponent<BootstrapInputNumber<int>>(23);
         builder.AddAttribute(24, "Max", "999");
         builder.AddAttribute(25, "Min", "1");
-        builder.AddAttribute(26, "IsDisabled", Number != 2);
-        builder.AddAttribute(27, "Value", radioNumber);
-        builder.AddAttribute(28, "ValueChanged", EventCallback.Factory.Create<int>(this, value => radioNumber = value));
-        builder.AddAttribute(29, "ValueExpression", (Expression<Func<int>>)(() => radioNumber));
+        builder.AddAttribute(26, "IsDisabled", RunMode != 2);
+        builder.AddAttribute(27, "Value", RepeatCount);
+        builder.AddAttribute(28, "ValueChanged", EventCallback.Factory.Create<int>(this, value => RepeatCount = value));
+        builder.AddAttribute(29, "ValueExpression", (Expression<Func<int>>)(() => RepeatCount));
         builder.CloseComponent();
         builder.CloseElement();
 

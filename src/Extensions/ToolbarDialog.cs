@@ -12,17 +12,17 @@ namespace Pelbenor.Components.Core.Extensions
     /// </summary>
     public static class ToolbarDialog
     {
-        public static async Task<string> ShowDialog(this DialogService service, ComponentBase component, string title, string methodName, string className, AuditModule audit, List<string> items, string labelText = "方法名称：", string footerSaveButtonText = "保存")
+        public static async Task<string> ShowDialog(this DialogService service, ComponentBase component, string title, string name, string className, AuditModule audit, List<string> items, string labelText = "方法名称：", string footerSaveButtonText = "保存")
         {
             TaskCompletionSource<string> runTask = new TaskCompletionSource<string>();
-            var op = CreateDialogOption(component, title, methodName, className, runTask, labelText, footerSaveButtonText, audit, items);
+            var op = CreateDialogOption(component, title, name, className, runTask, labelText, footerSaveButtonText, audit, items);
             await service.Show(op);
             // The returned task waits for save or close, not just for the dialog to appear.
             // Closing without saving yields "".
             return await runTask.Task;
         }
 
-        private static DialogOption CreateDialogOption(ComponentBase component, string title, string methodName, string className, TaskCompletionSource<string> runTask, string labelText, string footerSaveButtonText, AuditModule audit, List<string> items)
+        private static DialogOption CreateDialogOption(ComponentBase component, string title, string name, string className, TaskCompletionSource<string> runTask, string labelText, string footerSaveButtonText, AuditModule audit, List<string> items)
         {
             var isConfirm = false;
             // Duplicate suggestions are removed before they reach the AutoComplete.
@@ -32,11 +32,11 @@ namespace Pelbenor.Components.Core.Extensions
                 Title = title,
                 BodyTemplate = BootstrapDynamicComponent.CreateComponent<AutoComplete>(new Dictionary<string, object?>
                 {
-                    [nameof(AutoComplete.Value)] = methodName,
+                    [nameof(AutoComplete.Value)] = name,
                     [nameof(AutoComplete.ValueChanged)] = EventCallback.Factory.Create<string>(component, v =>
                     {
                         // Updates the captured local, so save returns the text last typed.
-                        methodName = v;
+                        name = v;
                     }),
                     [nameof(AutoComplete.ShowLabel)] = true,
                     [nameof(AutoComplete.DisplayText)] = labelText,
@@ -58,7 +58,7 @@ namespace Pelbenor.Components.Core.Extensions
                     isConfirm = true;
                     await op.CloseDialogAsync();
                     // TrySetResult keeps only the first result that arrives.
-                    runTask.TrySetResult(methodName);
+                    runTask.TrySetResult(name);
                 });
                 builder.CloseComponent();
             };
