@@ -100,7 +100,7 @@ public class PelbenorColorPicker : ComponentBase
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenComponent<ColorPicker>(0);
-        builder.AddAttribute(1, "ShowLabel", (bool?)true);
+        builder.AddAttribute(1, "ShowLabel", true);
         builder.AddAttribute(2, "IsSupportOpacity", true);
         builder.AddAttribute(3, "DisplayText", DisplayText);
         builder.AddAttribute(4, "Value", _argbValueString);

@@ -95,7 +95,7 @@ namespace Pelbenor.Components.Core
                     builder.OpenComponent<Table<DynamicObject>>(9);
                     builder.AddAttribute(10, "ShowSearch", true);
                     builder.AddAttribute(11, "SearchMode", SearchMode.Top);
-                    builder.AddAttribute(12, "CustomerSearchModel", (ITableSearchModel)_customerSearchModel);
+                    builder.AddAttribute(12, "CustomerSearchModel", _customerSearchModel);
                     builder.AddAttribute(13, "IsBordered", true);
                     builder.AddAttribute(14, "FixedMultipleColumn", true);
                     builder.AddAttribute(15, "DynamicContext", _dataTableDynamicContext);
@@ -104,7 +104,7 @@ namespace Pelbenor.Components.Core
                     builder.AddAttribute(18, "AllowResizing", true);
                     builder.AddAttribute(19, "IsPagination", true);
                     // Page sizes offered to the user. The table starts from one of these.
-                    builder.AddAttribute(20, "PageItemsSource", (IEnumerable<int>)new int[] { 20, 40, 100 });
+                    builder.AddAttribute(20, "PageItemsSource", new int[] { 20, 40, 100 });
                     builder.AddAttribute(21, "SearchText", _searchText);
                     builder.AddAttribute(22, "CollapsedTopSearch", true);
                     builder.AddAttribute(23, "CustomerSearchTemplate", (RenderFragment<ITableSearchModel>)(context => searchBuilder =>

@@ -213,7 +213,7 @@ namespace Pelbenor.Components.Core
             builder.AddAttribute(2, "class", ClassString);
 
             builder.OpenComponent<Markdown>(3);
-            builder.AddAttribute(4, "IsViewer", (bool?)true);
+            builder.AddAttribute(4, "IsViewer", true);
             builder.AddAttribute(5, "Value", UpgradeText);
             builder.AddAttribute(6, "class", "pelbenor-upg-md");
             builder.CloseComponent();
@@ -225,7 +225,7 @@ namespace Pelbenor.Components.Core
             builder.OpenElement(10, "div");
             builder.AddAttribute(11, "class", "pelbenor-process-wrapper");
             builder.OpenComponent<Progress>(12);
-            builder.AddAttribute(13, "Height", (int?)35);
+            builder.AddAttribute(13, "Height", 35);
             builder.AddAttribute(14, "Value", (double)Value);
             builder.AddAttribute(15, "Color", Color.Success);
             builder.CloseComponent();
