@@ -168,17 +168,17 @@ public abstract class BaseMethodToolbar : EventComponentBase
         if (res.Result) {
             res = MethodService.Apply(MtdValues);
             if (res.Result) {
-                await ToastService.Success((string)Localizer["ToastSuccessText"], (string)PelbenorLocalizer[res.Msg]);
+                await ToastService.Success(Localizer["ToastSuccessText"], PelbenorLocalizer[res.Msg]);
                 if (OnMethodChanged != null) {
                     await OnMethodChanged(MethodName);
                 }
             }
             else {
-                await ToastService.Error((string)Localizer["ToastErrorText"], (string)PelbenorLocalizer[res.Msg]);
+                await ToastService.Error(Localizer["ToastErrorText"], PelbenorLocalizer[res.Msg]);
             }
         }
         else {
-            await ToastService.Error((string)Localizer["ToastErrorText"], (string)PelbenorLocalizer[res.Msg]);
+            await ToastService.Error(Localizer["ToastErrorText"], PelbenorLocalizer[res.Msg]);
         }
     }
 
@@ -188,7 +188,7 @@ public abstract class BaseMethodToolbar : EventComponentBase
             res = MethodService.SaveAs(MtdValues, Name);
             if (res.Result) {
                 RefreshMtdList();
-                await ToastService.Success((string)Localizer["ToastSuccessText"], (string)PelbenorLocalizer[res.Msg]);
+                await ToastService.Success(Localizer["ToastSuccessText"], PelbenorLocalizer[res.Msg]);
                 // Reloading only happens when saving over the current name, so edits read back as
                 // stored; under a new name only MethodName changes and callers reload.
                 if(MethodName == Name) {
@@ -203,7 +203,7 @@ public abstract class BaseMethodToolbar : EventComponentBase
                 }
             }
             else {
-                await ToastService.Error((string)Localizer["ToastErrorText"], (string)PelbenorLocalizer[res.Msg]);
+                await ToastService.Error(Localizer["ToastErrorText"], PelbenorLocalizer[res.Msg]);
             }
         }
         else {
@@ -213,7 +213,7 @@ public abstract class BaseMethodToolbar : EventComponentBase
             if (string.IsNullOrEmpty(content)) {
                 content = new LocalizedString(res.Info, res.Info);
             }
-            await ToastService.Error((string)Localizer["ToastErrorText"], (string)content);
+            await ToastService.Error(Localizer["ToastErrorText"], content);
         }
 
         return res;
@@ -223,16 +223,16 @@ public abstract class BaseMethodToolbar : EventComponentBase
         List<string> names = MethodService.GetMtdNameList("");
         // The suggested name is the current name with "2" appended, e.g. "Flow" becomes "Flow2";
         // an empty result means the dialog was cancelled.
-        string methodName = await ToolbarDialog.ShowDialog(DialogService, this, (string)Localizer["SaveAsText"], MethodName + "2", "pelbenor-method-dialog", AuditModule.Method, names,
-            (string)Localizer["MethodName"], (string)Localizer["DialogSaveButtonText"]);
+        string methodName = await ToolbarDialog.ShowDialog(DialogService, this, Localizer["SaveAsText"], MethodName + "2", "pelbenor-method-dialog", AuditModule.Method, names,
+            Localizer["MethodName"], Localizer["DialogSaveButtonText"]);
         if (methodName != "") {
             // Only an exact, case-sensitive match with an existing name asks for confirmation
             // before overwriting.
             if (names.Exists(s => s.Equals(methodName))) {
                 SwalOption option = new SwalOption() {
                     Category = SwalCategory.Information,
-                    Title = (string)Localizer["SaveAsDialogTitle"],
-                    Content = (string)Localizer["SaveAsDialogContent"],
+                    Title = Localizer["SaveAsDialogTitle"],
+                    Content = Localizer["SaveAsDialogContent"],
                     ShowClose = true,
                 };
                 if (await SwalService!.ShowModal(option)) {
@@ -256,7 +256,7 @@ public abstract class BaseMethodToolbar : EventComponentBase
 
     protected Task CompareAsync() {
         return DialogService.Show(new DialogOption() {
-            Title = (string)Localizer["MethodCompareText"],
+            Title = Localizer["MethodCompareText"],
             ShowFooter = false,
             Component = BootstrapDynamicComponent.CreateComponent<PelbenorMethodCompare>()
         });
@@ -264,8 +264,8 @@ public abstract class BaseMethodToolbar : EventComponentBase
 
     protected virtual async Task AddAsync() {
         List<string> names = MethodService.GetMtdNameList("");
-        string methodName = await ToolbarDialog.ShowDialog(DialogService, this, (string)Localizer["AddText"], MethodName + "2", "pelbenor-method-dialog", AuditModule.Method, names, 
-            (string)Localizer["MethodName"], (string)Localizer["DialogSaveButtonText"]);
+        string methodName = await ToolbarDialog.ShowDialog(DialogService, this, Localizer["AddText"], MethodName + "2", "pelbenor-method-dialog", AuditModule.Method, names, 
+            Localizer["MethodName"], Localizer["DialogSaveButtonText"]);
         if (methodName != "") {
             // A fresh method replaces the editing one before saving, so any unsaved edits to the
             // previous method are discarded.
@@ -282,9 +282,9 @@ public abstract class BaseMethodToolbar : EventComponentBase
 
     protected virtual async Task ShowModal() {
         SwalOption option = new SwalOption() {
-            Title = (string)Localizer["ShowModalTitle"],
+            Title = Localizer["ShowModalTitle"],
             Category = SwalCategory.Warning,
-            Content = (string)Localizer["ShowModalContent", MethodName],
+            Content = Localizer["ShowModalContent", MethodName],
         };
         if (await SwalService!.ShowModal(option)) {
 
@@ -295,7 +295,7 @@ public abstract class BaseMethodToolbar : EventComponentBase
             // the prompt.
             RespMsg res = MethodService.Delete(MtdValues);
             if (res.Result) {
-                await ToastService.Success((string)Localizer["ToastSuccessText"], (string)PelbenorLocalizer[res.Msg]);
+                await ToastService.Success(Localizer["ToastSuccessText"], PelbenorLocalizer[res.Msg]);
                 RefreshMtdList();
                 // If the deleted method was the only one, nothing is selected or loaded and
                 // MethodName keeps the deleted name.
@@ -311,7 +311,7 @@ public abstract class BaseMethodToolbar : EventComponentBase
                 }
             }
             else {
-                await ToastService.Error((string)Localizer["ToastErrorText"], (string)PelbenorLocalizer[res.Msg]);
+                await ToastService.Error(Localizer["ToastErrorText"], PelbenorLocalizer[res.Msg]);
             }
         }
     }
@@ -326,7 +326,7 @@ public abstract class BaseMethodToolbar : EventComponentBase
 
             // The extension check is case-sensitive, so only a lowercase ".pm" is accepted.
             if (Path.GetExtension(file.OriginFileName) != ".pm") {
-                await ToastService.Warning((string)Localizer["UploadToastTitle"], (string)Localizer["UploadNotMethodFile", file.OriginFileName]);
+                await ToastService.Warning(Localizer["UploadToastTitle"], Localizer["UploadNotMethodFile", file.OriginFileName]);
                 return;
             }
 
@@ -336,7 +336,7 @@ public abstract class BaseMethodToolbar : EventComponentBase
             // A false result from the save is reported as an upload error and leaves the list and
             // selection unchanged.
             if (!await file.SaveToFileAsync(fileName)) {
-                await ToastService.Warning((string)Localizer["UploadToastTitle"], (string)Localizer["UploadErrorText", file.OriginFileName]);
+                await ToastService.Warning(Localizer["UploadToastTitle"], Localizer["UploadErrorText", file.OriginFileName]);
                 return;
             }
 
@@ -344,7 +344,7 @@ public abstract class BaseMethodToolbar : EventComponentBase
             MethodName = name;
             await UpdateMethod(MethodName);
 
-            await ToastService.Success((string)Localizer["UploadToastTitle"], (string)Localizer["UploadSuccessText", file.OriginFileName]);
+            await ToastService.Success(Localizer["UploadToastTitle"], Localizer["UploadSuccessText", file.OriginFileName]);
             // Uploads are audited under the File module with the load operation, the same as
             // downloads.
             this.AuditService.Log(new AuditMesg() {
@@ -360,7 +360,7 @@ public abstract class BaseMethodToolbar : EventComponentBase
         }
         catch (Exception ex) {
             PelteTor.Logger.Log.Error(ex);
-            await ToastService.Warning((string)Localizer["UploadToastTitle"], (string)Localizer["UploadErrorReason", ex.Message]);
+            await ToastService.Warning(Localizer["UploadToastTitle"], Localizer["UploadErrorReason", ex.Message]);
         }
 
     }
@@ -375,7 +375,7 @@ public abstract class BaseMethodToolbar : EventComponentBase
             using var bytes = System.IO.File.OpenRead(PelteTor.Common.mConfig.GetRootPath() + "/Methods/" + fileName);
 
             await DownloadService.DownloadFromStreamAsync(fileName, bytes);
-            await ToastService.Success((string)Localizer["DownloadToastTitle"], (string)Localizer["DownloadSuccessText", MethodName]);
+            await ToastService.Success(Localizer["DownloadToastTitle"], Localizer["DownloadSuccessText", MethodName]);
             this.AuditService.Log(new AuditMesg() {
                 SN = Context.DeviceSN,
                 Module = AuditModule.File,
@@ -389,14 +389,14 @@ public abstract class BaseMethodToolbar : EventComponentBase
         }
         catch (Exception ex) {
             PelteTor.Logger.Log.Error(ex);
-            await ToastService.Warning((string)Localizer["DownloadToastTitle"], (string)Localizer["DownloadErrorReason", ex.Message]);
+            await ToastService.Warning(Localizer["DownloadToastTitle"], Localizer["DownloadErrorReason", ex.Message]);
         }
 
     }
 
     protected async Task OnPreviewMethod() {
         DialogOption option = new DialogOption() {
-            Title = (string)Localizer["PreviewDialogTitle"],
+            Title = Localizer["PreviewDialogTitle"],
             Class = "dialog-methodpreview",
             ShowFooter = false,
             Component = BootstrapDynamicComponent.CreateComponent<PelbenorMethodPreview>()

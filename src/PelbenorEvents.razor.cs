@@ -72,7 +72,7 @@ namespace Pelbenor.Components.Core
         {
             // The sort header arrives as localized column text. It is parsed back to the column
             // id, and that id's description, without a language argument, is stored.
-            SortName = ((EventTableColID)sortName.ParseFromDesc<EventTableColID>(CultureInfo.CurrentUICulture.ToLanguageDef())).GetDescription();
+            SortName = sortName.ParseFromDesc<EventTableColID>(CultureInfo.CurrentUICulture.ToLanguageDef()).GetDescription();
             SortOrder = sortOrder;
             InitDataTableContext();
             StateHasChanged();

@@ -252,7 +252,7 @@ namespace Pelbenor.Components.Core
                     Column(b, 2, c =>
                     {
                         c.OpenComponent<PelbenorMethodTable>(0);
-                        c.AddAttribute(1, "TableType", (object)TableType.InjectTemp);
+                        c.AddAttribute(1, "TableType", TableType.InjectTemp);
                         c.AddAttribute(2, "CtrlName", $"Grid{name}Temp");
                         c.CloseComponent();
                     });
@@ -333,7 +333,7 @@ namespace Pelbenor.Components.Core
             }
             if (visible.HasValue)
             {
-                builder.AddAttribute(2, "Visible", (object)visible.Value);
+                builder.AddAttribute(2, "Visible", visible.Value);
             }
             builder.AddAttribute(3, "ChildContent", content);
             builder.CloseComponent();
@@ -347,7 +347,7 @@ namespace Pelbenor.Components.Core
             builder.AddAttribute(1, "CtrlName", ctrlName);
             if (visible.HasValue)
             {
-                builder.AddAttribute(2, "Visible", (object)visible.Value);
+                builder.AddAttribute(2, "Visible", visible.Value);
             }
             builder.AddAttribute(3, "ChildContent", content);
             builder.CloseComponent();
@@ -374,7 +374,7 @@ namespace Pelbenor.Components.Core
             builder.AddAttribute(2, "Text", text);
             if (enable.HasValue)
             {
-                builder.AddAttribute(3, "Enable", (object)enable.Value);
+                builder.AddAttribute(3, "Enable", enable.Value);
             }
             if (cssClass is not null)
             {
@@ -395,15 +395,15 @@ namespace Pelbenor.Components.Core
             builder.AddAttribute(1, "CtrlName", ctrlName);
             if (rate.HasValue)
             {
-                builder.AddAttribute(2, "Rate", (object)rate.Value);
+                builder.AddAttribute(2, "Rate", rate.Value);
             }
             if (isCurrentValue)
             {
-                builder.AddAttribute(3, "IsCurrentValue", (object)true);
+                builder.AddAttribute(3, "IsCurrentValue", true);
             }
             if (enable.HasValue)
             {
-                builder.AddAttribute(4, "Enable", (object)enable.Value);
+                builder.AddAttribute(4, "Enable", enable.Value);
             }
             builder.CloseComponent();
             builder.CloseRegion();
@@ -421,7 +421,7 @@ namespace Pelbenor.Components.Core
             builder.AddAttribute(2, "Text", text);
             if (value.HasValue && valueChanged is not null)
             {
-                builder.AddAttribute(3, "Value", (object)value.Value);
+                builder.AddAttribute(3, "Value", value.Value);
                 // The receiver `this` makes the component re-render after each selection. That
                 // re-render is how a mode change shows or hides the pulse, ratio, purge and vent
                 // sections.

@@ -62,7 +62,7 @@ namespace Pelbenor.Components.Core
             base.OnInitialized();
 
             var lan = CultureInfo.CurrentUICulture.ToLanguageDef();
-            OvenSpeedValues = Enum.GetValues<COOLDOWN_SPEED>().Select(a => new SelectedItem(a.ToString(), ((System.Enum)a).GetDescription(lan, true)));
+            OvenSpeedValues = Enum.GetValues<COOLDOWN_SPEED>().Select(a => new SelectedItem(a.ToString(), a.GetDescription(lan, true)));
 
             Init_PlotOven(0);
             Init_PlotOven(1);

@@ -174,8 +174,7 @@ public class PelbenorRunControl : PelbenorComponentBase
                 {
                     SeqService.CurSeq = SeqService.LoadFromName(Name);
                 }
-                var result = SysCtrl.Start(Number);
-                return result;
+                return SysCtrl.Start(Number);
             });
         }
         catch (Exception ex)

@@ -497,7 +497,7 @@ namespace Pelbenor.Components.Core
         private void BuildSeqTable(RenderTreeBuilder builder, int index)
         {
             builder.OpenComponent<Table<DynamicObject>>(0);
-            builder.AddAttribute(1, "DynamicContext", (IDynamicObjectContext)(index > 0 ? DataTableDynamicContext2 : DataTableDynamicContext1));
+            builder.AddAttribute(1, "DynamicContext", index > 0 ? DataTableDynamicContext2 : DataTableDynamicContext1);
             builder.AddAttribute(2, "class", "table-seq");
             builder.AddAttribute(3, "AllowResizing", true);
             if (index == 0)
