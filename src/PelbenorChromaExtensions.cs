@@ -529,29 +529,29 @@ namespace Pelbenor.Components.Core
             int num = CalibTableColumns.Count;
             if (CalibTableColumns.Count == 0)
             {
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)0).GetDescription(null, true), typeof(string)));
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)1).GetDescription(null, true), typeof(double)));
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)2).GetDescription(null, true), typeof(double)));
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)3).GetDescription(null, true), typeof(string)));
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)4).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)5).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)6).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)7).GetDescription(null, true), typeof(double)));
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)8).GetDescription(null, true), typeof(int)) { DefaultVisible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)9).GetDescription(null, true), typeof(string)) { DefaultVisible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)10).GetDescription(null, true), typeof(double)));
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.PeakName.GetDescription(null, true), typeof(string)));
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.RT.GetDescription(null, true), typeof(double)));
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.Area.GetDescription(null, true), typeof(double)));
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.ConFactor.GetDescription(null, true), typeof(string)));
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.Tailing.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.Height.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.Width.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.RTWindow.GetDescription(null, true), typeof(double)));
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.Level.GetDescription(null, true), typeof(int)) { DefaultVisible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.Formula.GetDescription(null, true), typeof(string)) { DefaultVisible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.Concentration.GetDescription(null, true), typeof(double)));
                 // The unit drop-down lists this channel's configured units at the time the cache
                 // is built.
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)11).GetDescription(null, true), typeof(string)) { Items = plotcfg.Units.Select(a => a.Name).ToList() });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)12).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)13).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)14).GetDescription(null, true), typeof(string)) { DefaultVisible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)15).GetDescription(null, true), typeof(int)) { Visible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)16).GetDescription(null, true), typeof(string)) { DefaultVisible = false, Items = EnumExtension.GetDescs<CalibMtdType>() });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.UnitIndex.GetDescription(null, true), typeof(string)) { Items = plotcfg.Units.Select(a => a.Name).ToList() });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.UnitFactor.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.R2.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.Group.GetDescription(null, true), typeof(string)) { DefaultVisible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.CalibWeight.GetDescription(null, true), typeof(int)) { Visible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.MtdType.GetDescription(null, true), typeof(string)) { DefaultVisible = false, Items = EnumExtension.GetDescs<CalibMtdType>() });
 
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)17).GetDescription(null, true), typeof(bool)) { DefaultVisible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)18).GetDescription(null, true), typeof(string)) { DefaultVisible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)19).GetDescription(null, true), typeof(string)) { Visible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.IsStd.GetDescription(null, true), typeof(bool)) { DefaultVisible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.StdCpd.GetDescription(null, true), typeof(string)) { DefaultVisible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.Guid.GetDescription(null, true), typeof(string)) { Visible = false });
             }
             // Plugins and view configs run on every call and change the cached list in place. The
             // callers clone the result before editing it.
@@ -759,7 +759,7 @@ namespace Pelbenor.Components.Core
                         // The incoming column name is compared with the unit column's description
                         // in the current UI language. The edit callers pass the localized field
                         // name, so only a unit-column edit enters this branch.
-                        if (i >= 0 && colName == ((CalibColumnID)11).GetDescription(LanguageDefExtensions.ToLanguageDef(CultureInfo.CurrentUICulture), true))
+                        if (i >= 0 && colName == CalibColumnID.UnitIndex.GetDescription(LanguageDefExtensions.ToLanguageDef(CultureInfo.CurrentUICulture), true))
                         {
                             string name = "";
                             string unitName = "";
@@ -986,26 +986,26 @@ namespace Pelbenor.Components.Core
             List<TableColParam> CalibDetailTableColumns = CalibDetailTableColIndexs[DataSource.Index];
             if (CalibDetailTableColumns.Count == 0)
             {
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)0).GetDescription(null, true), typeof(string)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)1).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)2).GetDescription(null, true), typeof(double)));
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)3).GetDescription(null, true), typeof(string)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)4).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)5).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)6).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)7).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)8).GetDescription(null, true), typeof(int)));
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)9).GetDescription(null, true), typeof(string)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)10).GetDescription(null, true), typeof(double)));
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)11).GetDescription(null, true), typeof(string)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)12).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)13).GetDescription(null, true), typeof(double)) { Visible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)14).GetDescription(null, true), typeof(string)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)15).GetDescription(null, true), typeof(int)) { Visible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)16).GetDescription(null, true), typeof(string)) { Visible = false, Items = EnumExtension.GetDescs<CalibMtdType>() });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)17).GetDescription(null, true), typeof(bool)) { Visible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)18).GetDescription(null, true), typeof(string)) { Visible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)19).GetDescription(null, true), typeof(string)) { Visible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.PeakName.GetDescription(null, true), typeof(string)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.RT.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.Area.GetDescription(null, true), typeof(double)));
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.ConFactor.GetDescription(null, true), typeof(string)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.Tailing.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.Height.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.Width.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.RTWindow.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.Level.GetDescription(null, true), typeof(int)));
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.Formula.GetDescription(null, true), typeof(string)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.Concentration.GetDescription(null, true), typeof(double)));
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.UnitIndex.GetDescription(null, true), typeof(string)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.UnitFactor.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.R2.GetDescription(null, true), typeof(double)) { Visible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.Group.GetDescription(null, true), typeof(string)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.CalibWeight.GetDescription(null, true), typeof(int)) { Visible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.MtdType.GetDescription(null, true), typeof(string)) { Visible = false, Items = EnumExtension.GetDescs<CalibMtdType>() });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.IsStd.GetDescription(null, true), typeof(bool)) { Visible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.StdCpd.GetDescription(null, true), typeof(string)) { Visible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.Guid.GetDescription(null, true), typeof(string)) { Visible = false });
             }
             ChromPluginManager.GetInstance().Models.ForEach(a =>
             {
@@ -1414,28 +1414,28 @@ namespace Pelbenor.Components.Core
             List<TableColParam> ResultTableColumns = ResultTableColIndexs[DataSource.Index];
             if (ResultTableColumns.Count == 0)
             {
-                ResultTableColumns.Add(new TableColParam(((ResultColID)0).GetDescription(null, true), typeof(string)) { Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)1).GetDescription(null, true) + "(min)", typeof(double)) { Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)2).GetDescription(null, true) + "(" + DataSource.Info.YUnit + "*s)", typeof(double)) { Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)3).GetDescription(null, true), typeof(string)) { DefaultVisible = false, Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)4).GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)5).GetDescription(null, true) + "(" + DataSource.Info.YUnit + ")", typeof(double)) { Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)6).GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)7).GetDescription(null, true), typeof(double)) { Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)8).GetDescription(null, true), typeof(string)) { Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)9).GetDescription(null, true) + "(%)", typeof(double)) { DefaultVisible = false, Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)10).GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)11).GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)12).GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)13).GetDescription(null, true), typeof(string)) { DefaultVisible = false, Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)14).GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.PeakName.GetDescription(null, true), typeof(string)) { Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.RT.GetDescription(null, true) + "(min)", typeof(double)) { Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.Area.GetDescription(null, true) + "(" + DataSource.Info.YUnit + "*s)", typeof(double)) { Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.ConFactor.GetDescription(null, true), typeof(string)) { DefaultVisible = false, Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.Tailing.GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.Height.GetDescription(null, true) + "(" + DataSource.Info.YUnit + ")", typeof(double)) { Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.Width.GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.Concentration.GetDescription(null, true), typeof(double)) { Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.Unit.GetDescription(null, true), typeof(string)) { Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.NormalCon.GetDescription(null, true) + "(%)", typeof(double)) { DefaultVisible = false, Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.Resolution.GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.Plates.GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.SNR.GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.Group.GetDescription(null, true), typeof(string)) { DefaultVisible = false, Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.K.GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
                 ResultTableColumns.Add(new TableColParam("Guid", typeof(string)) { Visible = false, Editable = false });
                 ViewConfigs.GetInstance().UpdateTableColumnConfig(ctrlname, ResultTableColumns);
             }
             else if (ResultTableColumns.Count > 5)
             {
-                ResultTableColumns[2].Name=((ResultColID)2).GetDescription(null, true) + "(" + DataSource.Info.YUnit + "*s)";
-                ResultTableColumns[5].Name=((ResultColID)5).GetDescription(null, true) + "(" + DataSource.Info.YUnit + ")";
+                ResultTableColumns[2].Name=ResultColID.Area.GetDescription(null, true) + "(" + DataSource.Info.YUnit + "*s)";
+                ResultTableColumns[5].Name=ResultColID.Height.GetDescription(null, true) + "(" + DataSource.Info.YUnit + ")";
             }
 
             ChromPluginManager.GetInstance().Models.ForEach(a =>
