@@ -83,7 +83,7 @@ namespace Pelbenor.Components.Core
             var readonlyColumns = tableData.ColParams.Where(a => a.Editable == false).Select(b => b.Name).ToList();
             var sortColumns = tableData.ColParams.Where(a => a.Sortable == true).Select(b => b.Name).ToList();
 
-            void cpf(DataTableDynamicContext context, ITableColumn col)
+            void AddColumnAttributes(DataTableDynamicContext context, ITableColumn col)
             {
                 string fieldName = col.GetFieldName();
                 col.Sortable = sortColumns.Any(i => i == fieldName);
@@ -128,7 +128,7 @@ namespace Pelbenor.Components.Core
                 };
             }
 
-            var context = new DataTableDynamicContext(items, cpf, invisibleColumns, null, hiddenColumns);
+            var context = new DataTableDynamicContext(items, AddColumnAttributes, invisibleColumns, null, hiddenColumns);
             // Rows are matched by their Guid column, so the grid can find the same row again after
             // the table is rebuilt.
             context.EqualityComparer = (x, y) => Equals(x.GetValue("Guid"), y.GetValue("Guid"));
@@ -146,7 +146,7 @@ namespace Pelbenor.Components.Core
             var readonlyColumns = tableData.ColParams.Where(a => a.Editable == false).Select(b => b.Name).ToList();
             var sortColumns = tableData.ColParams.Where(a => a.Sortable == true).Select(b => b.Name).ToList();
 
-            void cqc(DataTableDynamicContext context, ITableColumn col)
+            void AddColumnAttributes(DataTableDynamicContext context, ITableColumn col)
             {
                 string fieldName = col.GetFieldName();
                 col.Sortable = sortColumns.Any(i => i == fieldName);
@@ -191,7 +191,7 @@ namespace Pelbenor.Components.Core
                 };
             }
 
-            var context = new DataTableDynamicContext(items, cqc, invisibleColumns, null, hiddenColumns);
+            var context = new DataTableDynamicContext(items, AddColumnAttributes, invisibleColumns, null, hiddenColumns);
             context.EqualityComparer = (x, y) => Equals(x.GetValue("Guid"), y.GetValue("Guid"));
             return context;
         }
@@ -219,7 +219,7 @@ namespace Pelbenor.Components.Core
             var readonlyColumns = tableData.ColParams.Where(a => a.Editable == false).Select(b => b.Name).ToList();
             var sortColumns = tableData.ColParams.Where(a => a.Sortable == true).Select(b => b.Name).ToList();
 
-            void cql(DataTableDynamicContext context, ITableColumn col)
+            void AddColumnAttributes(DataTableDynamicContext context, ITableColumn col)
             {
                 string fieldName = col.GetFieldName();
                 col.Sortable = sortColumns.Any(i => i == fieldName);
@@ -255,7 +255,7 @@ namespace Pelbenor.Components.Core
                 };
             }
 
-            var context = new DataTableDynamicContext(items, cql, invisibleColumns, null, hiddenColumns)
+            var context = new DataTableDynamicContext(items, AddColumnAttributes, invisibleColumns, null, hiddenColumns)
             {
                 OnAddAsync = items =>
                 {
@@ -309,7 +309,7 @@ namespace Pelbenor.Components.Core
             var readonlyColumns = tableData.ColParams.Where(a => a.Editable == false).Select(b => b.Name).ToList();
             var sortColumns = tableData.ColParams.Where(a => a.Sortable == true).Select(b => b.Name).ToList();
 
-            void cqx(DataTableDynamicContext context, ITableColumn col)
+            void AddColumnAttributes(DataTableDynamicContext context, ITableColumn col)
             {
                 string fieldName = col.GetFieldName();
                 col.Sortable = sortColumns.Any(i => i == fieldName);
@@ -343,7 +343,7 @@ namespace Pelbenor.Components.Core
                 };
             }
 
-            var context = new DataTableDynamicContext(items, cqx, invisibleColumns, null, hiddenColumns)
+            var context = new DataTableDynamicContext(items, AddColumnAttributes, invisibleColumns, null, hiddenColumns)
             {
                 OnAddAsync = items =>
                 {
@@ -738,14 +738,14 @@ namespace Pelbenor.Components.Core
                                 break;
                             }
                         }
-                        DataRow dataRow0 = CreateCalibTableRow(datas.Items, newpeak, DataSource);
+                        DataRow newRow = CreateCalibTableRow(datas.Items, newpeak, DataSource);
                         if (i >= 0)
                         {
-                            rows.InsertAt(dataRow0, i);
+                            rows.InsertAt(newRow, i);
                         }
                         else
                         {
-                            rows.Add(dataRow0);
+                            rows.Add(newRow);
                         }
                         break;
                     case DataProcessType.RowDelete:
@@ -834,9 +834,9 @@ namespace Pelbenor.Components.Core
                             // copied into a fresh row that is inserted one slot higher.
                             object[] itemArray = rows[i].ItemArray;
                             rows.RemoveAt(i);
-                            DataRow dataRow3 = datas.Items.NewRow();
-                            dataRow3.ItemArray = itemArray;
-                            rows.InsertAt(dataRow3, i - 1);
+                            DataRow movedRow = datas.Items.NewRow();
+                            movedRow.ItemArray = itemArray;
+                            rows.InsertAt(movedRow, i - 1);
                         }
                         break;
                     case DataProcessType.RowMoveDown:
@@ -845,9 +845,9 @@ namespace Pelbenor.Components.Core
                             {
                                 object[] itemArray = rows[i].ItemArray;
                                 rows.RemoveAt(i);
-                                DataRow dataRow3 = datas.Items.NewRow();
-                                dataRow3.ItemArray = itemArray;
-                                rows.InsertAt(dataRow3, i + 1);
+                                DataRow movedRow = datas.Items.NewRow();
+                                movedRow.ItemArray = itemArray;
+                                rows.InsertAt(movedRow, i + 1);
                             }
                         }
                         break;
@@ -857,9 +857,9 @@ namespace Pelbenor.Components.Core
                             {
                                 object[] itemArray = rows[i].ItemArray;
                                 rows.RemoveAt(i);
-                                DataRow dataRow3 = datas.Items.NewRow();
-                                dataRow3.ItemArray = itemArray;
-                                rows.InsertAt(dataRow3, 0);
+                                DataRow movedRow = datas.Items.NewRow();
+                                movedRow.ItemArray = itemArray;
+                                rows.InsertAt(movedRow, 0);
                             }
                         }
                         break;
@@ -869,9 +869,9 @@ namespace Pelbenor.Components.Core
                             {
                                 object[] itemArray = rows[i].ItemArray;
                                 rows.RemoveAt(i);
-                                DataRow dataRow3 = datas.Items.NewRow();
-                                dataRow3.ItemArray = itemArray;
-                                rows.Add(dataRow3);
+                                DataRow movedRow = datas.Items.NewRow();
+                                movedRow.ItemArray = itemArray;
+                                rows.Add(movedRow);
                             }
                         }
                         break;
@@ -1194,14 +1194,14 @@ namespace Pelbenor.Components.Core
                             // that follow.
                             newpeak.level = i + 1;
                             newpeak.Guid = Guid.NewGuid().ToString();
-                            DataRow dataRow0 = CreateCalibTableRow(datas.Items, newpeak, DataSource);
+                            DataRow newRow = CreateCalibTableRow(datas.Items, newpeak, DataSource);
                             if (i >= 0)
                             {
-                                rows.InsertAt(dataRow0, i);
+                                rows.InsertAt(newRow, i);
                             }
                             else
                             {
-                                rows.Add(dataRow0);
+                                rows.Add(newRow);
                             }
                             // Column 8 is the level, and it is rewritten as position + 1 so levels
                             // stay 1..n in table order. Example: inserting at index 1 of three
@@ -1347,7 +1347,7 @@ namespace Pelbenor.Components.Core
             var hiddenColumns = tableData.ColParams.Where(a => a.DefaultVisible == false).Select(b => b.Name).ToList();
             var readonlyColumns = tableData.ColParams.Where(a => a.Editable == false).Select(b => b.Name).ToList();
             var sortColumns = tableData.ColParams.Where(a => a.Sortable == true).Select(b => b.Name).ToList();
-            void cpo(DataTableDynamicContext context, ITableColumn col)
+            void AddColumnAttributes(DataTableDynamicContext context, ITableColumn col)
             {
                 col.Sortable = sortColumns.Any(i => i == col.GetFieldName());
                 col.Readonly = readonlyColumns.Any(i => i == col.GetFieldName());
@@ -1380,7 +1380,7 @@ namespace Pelbenor.Components.Core
                 };
             }
 
-            var context = new DataTableDynamicContext(items, cpo, invisibleColumns, null, hiddenColumns)
+            var context = new DataTableDynamicContext(items, AddColumnAttributes, invisibleColumns, null, hiddenColumns)
             {
                 OnAddAsync = items =>
                 {
@@ -1572,9 +1572,9 @@ namespace Pelbenor.Components.Core
                         {
                             object[] itemArray = rows[i].ItemArray;
                             rows.RemoveAt(i);
-                            DataRow dataRow3 = datas.Items.NewRow();
-                            dataRow3.ItemArray = itemArray;
-                            rows.InsertAt(dataRow3, i - 1);
+                            DataRow movedRow = datas.Items.NewRow();
+                            movedRow.ItemArray = itemArray;
+                            rows.InsertAt(movedRow, i - 1);
                         }
                         break;
                     case DataProcessType.RowMoveDown:
@@ -1583,9 +1583,9 @@ namespace Pelbenor.Components.Core
                             {
                                 object[] itemArray = rows[i].ItemArray;
                                 rows.RemoveAt(i);
-                                DataRow dataRow3 = datas.Items.NewRow();
-                                dataRow3.ItemArray = itemArray;
-                                rows.InsertAt(dataRow3, i + 1);
+                                DataRow movedRow = datas.Items.NewRow();
+                                movedRow.ItemArray = itemArray;
+                                rows.InsertAt(movedRow, i + 1);
                             }
                         }
                         break;
@@ -1595,9 +1595,9 @@ namespace Pelbenor.Components.Core
                             {
                                 object[] itemArray = rows[i].ItemArray;
                                 rows.RemoveAt(i);
-                                DataRow dataRow3 = datas.Items.NewRow();
-                                dataRow3.ItemArray = itemArray;
-                                rows.InsertAt(dataRow3, 0);
+                                DataRow movedRow = datas.Items.NewRow();
+                                movedRow.ItemArray = itemArray;
+                                rows.InsertAt(movedRow, 0);
                             }
                         }
                         break;
@@ -1607,9 +1607,9 @@ namespace Pelbenor.Components.Core
                             {
                                 object[] itemArray = rows[i].ItemArray;
                                 rows.RemoveAt(i);
-                                DataRow dataRow3 = datas.Items.NewRow();
-                                dataRow3.ItemArray = itemArray;
-                                rows.Add(dataRow3);
+                                DataRow movedRow = datas.Items.NewRow();
+                                movedRow.ItemArray = itemArray;
+                                rows.Add(movedRow);
                             }
                         }
                         break;
