@@ -35,7 +35,7 @@ namespace Pelbenor.Components.Core {
                 // Node values stay relative from the rootPath segment onward, e.g.
                 // "Data/vials/x.data". This keeps them valid as the path argument of a later call.
                 if (!fullPath)
-                    dirFullPath = ToAbsolutePath(dirFullPath, rootPath);
+                    dirFullPath = ToRelativePath(dirFullPath, rootPath);
 
                 var item = new TreeViewItem<string>(dirFullPath);
                 if (showData)
@@ -95,7 +95,7 @@ namespace Pelbenor.Components.Core {
             {
                 string dirFullPath = dir.FullName.Replace("\\", "/");
                 if (!fullPath)
-                    dirFullPath = ToAbsolutePath(dirFullPath, rootPath);
+                    dirFullPath = ToRelativePath(dirFullPath, rootPath);
 
                 var item = new TreeViewItem<string>(dirFullPath) { Parent = parent };
                 if (!string.IsNullOrEmpty(activePath))
@@ -274,9 +274,9 @@ namespace Pelbenor.Components.Core {
         /// 将绝对路径转换为相对路径
         /// "E:/work/PelbenorChrom/bin/Data/vials/用户重量-401_custom_id.data" =>"Data/vials/用户重量-401_custom_id.data"
         /// </summary>
-        public static string ToAbsolutePath(this string path, string rootPath = "Data")
+        public static string ToRelativePath(this string path, string rootPath = "Data")
         {
-            // Despite its name, this trims an absolute path down to the part starting at rootPath.
+            // Trims an absolute path down to the part starting at rootPath.
             // "/x/Data/v/a.data" becomes "Data/v/a.data". The match needs slashes on both sides,
             // so a path ending exactly in "/Data" is returned unchanged.
             int index = path.IndexOf("/" + rootPath + "/") + 1;

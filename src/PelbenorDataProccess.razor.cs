@@ -148,7 +148,7 @@ public partial class PelbenorDataProccess : PelbenorComponentBase
 
     private Task OnTreeItemClick(TreeViewItem<string> item)
     {
-        OriginClickItem = item.Value.ToAbsolutePath("Data");
+        OriginClickItem = item.Value.ToRelativePath("Data");
         OriginDataName = item.Value.Split('/').Last();
         if (OriginDataName.EndsWith(".data"))
         {
