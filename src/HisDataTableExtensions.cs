@@ -34,9 +34,9 @@ namespace Pelbenor.Components.Core
 
             var invisibleColumns = tableData.ColParams.Where(a => a.Visible == false).Select(b => b.Name).ToList();
             var readonlyColumns = tableData.ColParams.Where(a => a.Editable == false).Select(b => b.Name).ToList();
-            // Despite the name, this lists the columns whose DefaultVisible is false. It is passed
+            // Lists the columns whose DefaultVisible is false. It is passed
             // where BootstrapBlazor expects that list.
-            var visibleColumns = tableData.ColParams.Where(a => a.DefaultVisible == false).Select(b => b.Name).ToList();
+            var hiddenColumns = tableData.ColParams.Where(a => a.DefaultVisible == false).Select(b => b.Name).ToList();
             var centerColumns = tableData.ColParams.Where(a => a.Icons != null).ToList();
             var fixedColumns = EnumExtension.GetDescs<HistoryDataColumn>(lan);
 
@@ -109,7 +109,7 @@ namespace Pelbenor.Components.Core
                             }
                         }
                     };
-                }, invisibleColumns, null, visibleColumns);
+                }, invisibleColumns, null, hiddenColumns);
 
             return context;
         }//public static DataTableDynamicContext InitDataTableContext
