@@ -40,7 +40,6 @@ namespace Pelbenor.Components.Core
                         // step.
                         if (chanIndex == -1 || i == chanIndex)
                         {
-                            var chan = DataSource.Channels[i];
                             resp = ProCalib.ReCalibChan(DataSource, i);
                             if (!resp.Result)
                             {

@@ -253,8 +253,7 @@ namespace Pelbenor.Components.Core
 
         private Task ShowDetail(IEnumerable<IDynamicObject> items)
         {
-            IDynamicObject? context = null;
-            context = items.FirstOrDefault();
+            IDynamicObject? context = items.FirstOrDefault();
             // With no row selected, the detail pane opens on the first row. An empty table leaves
             // it unchanged.
             if (context == null)

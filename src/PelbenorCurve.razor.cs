@@ -418,10 +418,6 @@ namespace Pelbenor.Components.Core
         {
             try
             {
-                var lan = CultureInfo.CurrentUICulture.ToLanguageDef();
-
-                var type = HistoryDataColumn.Area.GetDescription(lan); ;
-
                 // Get data source from the raw file path
                 var dataSource = PelbenorChroma.GetInstance().GetDataPackageFromPath(path);
                 // No data source means only a toast is shown and no dialog opens.

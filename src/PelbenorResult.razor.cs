@@ -80,10 +80,9 @@ namespace Pelbenor.Components.Core
                     && RowClicked != null
                     && context != null)
                 {
-                    var Guid = context.GetValue("Guid")?.ToString() ?? "";
-                    var pks = DataSource.Results.List.Find(a => a.Guid == Guid);
-                    PeakStruct? o = pks;
-                    return RowClicked(o);
+                    var guid = context.GetValue("Guid")?.ToString() ?? "";
+                    var peak = DataSource.Results.List.Find(a => a.Guid == guid);
+                    return RowClicked(peak);
                 }
             }
             catch (Exception ex)

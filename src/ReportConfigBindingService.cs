@@ -34,8 +34,7 @@ public class ReportConfigBindingService : BindingServiceBase
     public override TValue? GetCurrentValue<TValue>(string ctrlName) where TValue : default
     {
         // The current value is the bound value, read as text binding.
-        var ret = GetValue<TValue>(ctrlName,BindingType.Text,true);
-        return ret;
+        return GetValue<TValue>(ctrlName,BindingType.Text,true);
     }
 
     public override RespMsg SetValue<TValue>(string ctrlName, TValue? value, BindingType bindingType) where TValue : default

@@ -84,11 +84,11 @@ namespace Pelbenor.Components.Core
             var result = ApplyReportCfg(ReportService.ViewState);
             if (result.Result)
             {
-                await ToastService.Information((string)Localizer["ToastInfoTitle"], $"{cfgName} {Localizer["ApplySucceed"]}");
+                await ToastService.Information(Localizer["ToastInfoTitle"], $"{cfgName} {Localizer["ApplySucceed"]}");
             }
             else
             {
-                await ToastService.Error((string)Localizer["ToastErrorTitle"], result.Info);
+                await ToastService.Error(Localizer["ToastErrorTitle"], result.Info);
             }
         }
 
@@ -98,11 +98,11 @@ namespace Pelbenor.Components.Core
             var result = SaveReportCfg(cfgName, ReportService.ViewState);
             if (result.Result)
             {
-                await ToastService.Information((string)Localizer["ToastInfoTitle"], $"{cfgName}{Localizer["SaveSucceed"]}");
+                await ToastService.Information(Localizer["ToastInfoTitle"], $"{cfgName}{Localizer["SaveSucceed"]}");
             }
             else
             {
-                await ToastService.Error((string)Localizer["ToastErrorTitle"], result.Info);
+                await ToastService.Error(Localizer["ToastErrorTitle"], result.Info);
             }
         }
 
@@ -114,12 +114,12 @@ namespace Pelbenor.Components.Core
             {
                 RefreshCfgItems();
                 cfgName = SaveAsName;
-                await ToastService.Information((string)Localizer["ToastInfoTitle"], $"{SaveAsName}{Localizer["SaveSucceed"]}");
+                await ToastService.Information(Localizer["ToastInfoTitle"], $"{SaveAsName}{Localizer["SaveSucceed"]}");
                 this.StateHasChanged();
             }
             else
             {
-                await ToastService.Error((string)Localizer["ToastErrorTitle"], result.Info);
+                await ToastService.Error(Localizer["ToastErrorTitle"], result.Info);
             }
         }
 
