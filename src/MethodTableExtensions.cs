@@ -52,9 +52,9 @@ namespace Pelbenor.Components.Core
             // These column lists are taken from the localized table, so they hold display names.
             // They must be compared with col.GetFieldName() in the same culture.
             var sortColumns = tableData.ColParams.Where(i => i.Sortable).Select(i => i.Name).ToList(); //可排序列
-            var lists = tableData.ColParams.Where(i => !i.Visible).Select(i => i.Name).ToList(); //不可显示列
+            var invisibleColumns = tableData.ColParams.Where(i => !i.Visible).Select(i => i.Name).ToList(); //不可显示列
             var readonlyColumns = tableData.ColParams.Where(i => !i.Editable).Select(i => i.Name).ToList(); //不可编辑列
-            var tableCols = tableData.ColParams.Where(i => !i.DefaultVisible).Select(i => i.Name).ToList(); //默认隐藏列
+            var defaultHiddenColumns = tableData.ColParams.Where(i => !i.DefaultVisible).Select(i => i.Name).ToList(); //默认隐藏列
 
             #region 代理
             Action<DataTableDynamicContext, ITableColumn> OnCreateTableHeaderColumn = (context, col) =>
@@ -144,7 +144,7 @@ namespace Pelbenor.Components.Core
 
             DataTable dataSource = tableData.Items;
             //动态table规则
-            var context = new DataTableDynamicContext(dataSource, OnCreateTableHeaderColumn, lists, null, tableCols)
+            var context = new DataTableDynamicContext(dataSource, OnCreateTableHeaderColumn, invisibleColumns, null, defaultHiddenColumns)
             {
                 // 响应 Table 删除菜单按钮
                 OnDeleteAsync = async items =>

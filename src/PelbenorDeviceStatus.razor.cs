@@ -205,30 +205,30 @@ namespace Pelbenor.Components.Core
             var sds = SysCtrl.GetDatas(false);
             // Rows are matched by their Guid string. If nothing matches, the double-click does
             // nothing.
-            var data0 = sds.FirstOrDefault(a => a.Guid == data.GetValue("Guid")?.ToString());
-            if (data0 != null)
+            var dataStruct = sds.FirstOrDefault(a => a.Guid == data.GetValue("Guid")?.ToString());
+            if (dataStruct != null)
             {
-                LocalizedString name = LocalizerData[data0.Name];
+                LocalizedString name = LocalizerData[dataStruct.Name];
                 MtdItem? item = null;
                 MtdValue? mtd = null;
                 // A linked setting method edits that separate data item. If none exists, a fresh
                 // default value for the method is created instead.
-                if (!string.IsNullOrEmpty(data0.SettingMtdName))
+                if (!string.IsNullOrEmpty(dataStruct.SettingMtdName))
                 {
-                    var sd = SysCtrl.GetData(data0.SettingMtdName);
+                    var sd = SysCtrl.GetData(dataStruct.SettingMtdName);
                     if (sd != null)
                         mtd = MtdService.ConvertMtd(sd);
-                    mtd ??= MtdService.CreateMtdValue(data0.SettingMtdName);
+                    mtd ??= MtdService.CreateMtdValue(dataStruct.SettingMtdName);
                 }
                 else
                 {
                     // A NaN setpoint marks the value as not settable, so no dialog opens.
-                    if (double.IsNaN(data0.Set))
+                    if (double.IsNaN(dataStruct.Set))
                     {
                         await ToastService.Error(Localizer["WarningTitle"], Localizer["SetDisable", name]);
                         return;
                     }
-                    mtd = MtdService.ConvertMtd(data0);
+                    mtd = MtdService.ConvertMtd(dataStruct);
                 }
                 if (mtd == null)
                 {
@@ -241,7 +241,7 @@ namespace Pelbenor.Components.Core
                 // The range hint is added to the title only when the main parameter is not a bool.
                 if (item.Params[mainParamIndex].Defvalue is not bool)
                 {
-                    title = title + " " + MtdService.GetDataRangeDesc(item, data0, Localizer);
+                    title = title + " " + MtdService.GetDataRangeDesc(item, dataStruct, Localizer);
                 }
                 var option = new DialogOption()
                 {
