@@ -152,10 +152,10 @@ namespace Pelbenor.Components.Core
                 (s.GetDescription(),
                 s.GetDescription(lan))).ToList();
 
-            // When bound, a left mouse down runs PlotView1_ClickPressed on the clicked point.
+            // When bound, a left mouse down runs OnPlotClickPressed on the clicked point.
             _plotClick = new DelegatePlotCommand<OxyMouseDownEventArgs>((view, controller, args) =>
             {
-                controller.AddMouseManipulator(view, new MClickManipulator(view, PlotView1_ClickPressed), args);
+                controller.AddMouseManipulator(view, new MClickManipulator(view, OnPlotClickPressed), args);
             });
             CpdNames = HistoryData.GetInstance().GetCompoundName
                 (Value.BeginTime, Value.EndTime)
@@ -357,7 +357,7 @@ namespace Pelbenor.Components.Core
         }
 
         // 绘图点击功能，点击跳转数据页
-        void PlotView1_ClickPressed(object sender, ClickEventArgs e)
+        void OnPlotClickPressed(object sender, ClickEventArgs e)
         {
             try
             {

@@ -224,19 +224,19 @@ public partial class PelbenorDataProccess : PelbenorComponentBase
                 Directory.CreateDirectory(CopyPath);
 
             //Extract the root directory and merge the included directory into one
-            List<string> temp = new();
+            List<string> topPaths = new();
             foreach (var item in dataPaths)
             {
-                if (temp.Find(i => item == i || item.StartsWith(i.TrimEnd('/') + "/")) == null)
+                if (topPaths.Find(i => item == i || item.StartsWith(i.TrimEnd('/') + "/")) == null)
                 {
-                    temp.Add(item);
+                    topPaths.Add(item);
                 }
             }
             //Look for the common directory for all directories
-            var commonPath = temp.First();
+            var commonPath = topPaths.First();
             while (!string.IsNullOrEmpty(commonPath))
             {
-                if (temp.Find(a => !a.StartsWith(commonPath.TrimEnd('/') + "/")) == null)
+                if (topPaths.Find(a => !a.StartsWith(commonPath.TrimEnd('/') + "/")) == null)
                 {
                     break;
                 }
@@ -246,7 +246,7 @@ public partial class PelbenorDataProccess : PelbenorComponentBase
             if (Path.GetExtension(commonPath) == ".data")
                 commonPath = Path.GetDirectoryName(commonPath.TrimEnd('/'))?.Replace("\\", "/") ?? "";
 
-            foreach (var item in temp)
+            foreach (var item in topPaths)
             {
                 string nPath = $"{CopyPath}/{item.Replace(commonPath, "")}";
                 mConfig.CopyDirectory($"{item}/", nPath);

@@ -27,7 +27,7 @@ public class PelbenorProcess : PelbenorComponentBase
     [Parameter, NotNull]
     public DialogOption? ProcessOption { get; set; }
 
-    CancellationTokenSource? CancellationToken { get; set; }
+    CancellationTokenSource? PollingTokenSource { get; set; }
 
     string StatusText { get; set; } = "";
 
@@ -53,11 +53,11 @@ public class PelbenorProcess : PelbenorComponentBase
     {
         // The token source is created only once, so the same source is reused if this method runs
         // again.
-        if (CancellationToken == null)
+        if (PollingTokenSource == null)
         {
-            CancellationToken = new CancellationTokenSource();
+            PollingTokenSource = new CancellationTokenSource();
         }
-        using var link = CancellationTokenSource.CreateLinkedTokenSource(CancellationToken.Token, CancellationTokenSource.Token);
+        using var link = CancellationTokenSource.CreateLinkedTokenSource(PollingTokenSource.Token, CancellationTokenSource.Token);
 
         if (FuncStart != null)
         {

@@ -52,7 +52,7 @@ namespace Pelbenor.Components.Core
         public int Decimals { get; set; } = 4;
         [Parameter]
         public bool ShowUnknownPeaks { get; set; } = false;
-        Color color { get; set; } = Color.Secondary;
+        Color UnknownPeaksColor { get; set; } = Color.Secondary;
         [Parameter]
         public Func<PeakStruct, Task>? RowClicked { get; set; }
         private DataTableDynamicContext? DataTableDynamicContext { get; set; }
@@ -235,7 +235,7 @@ namespace Pelbenor.Components.Core
         {
             ShowUnknownPeaks = !ShowUnknownPeaks;
             // Button colour follows the toggle: Success when unknown peaks are shown.
-            color = ShowUnknownPeaks ? Color.Success : Color.Secondary;
+            UnknownPeaksColor = ShowUnknownPeaks ? Color.Success : Color.Secondary;
             InitDataTableContext();
             StateHasChanged();
             return Task.CompletedTask;
@@ -309,7 +309,7 @@ namespace Pelbenor.Components.Core
                 toolbar.CloseComponent();
 
                 toolbar.OpenComponent<TableToolbarButton<DynamicObject>>(27);
-                toolbar.AddAttribute(28, "Color", color);
+                toolbar.AddAttribute(28, "Color", UnknownPeaksColor);
                 toolbar.AddAttribute(29, "Icon", "fa-solid fa-fw fa-gear");
                 toolbar.AddAttribute(30, "Text", Localizer!["ShowUnknownGroup"].Value);
                 toolbar.AddAttribute(31, "OnClickCallback", new Func<IEnumerable<DynamicObject>, Task>(OnShowUnknownPeaks));

@@ -17,9 +17,9 @@ namespace PelteTor.Common
         /// </summary>
         public static async Task ExportPlot(this PlotModel? m, string prefix, PlotExportFormat format, BootstrapBlazor.Components.DownloadService d, Action<StreamWriter>? CSVWriter = null)
         {
-            string dt = mConfig.GetRootPath();
-            string plotPath = dt + $"/Report/{prefix}.{format.ToString()}";
-            Directory.CreateDirectory(dt + "/Report");
+            string rootPath = mConfig.GetRootPath();
+            string plotPath = rootPath + $"/Report/{prefix}.{format.ToString()}";
+            Directory.CreateDirectory(rootPath + "/Report");
             if (m == null)
             {
                 return;
