@@ -385,34 +385,34 @@ public partial class PelbenorDataProccess : PelbenorComponentBase
 
         if (item.Text == PelbenorDataProccessLocalizer["IntegrationCorrectionProcessing"].Value)
         {
-            _collapsed1 = item.IsCollapsed;
-            _collapsed2 = true;
-            _collapsed3 = true;
-            _collapsed4 = true;
+            _processCollapsed = item.IsCollapsed;
+            _migrateCollapsed = true;
+            _calibCollapsed = true;
+            _otherCollapsed = true;
         }
         else if (item.Text == PelbenorDataProccessLocalizer["BatchCalib"].Value)
         {
-            _collapsed3 = item.IsCollapsed;
-            _collapsed1 = true;
-            _collapsed2 = true;
-            _collapsed4 = true;
+            _calibCollapsed = item.IsCollapsed;
+            _processCollapsed = true;
+            _migrateCollapsed = true;
+            _otherCollapsed = true;
         }
         else if (item.Text == PelbenorDataProccessLocalizer["DataMigrate"].Value)
         {
-            _collapsed2 = item.IsCollapsed;
-            _collapsed1 = true;
-            _collapsed3 = true;
-            _collapsed4 = true;
+            _migrateCollapsed = item.IsCollapsed;
+            _processCollapsed = true;
+            _calibCollapsed = true;
+            _otherCollapsed = true;
         }
         else
         {
-            _collapsed4 = item.IsCollapsed;
-            _collapsed1 = true;
-            _collapsed3 = true;
-            _collapsed2 = true;
+            _otherCollapsed = item.IsCollapsed;
+            _processCollapsed = true;
+            _calibCollapsed = true;
+            _migrateCollapsed = true;
         }
         //当折叠块都折叠后隐藏复选框 
-        if (_collapsed1 == true && _collapsed3 == true && _collapsed4 == true)
+        if (_processCollapsed == true && _calibCollapsed == true && _otherCollapsed == true)
         {
             TargetIsShowCheckBox = false;
         }
@@ -427,10 +427,10 @@ public partial class PelbenorDataProccess : PelbenorComponentBase
         StateHasChanged();
     }
 
-    private bool _collapsed1;
-    private bool _collapsed2 = true;
-    private bool _collapsed3 = true;
-    private bool _collapsed4 = true;
+    private bool _processCollapsed;
+    private bool _migrateCollapsed = true;
+    private bool _calibCollapsed = true;
+    private bool _otherCollapsed = true;
 
     private async Task OnClickClose()
     {
