@@ -201,7 +201,7 @@ namespace Pelbenor.Components.Core
             string prefix = GetSeqName(ItemName);
             // The suggested name is the selected name with "2" appended, e.g. "Seq" becomes
             // "Seq2".
-            string? newName = await Extensions.ToolbarDialog.ShowDialog(DialogService, this, Localizer["SaveAsText"], prefix + "2", "pelbenor-seq-dialog", AuditModule.Method, names, $"{Localizer["SequenceName"]}：", Localizer["DialogSaveButtonText"]);
+            string? newName = await Extensions.ToolbarDialog.ShowDialog(DialogService, this, Localizer["SaveAsText"], prefix + "2", "pelbenor-seq-dialog", default(AuditModule), names, $"{Localizer["SequenceName"]}：", Localizer["DialogSaveButtonText"]);
 
             if (newName != "")
             {
