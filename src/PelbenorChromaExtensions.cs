@@ -40,7 +40,6 @@ namespace Pelbenor.Components.Core
                         // step.
                         if (chanIndex == -1 || i == chanIndex)
                         {
-                            var chan = DataSource.Channels[i];
                             resp = ProCalib.ReCalibChan(DataSource, i);
                             if (!resp.Result)
                             {
@@ -83,7 +82,7 @@ namespace Pelbenor.Components.Core
             var readonlyColumns = tableData.ColParams.Where(a => a.Editable == false).Select(b => b.Name).ToList();
             var sortColumns = tableData.ColParams.Where(a => a.Sortable == true).Select(b => b.Name).ToList();
 
-            void cpf(DataTableDynamicContext context, ITableColumn col)
+            void AddColumnAttributes(DataTableDynamicContext context, ITableColumn col)
             {
                 string fieldName = col.GetFieldName();
                 col.Sortable = sortColumns.Any(i => i == fieldName);
@@ -128,7 +127,7 @@ namespace Pelbenor.Components.Core
                 };
             }
 
-            var context = new DataTableDynamicContext(items, cpf, invisibleColumns, null, hiddenColumns);
+            var context = new DataTableDynamicContext(items, AddColumnAttributes, invisibleColumns, null, hiddenColumns);
             // Rows are matched by their Guid column, so the grid can find the same row again after
             // the table is rebuilt.
             context.EqualityComparer = (x, y) => Equals(x.GetValue("Guid"), y.GetValue("Guid"));
@@ -146,7 +145,7 @@ namespace Pelbenor.Components.Core
             var readonlyColumns = tableData.ColParams.Where(a => a.Editable == false).Select(b => b.Name).ToList();
             var sortColumns = tableData.ColParams.Where(a => a.Sortable == true).Select(b => b.Name).ToList();
 
-            void cqc(DataTableDynamicContext context, ITableColumn col)
+            void AddColumnAttributes(DataTableDynamicContext context, ITableColumn col)
             {
                 string fieldName = col.GetFieldName();
                 col.Sortable = sortColumns.Any(i => i == fieldName);
@@ -191,7 +190,7 @@ namespace Pelbenor.Components.Core
                 };
             }
 
-            var context = new DataTableDynamicContext(items, cqc, invisibleColumns, null, hiddenColumns);
+            var context = new DataTableDynamicContext(items, AddColumnAttributes, invisibleColumns, null, hiddenColumns);
             context.EqualityComparer = (x, y) => Equals(x.GetValue("Guid"), y.GetValue("Guid"));
             return context;
         }
@@ -219,7 +218,7 @@ namespace Pelbenor.Components.Core
             var readonlyColumns = tableData.ColParams.Where(a => a.Editable == false).Select(b => b.Name).ToList();
             var sortColumns = tableData.ColParams.Where(a => a.Sortable == true).Select(b => b.Name).ToList();
 
-            void cql(DataTableDynamicContext context, ITableColumn col)
+            void AddColumnAttributes(DataTableDynamicContext context, ITableColumn col)
             {
                 string fieldName = col.GetFieldName();
                 col.Sortable = sortColumns.Any(i => i == fieldName);
@@ -255,7 +254,7 @@ namespace Pelbenor.Components.Core
                 };
             }
 
-            var context = new DataTableDynamicContext(items, cql, invisibleColumns, null, hiddenColumns)
+            var context = new DataTableDynamicContext(items, AddColumnAttributes, invisibleColumns, null, hiddenColumns)
             {
                 OnAddAsync = items =>
                 {
@@ -309,7 +308,7 @@ namespace Pelbenor.Components.Core
             var readonlyColumns = tableData.ColParams.Where(a => a.Editable == false).Select(b => b.Name).ToList();
             var sortColumns = tableData.ColParams.Where(a => a.Sortable == true).Select(b => b.Name).ToList();
 
-            void cqx(DataTableDynamicContext context, ITableColumn col)
+            void AddColumnAttributes(DataTableDynamicContext context, ITableColumn col)
             {
                 string fieldName = col.GetFieldName();
                 col.Sortable = sortColumns.Any(i => i == fieldName);
@@ -343,7 +342,7 @@ namespace Pelbenor.Components.Core
                 };
             }
 
-            var context = new DataTableDynamicContext(items, cqx, invisibleColumns, null, hiddenColumns)
+            var context = new DataTableDynamicContext(items, AddColumnAttributes, invisibleColumns, null, hiddenColumns)
             {
                 OnAddAsync = items =>
                 {
@@ -529,29 +528,29 @@ namespace Pelbenor.Components.Core
             int num = CalibTableColumns.Count;
             if (CalibTableColumns.Count == 0)
             {
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)0).GetDescription(null, true), typeof(string)));
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)1).GetDescription(null, true), typeof(double)));
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)2).GetDescription(null, true), typeof(double)));
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)3).GetDescription(null, true), typeof(string)));
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)4).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)5).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)6).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)7).GetDescription(null, true), typeof(double)));
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)8).GetDescription(null, true), typeof(int)) { DefaultVisible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)9).GetDescription(null, true), typeof(string)) { DefaultVisible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)10).GetDescription(null, true), typeof(double)));
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.PeakName.GetDescription(null, true), typeof(string)));
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.RT.GetDescription(null, true), typeof(double)));
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.Area.GetDescription(null, true), typeof(double)));
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.ConFactor.GetDescription(null, true), typeof(string)));
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.Tailing.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.Height.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.Width.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.RTWindow.GetDescription(null, true), typeof(double)));
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.Level.GetDescription(null, true), typeof(int)) { DefaultVisible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.Formula.GetDescription(null, true), typeof(string)) { DefaultVisible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.Concentration.GetDescription(null, true), typeof(double)));
                 // The unit drop-down lists this channel's configured units at the time the cache
                 // is built.
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)11).GetDescription(null, true), typeof(string)) { Items = plotcfg.Units.Select(a => a.Name).ToList() });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)12).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)13).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)14).GetDescription(null, true), typeof(string)) { DefaultVisible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)15).GetDescription(null, true), typeof(int)) { Visible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)16).GetDescription(null, true), typeof(string)) { DefaultVisible = false, Items = EnumExtension.GetDescs<CalibMtdType>() });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.UnitIndex.GetDescription(null, true), typeof(string)) { Items = plotcfg.Units.Select(a => a.Name).ToList() });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.UnitFactor.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.R2.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.Group.GetDescription(null, true), typeof(string)) { DefaultVisible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.CalibWeight.GetDescription(null, true), typeof(int)) { Visible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.MtdType.GetDescription(null, true), typeof(string)) { DefaultVisible = false, Items = EnumExtension.GetDescs<CalibMtdType>() });
 
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)17).GetDescription(null, true), typeof(bool)) { DefaultVisible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)18).GetDescription(null, true), typeof(string)) { DefaultVisible = false });
-                CalibTableColumns.Add(new TableColParam(((CalibColumnID)19).GetDescription(null, true), typeof(string)) { Visible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.IsStd.GetDescription(null, true), typeof(bool)) { DefaultVisible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.StdCpd.GetDescription(null, true), typeof(string)) { DefaultVisible = false });
+                CalibTableColumns.Add(new TableColParam(CalibColumnID.Guid.GetDescription(null, true), typeof(string)) { Visible = false });
             }
             // Plugins and view configs run on every call and change the cached list in place. The
             // callers clone the result before editing it.
@@ -738,14 +737,14 @@ namespace Pelbenor.Components.Core
                                 break;
                             }
                         }
-                        DataRow dataRow0 = CreateCalibTableRow(datas.Items, newpeak, DataSource);
+                        DataRow newRow = CreateCalibTableRow(datas.Items, newpeak, DataSource);
                         if (i >= 0)
                         {
-                            rows.InsertAt(dataRow0, i);
+                            rows.InsertAt(newRow, i);
                         }
                         else
                         {
-                            rows.Add(dataRow0);
+                            rows.Add(newRow);
                         }
                         break;
                     case DataProcessType.RowDelete:
@@ -759,7 +758,7 @@ namespace Pelbenor.Components.Core
                         // The incoming column name is compared with the unit column's description
                         // in the current UI language. The edit callers pass the localized field
                         // name, so only a unit-column edit enters this branch.
-                        if (i >= 0 && colName == ((CalibColumnID)11).GetDescription(LanguageDefExtensions.ToLanguageDef(CultureInfo.CurrentUICulture), true))
+                        if (i >= 0 && colName == CalibColumnID.UnitIndex.GetDescription(LanguageDefExtensions.ToLanguageDef(CultureInfo.CurrentUICulture), true))
                         {
                             string name = "";
                             string unitName = "";
@@ -834,9 +833,9 @@ namespace Pelbenor.Components.Core
                             // copied into a fresh row that is inserted one slot higher.
                             object[] itemArray = rows[i].ItemArray;
                             rows.RemoveAt(i);
-                            DataRow dataRow3 = datas.Items.NewRow();
-                            dataRow3.ItemArray = itemArray;
-                            rows.InsertAt(dataRow3, i - 1);
+                            DataRow movedRow = datas.Items.NewRow();
+                            movedRow.ItemArray = itemArray;
+                            rows.InsertAt(movedRow, i - 1);
                         }
                         break;
                     case DataProcessType.RowMoveDown:
@@ -845,9 +844,9 @@ namespace Pelbenor.Components.Core
                             {
                                 object[] itemArray = rows[i].ItemArray;
                                 rows.RemoveAt(i);
-                                DataRow dataRow3 = datas.Items.NewRow();
-                                dataRow3.ItemArray = itemArray;
-                                rows.InsertAt(dataRow3, i + 1);
+                                DataRow movedRow = datas.Items.NewRow();
+                                movedRow.ItemArray = itemArray;
+                                rows.InsertAt(movedRow, i + 1);
                             }
                         }
                         break;
@@ -857,9 +856,9 @@ namespace Pelbenor.Components.Core
                             {
                                 object[] itemArray = rows[i].ItemArray;
                                 rows.RemoveAt(i);
-                                DataRow dataRow3 = datas.Items.NewRow();
-                                dataRow3.ItemArray = itemArray;
-                                rows.InsertAt(dataRow3, 0);
+                                DataRow movedRow = datas.Items.NewRow();
+                                movedRow.ItemArray = itemArray;
+                                rows.InsertAt(movedRow, 0);
                             }
                         }
                         break;
@@ -869,9 +868,9 @@ namespace Pelbenor.Components.Core
                             {
                                 object[] itemArray = rows[i].ItemArray;
                                 rows.RemoveAt(i);
-                                DataRow dataRow3 = datas.Items.NewRow();
-                                dataRow3.ItemArray = itemArray;
-                                rows.Add(dataRow3);
+                                DataRow movedRow = datas.Items.NewRow();
+                                movedRow.ItemArray = itemArray;
+                                rows.Add(movedRow);
                             }
                         }
                         break;
@@ -986,26 +985,26 @@ namespace Pelbenor.Components.Core
             List<TableColParam> CalibDetailTableColumns = CalibDetailTableColIndexs[DataSource.Index];
             if (CalibDetailTableColumns.Count == 0)
             {
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)0).GetDescription(null, true), typeof(string)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)1).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)2).GetDescription(null, true), typeof(double)));
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)3).GetDescription(null, true), typeof(string)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)4).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)5).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)6).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)7).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)8).GetDescription(null, true), typeof(int)));
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)9).GetDescription(null, true), typeof(string)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)10).GetDescription(null, true), typeof(double)));
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)11).GetDescription(null, true), typeof(string)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)12).GetDescription(null, true), typeof(double)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)13).GetDescription(null, true), typeof(double)) { Visible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)14).GetDescription(null, true), typeof(string)) { DefaultVisible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)15).GetDescription(null, true), typeof(int)) { Visible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)16).GetDescription(null, true), typeof(string)) { Visible = false, Items = EnumExtension.GetDescs<CalibMtdType>() });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)17).GetDescription(null, true), typeof(bool)) { Visible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)18).GetDescription(null, true), typeof(string)) { Visible = false });
-                CalibDetailTableColumns.Add(new TableColParam(((CalibColumnID)19).GetDescription(null, true), typeof(string)) { Visible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.PeakName.GetDescription(null, true), typeof(string)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.RT.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.Area.GetDescription(null, true), typeof(double)));
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.ConFactor.GetDescription(null, true), typeof(string)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.Tailing.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.Height.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.Width.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.RTWindow.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.Level.GetDescription(null, true), typeof(int)));
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.Formula.GetDescription(null, true), typeof(string)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.Concentration.GetDescription(null, true), typeof(double)));
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.UnitIndex.GetDescription(null, true), typeof(string)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.UnitFactor.GetDescription(null, true), typeof(double)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.R2.GetDescription(null, true), typeof(double)) { Visible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.Group.GetDescription(null, true), typeof(string)) { DefaultVisible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.CalibWeight.GetDescription(null, true), typeof(int)) { Visible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.MtdType.GetDescription(null, true), typeof(string)) { Visible = false, Items = EnumExtension.GetDescs<CalibMtdType>() });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.IsStd.GetDescription(null, true), typeof(bool)) { Visible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.StdCpd.GetDescription(null, true), typeof(string)) { Visible = false });
+                CalibDetailTableColumns.Add(new TableColParam(CalibColumnID.Guid.GetDescription(null, true), typeof(string)) { Visible = false });
             }
             ChromPluginManager.GetInstance().Models.ForEach(a =>
             {
@@ -1194,14 +1193,14 @@ namespace Pelbenor.Components.Core
                             // that follow.
                             newpeak.level = i + 1;
                             newpeak.Guid = Guid.NewGuid().ToString();
-                            DataRow dataRow0 = CreateCalibTableRow(datas.Items, newpeak, DataSource);
+                            DataRow newRow = CreateCalibTableRow(datas.Items, newpeak, DataSource);
                             if (i >= 0)
                             {
-                                rows.InsertAt(dataRow0, i);
+                                rows.InsertAt(newRow, i);
                             }
                             else
                             {
-                                rows.Add(dataRow0);
+                                rows.Add(newRow);
                             }
                             // Column 8 is the level, and it is rewritten as position + 1 so levels
                             // stay 1..n in table order. Example: inserting at index 1 of three
@@ -1347,7 +1346,7 @@ namespace Pelbenor.Components.Core
             var hiddenColumns = tableData.ColParams.Where(a => a.DefaultVisible == false).Select(b => b.Name).ToList();
             var readonlyColumns = tableData.ColParams.Where(a => a.Editable == false).Select(b => b.Name).ToList();
             var sortColumns = tableData.ColParams.Where(a => a.Sortable == true).Select(b => b.Name).ToList();
-            void cpo(DataTableDynamicContext context, ITableColumn col)
+            void AddColumnAttributes(DataTableDynamicContext context, ITableColumn col)
             {
                 col.Sortable = sortColumns.Any(i => i == col.GetFieldName());
                 col.Readonly = readonlyColumns.Any(i => i == col.GetFieldName());
@@ -1380,7 +1379,7 @@ namespace Pelbenor.Components.Core
                 };
             }
 
-            var context = new DataTableDynamicContext(items, cpo, invisibleColumns, null, hiddenColumns)
+            var context = new DataTableDynamicContext(items, AddColumnAttributes, invisibleColumns, null, hiddenColumns)
             {
                 OnAddAsync = items =>
                 {
@@ -1414,28 +1413,28 @@ namespace Pelbenor.Components.Core
             List<TableColParam> ResultTableColumns = ResultTableColIndexs[DataSource.Index];
             if (ResultTableColumns.Count == 0)
             {
-                ResultTableColumns.Add(new TableColParam(((ResultColID)0).GetDescription(null, true), typeof(string)) { Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)1).GetDescription(null, true) + "(min)", typeof(double)) { Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)2).GetDescription(null, true) + "(" + DataSource.Info.YUnit + "*s)", typeof(double)) { Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)3).GetDescription(null, true), typeof(string)) { DefaultVisible = false, Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)4).GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)5).GetDescription(null, true) + "(" + DataSource.Info.YUnit + ")", typeof(double)) { Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)6).GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)7).GetDescription(null, true), typeof(double)) { Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)8).GetDescription(null, true), typeof(string)) { Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)9).GetDescription(null, true) + "(%)", typeof(double)) { DefaultVisible = false, Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)10).GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)11).GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)12).GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)13).GetDescription(null, true), typeof(string)) { DefaultVisible = false, Editable = false });
-                ResultTableColumns.Add(new TableColParam(((ResultColID)14).GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.PeakName.GetDescription(null, true), typeof(string)) { Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.RT.GetDescription(null, true) + "(min)", typeof(double)) { Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.Area.GetDescription(null, true) + "(" + DataSource.Info.YUnit + "*s)", typeof(double)) { Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.ConFactor.GetDescription(null, true), typeof(string)) { DefaultVisible = false, Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.Tailing.GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.Height.GetDescription(null, true) + "(" + DataSource.Info.YUnit + ")", typeof(double)) { Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.Width.GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.Concentration.GetDescription(null, true), typeof(double)) { Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.Unit.GetDescription(null, true), typeof(string)) { Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.NormalCon.GetDescription(null, true) + "(%)", typeof(double)) { DefaultVisible = false, Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.Resolution.GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.Plates.GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.SNR.GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.Group.GetDescription(null, true), typeof(string)) { DefaultVisible = false, Editable = false });
+                ResultTableColumns.Add(new TableColParam(ResultColID.K.GetDescription(null, true), typeof(double)) { DefaultVisible = false, Editable = false });
                 ResultTableColumns.Add(new TableColParam("Guid", typeof(string)) { Visible = false, Editable = false });
                 ViewConfigs.GetInstance().UpdateTableColumnConfig(ctrlname, ResultTableColumns);
             }
             else if (ResultTableColumns.Count > 5)
             {
-                ResultTableColumns[2].Name=((ResultColID)2).GetDescription(null, true) + "(" + DataSource.Info.YUnit + "*s)";
-                ResultTableColumns[5].Name=((ResultColID)5).GetDescription(null, true) + "(" + DataSource.Info.YUnit + ")";
+                ResultTableColumns[2].Name=ResultColID.Area.GetDescription(null, true) + "(" + DataSource.Info.YUnit + "*s)";
+                ResultTableColumns[5].Name=ResultColID.Height.GetDescription(null, true) + "(" + DataSource.Info.YUnit + ")";
             }
 
             ChromPluginManager.GetInstance().Models.ForEach(a =>
@@ -1572,9 +1571,9 @@ namespace Pelbenor.Components.Core
                         {
                             object[] itemArray = rows[i].ItemArray;
                             rows.RemoveAt(i);
-                            DataRow dataRow3 = datas.Items.NewRow();
-                            dataRow3.ItemArray = itemArray;
-                            rows.InsertAt(dataRow3, i - 1);
+                            DataRow movedRow = datas.Items.NewRow();
+                            movedRow.ItemArray = itemArray;
+                            rows.InsertAt(movedRow, i - 1);
                         }
                         break;
                     case DataProcessType.RowMoveDown:
@@ -1583,9 +1582,9 @@ namespace Pelbenor.Components.Core
                             {
                                 object[] itemArray = rows[i].ItemArray;
                                 rows.RemoveAt(i);
-                                DataRow dataRow3 = datas.Items.NewRow();
-                                dataRow3.ItemArray = itemArray;
-                                rows.InsertAt(dataRow3, i + 1);
+                                DataRow movedRow = datas.Items.NewRow();
+                                movedRow.ItemArray = itemArray;
+                                rows.InsertAt(movedRow, i + 1);
                             }
                         }
                         break;
@@ -1595,9 +1594,9 @@ namespace Pelbenor.Components.Core
                             {
                                 object[] itemArray = rows[i].ItemArray;
                                 rows.RemoveAt(i);
-                                DataRow dataRow3 = datas.Items.NewRow();
-                                dataRow3.ItemArray = itemArray;
-                                rows.InsertAt(dataRow3, 0);
+                                DataRow movedRow = datas.Items.NewRow();
+                                movedRow.ItemArray = itemArray;
+                                rows.InsertAt(movedRow, 0);
                             }
                         }
                         break;
@@ -1607,9 +1606,9 @@ namespace Pelbenor.Components.Core
                             {
                                 object[] itemArray = rows[i].ItemArray;
                                 rows.RemoveAt(i);
-                                DataRow dataRow3 = datas.Items.NewRow();
-                                dataRow3.ItemArray = itemArray;
-                                rows.Add(dataRow3);
+                                DataRow movedRow = datas.Items.NewRow();
+                                movedRow.ItemArray = itemArray;
+                                rows.Add(movedRow);
                             }
                         }
                         break;
