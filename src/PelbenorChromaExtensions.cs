@@ -383,8 +383,8 @@ namespace Pelbenor.Components.Core
                     // name supplies the value.
                     if (!string.IsNullOrEmpty(peak.name))
                     {
-                        var na = source.Find(a => a.name == peak.name);
-                        if (na != null) peak.apexTime = na.apexTime;
+                        var match = source.Find(a => a.name == peak.name);
+                        if (match != null) peak.apexTime = match.apexTime;
                     }
                 }
                 resp.Result = true;
@@ -421,8 +421,8 @@ namespace Pelbenor.Components.Core
                 {
                     if(!string.IsNullOrEmpty(peak.name))
                     {
-                        var ap = source.Find(a => a.name == peak.name);
-                        if (ap != null) peak.area = ap.area;
+                        var match = source.Find(a => a.name == peak.name);
+                        if (match != null) peak.area = match.area;
                     }
                 }
                 resp.Result = true;
@@ -455,17 +455,17 @@ namespace Pelbenor.Components.Core
             RespMsg resp = new RespMsg();
             try
             {
-                int cp = 1;
+                int nextNumber = 1;
                 if (calib.List.Count > 0)
                 {
                     // New unnamed peaks are numbered after the largest numeric name already
-                    // present. Names that are not numbers convert through AConvert, and cp is
+                    // present. Names that are not numbers convert through AConvert, and nextNumber is
                     // forced to be at least 1.
-                    cp = calib.List.Max(a => AConvert.ToInt32(a.name)) + 1;
+                    nextNumber = calib.List.Max(a => AConvert.ToInt32(a.name)) + 1;
                 }
-                if (cp <= 0)
+                if (nextNumber <= 0)
                 {
-                    cp = 1;
+                    nextNumber = 1;
                 }
                 foreach (var peak in peaks)
                 {
@@ -474,8 +474,8 @@ namespace Pelbenor.Components.Core
                         var calibItem = mConfig.Clone(peak);
                         if (string.IsNullOrWhiteSpace(calibItem.name))
                         {
-                            calibItem.name = cp.ToString();
-                            cp++;
+                            calibItem.name = nextNumber.ToString();
+                            nextNumber++;
                         }
                         else
                         {
