@@ -165,24 +165,24 @@ namespace Pelbenor.Components.Core {
             foreach (var dir in dirs)
             {
                 //遍历直到根节点
-                var temp = dir;
+                var current = dir;
                 TreeViewItem<string> childItem = null;
                 var first = true;
                 // The walk stops at rootdir, so the root itself never becomes a node. Paths are
                 // compared by FullName, so the separator style must match.
-                while (temp != null && temp.FullName != rootdir.FullName)
+                while (current != null && current.FullName != rootdir.FullName)
                 {
                     // ".data" directories along the chain are skipped, so a matched sample is
                     // never added as a node itself.
-                    if (!IsData(temp.FullName))
+                    if (!IsData(current.FullName))
                     {
                         // Reuses a node already built for an earlier match, so shared ancestors
                         // appear only once.
-                        matchedParent = allItems.Find(i => i.Value == temp.FullName);
+                        matchedParent = allItems.Find(i => i.Value == current.FullName);
                         if (matchedParent == null)
                         {
-                            matchedParent = new TreeViewItem<string>(temp.FullName);
-                            matchedParent.Text = temp.Name;
+                            matchedParent = new TreeViewItem<string>(current.FullName);
+                            matchedParent.Text = current.Name;
                             matchedParent.Icon= "fa-solid fa-folder";
                             matchedParent.ExpandIcon= "fa-solid fa-folder-open";
                             if (childItem is not null)
@@ -196,7 +196,7 @@ namespace Pelbenor.Components.Core {
                             {
                                 // The first real folder above a match gets its direct
                                 // subdirectories loaded, so its siblings are listed as well.
-                                LoadData(matchedParent, showData, temp, allItems);
+                                LoadData(matchedParent, showData, current, allItems);
                             }
                             childItem = matchedParent;
                             allItems.Add(matchedParent);
@@ -217,12 +217,12 @@ namespace Pelbenor.Components.Core {
                             {
                                 // A first real folder built earlier, e.g. only as an ancestor,
                                 // gets the match and its siblings loaded as well.
-                                LoadData(matchedParent, showData, temp, allItems);
+                                LoadData(matchedParent, showData, current, allItems);
                             }
                         }
                         first = false;
                     }
-                    temp = temp.Parent;
+                    current = current.Parent;
                 }
                 if (matchedParent is not null)
                 {
